@@ -1,0 +1,16 @@
+// Stand-ins for the servers Vigía talks to, on 127.0.0.1 (see README, "Stand-ins").
+// dotnet run --project stubs -- NAME ARGS…
+namespace Stubs;
+
+static class Program
+{
+    static async Task<int> Main(string[] args)
+    {
+        if (args.Length == 0) { Console.Error.WriteLine("uso: NAME ARGS…"); return 2; }
+        var resto = args[1..];
+        switch (args[0])
+        {
+            default: Console.Error.WriteLine($"desconocido: {args[0]}"); return 2;
+        }
+    }
+}
