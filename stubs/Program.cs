@@ -10,6 +10,7 @@ static class Program
         var resto = args[1..];
         switch (args[0])
         {
+            case "docker": return await Docker.Run(resto);
             default: Console.Error.WriteLine($"desconocido: {args[0]}"); return 2;
         }
     }
