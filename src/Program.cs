@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows.Forms;
 using Vigia.Agent.Actualizacion;
 using Vigia.Agent.Host;
 using Vigia.Agent.Chat;
@@ -252,16 +253,7 @@ internal static class Program
                                          a.Equals(ModoNavegador, StringComparison.OrdinalIgnoreCase)) &&
                 !Array.Exists(args, a => a.Equals(SinVentana, StringComparison.OrdinalIgnoreCase)))
             {
-                var app = new Aplicacion(collector)
-                {
-                    AlFallar = RegistrarFallo,
-                    Modo = LeerValor(args, ModoInicial),
-                    Actualizaciones = actualizaciones
-                };
-                // Elevacion.Salir is set per UI kind so a relaunch can close whichever loop is
-                // running; it is cleared in finally so nothing calls into a disposed UI.
-                Elevacion.Salir = () => app.Dispatcher.Invoke(app.Shutdown);
-                app.Run();
+                AbrirAplicacion(collector, args, actualizaciones);
             }
             else if (Array.Exists(args, a => a.Equals(SinVentana, StringComparison.OrdinalIgnoreCase)))
             {
@@ -291,6 +283,23 @@ internal static class Program
             try { File.Delete(archivoPanel); } catch { /* se retira sola al salir */ }
             SettingsStore.Save(settings);
         }
+    }
+
+    // La aplicación WPF en su propio método: Mono no tiene WPF y un método que la nombra
+    // no llega a compilarse, así que las demás ramas de Ejecutar no deben contenerla.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void AbrirAplicacion(Collector collector, string[] args, ServicioActualizacion actualizaciones)
+    {
+        var app = new Aplicacion(collector)
+        {
+            AlFallar = RegistrarFallo,
+            Modo = LeerValor(args, ModoInicial),
+            Actualizaciones = actualizaciones
+        };
+        // Elevacion.Salir is set per UI kind so a relaunch can close whichever loop is
+        // running; it is cleared in finally so nothing calls into a disposed UI.
+        Elevacion.Salir = () => app.Dispatcher.Invoke(app.Shutdown);
+        app.Run();
     }
 
     static int InstalarServicio()
@@ -582,7 +591,7 @@ internal static class Program
 
             // Un 2 solo si no pudo diagnosticar; 1 si encontró una causa, así un
             // script distingue que ha encontrado algo.
-            return v.Causa != CausaLentitud.Indeterminada ? 1 : 0;
+            return v.Causa != Culpa.Ninguna ? 1 : 0;
         }
     }
 

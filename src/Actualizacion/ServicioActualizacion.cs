@@ -387,7 +387,7 @@ public sealed class ServicioActualizacion : IDisposable
             // the catalogue request.
             return new UriBuilder(uri)
             {
-                Path = string.Concat(camino.AsSpan(0, barra + 1), ObjetoCatalogo),
+                Path = camino.Substring(0, barra + 1) + ObjetoCatalogo,
                 Query = string.Empty,
                 Fragment = string.Empty,
             }.Uri;
@@ -632,7 +632,7 @@ public sealed class ServicioActualizacion : IDisposable
                 throw new InvalidOperationException(
                     $"La respuesta del canal ocupa {declarado} bytes y aquí caben {maxBytes}.");
 
-            await using var flujo = await respuesta.Content.ReadAsStreamAsync(plazo.Token);
+            using var flujo = await respuesta.Content.ReadAsStreamAsync(plazo.Token);
             using var memoria = new MemoryStream();
             var buffer = new byte[8 * 1024];
             int leido, total = 0;
@@ -668,10 +668,10 @@ public sealed class ServicioActualizacion : IDisposable
             using var respuesta = await _http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, plazo.Token);
             respuesta.EnsureSuccessStatusCode();
 
-            await using var origen = await respuesta.Content.ReadAsStreamAsync(plazo.Token);
+            using var origen = await respuesta.Content.ReadAsStreamAsync(plazo.Token);
             // FileShare.None keeps any other process from opening the file while it is being
             // written.
-            await using var archivo = new FileStream(destino, FileMode.Create, FileAccess.Write, FileShare.None);
+            using var archivo = new FileStream(destino, FileMode.Create, FileAccess.Write, FileShare.None);
 
             var buffer = new byte[80 * 1024];
             long escritos = 0;

@@ -4,10 +4,10 @@ using System.Text.Json;
 namespace Vigia.Agent.Chat;
 
 /// <summary>
-/// Three outcomes of the quick probe; SinModelos means Ollama is installed but has no models, and
+/// Outcomes of the quick probe; SinModelos means Ollama is installed but has no models, and
 /// only Listo means it is ready to chat.
 /// </summary>
-public enum EstadoOllama { NoInstalado, SinModelos, Listo }
+public enum EstadoOllama { NoInstalado, SinModelos, Listo, Error, UrlInvalida, NoResponde, ModeloNoExiste }
 
 /// <summary>Resultado del sondeo rápido: si Ollama está instalado y con modelos.</summary>
 public sealed record SondeoOllama(EstadoOllama Estado, string Mensaje,

@@ -209,7 +209,7 @@ public sealed class ClienteOllama : IDisposable
                 throw Traducir(ex, opciones.Modelo);
             }
 
-            await using (flujo)
+            using (flujo)
             using (var lector = new StreamReader(flujo, Encoding.UTF8, false, 8 * 1024))
             {
                 while (true)

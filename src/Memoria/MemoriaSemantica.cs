@@ -506,7 +506,7 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
         // The Guid constructor reads its first eight bytes as little-endian fields, so the text is
         // not the first 32 hex digits of the hash in order. It is still deterministic, and that is
         // all the point id needs: the same input always gives the same id.
-        return new Guid(hash.AsSpan(0, 16)).ToString("D");
+        return new Guid(hash.AsSpan(0, 16).ToArray()).ToString("D");
     }
 
     /// <inheritdoc />

@@ -4,25 +4,6 @@ using System.Collections.Generic;
 namespace Vigia.Agent.Router;
 
 /// <summary>
-/// Una interfaz del router: RJ45 de WAN, o una de las radios Wifi con sus
-/// SSID vigentes.
-/// </summary>
-public sealed record InterfazRouter(
-    string Nombre,          // nombre breve, como lo da el panel (lan1, wl0.1, bhsta…)
-    string Tipo,            // RJ45/Wifi/…
-    string Etiqueta,        // la que el panel le ha puesto al radio
-    string? Ssid,           // null si no es Wifi
-    bool? Activa);
-
-/// <summary>
-/// Un dispositivo conectado (IP, MAC, y el nombre si el panel lo conoce).
-/// </summary>
-public sealed record DispositivoRed(
-    string Ip,
-    string Mac,
-    string? Nombre);
-
-/// <summary>
 /// Un cliente enganchado a una radio Wifi del router.
 /// </summary>
 public sealed record ClienteWifi(

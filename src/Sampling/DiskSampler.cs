@@ -64,12 +64,12 @@ public sealed class DiskSampler : IDisposable
             // "C:\" becomes "C:", which is the instance name the LogicalDisk counter expects.
             var letra = unidad.Name.TrimEnd('\\');
             salida.Add(new DiskSample(
-                DriveLetter: letra,
-                Name:        $"{tipo} · {Math.Round(totalGb)} GB",
-                UsedGb:      totalGb - libreGb,
+                Letra:       letra,
+                Etiqueta:    $"{tipo} · {Math.Round(totalGb)} GB",
+                UsadoGb:     totalGb - libreGb,
                 TotalGb:     totalGb,
-                IoMbPerSec:  ReadIo(letra),
-                Kind:        unidad.DriveType.ToString()));
+                IoMbs:       ReadIo(letra),
+                Tipo:        unidad.DriveType.ToString()));
         }
 
         return salida;

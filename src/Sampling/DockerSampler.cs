@@ -641,7 +641,7 @@ namespace Vigia.Agent.Sampling
 
                 // El error llega dentro del flujo: HttpResponse sale 200 y el NDJSON trae el resto.
                 string? error = null;
-                await using var flujo = await respuesta.Content.ReadAsStreamAsync(plazo.Token);
+                using var flujo = await respuesta.Content.ReadAsStreamAsync(plazo.Token);
                 using var lector = new StreamReader(flujo, System.Text.Encoding.UTF8);
                 string? linea;
                 while ((linea = await lector.ReadLineAsync(plazo.Token)) is not null)
@@ -693,7 +693,7 @@ namespace Vigia.Agent.Sampling
                 // object.
                 using var respuesta = await _http.PostAsJsonAsync(
                     "/v1.41/volumes/create",
-                    new { Name = nombre, Labels = new Dictionary<string, string>(etiquetas ?? new Dictionary<string, string>()) },
+                    new { Name = nombre, Labels = (etiquetas ?? new Dictionary<string, string>()).ToDictionary(e => e.Key, e => e.Value) },
                     Json, plazo.Token);
                 return respuesta.IsSuccessStatusCode
                     ? new Resultado(true, "Volumen listo.")
@@ -760,7 +760,7 @@ namespace Vigia.Agent.Sampling
             var cuerpo = new
             {
                 Image  = imagen,
-                Labels = new Dictionary<string, string>(etiquetas ?? new Dictionary<string, string>()),
+                Labels = (etiquetas ?? new Dictionary<string, string>()).ToDictionary(e => e.Key, e => e.Value),
                 ExposedPorts = expuestos,
                 HostConfig   = new
                 {

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Vigia.Agent.Native;
 
@@ -147,13 +148,13 @@ public sealed class PortSampler
             Puerto: r.LocalPort,
             Protocolo: r.Protocol,
             Estado: estado,
-            Ejecutable: exe,
-            Aplicacion: app,
+            Exe: exe,
+            App: app,
             Pid: (int)r.OwningPid,
             DireccionLocal: direccionLocal,
             DestinoRemoto: destinoRemoto,
             Riesgo: riesgo,
-            Motivo: motivo,
+            RiesgoMotivo: motivo,
             Expuesto: expuesto,
             Servicio: ServiceName(r.LocalPort),
             Instancias: instancias);

@@ -107,7 +107,7 @@ public sealed class ProyectoSampler
                     Ruta: g.Key,
                     Herramientas: string.Join(", ", g.Select(u => u.Exe.Replace(".exe", ""))
                         .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x)),
-                    Patas: g.Count(),
+                    Procesos: g.Count(),
                     CpuPct: Math.Round(miembros.Sum(m => m!.CpuPct), 1),
                     MemoriaMb: Math.Round(miembros.Sum(m => m!.MemoriaMb)));
             })

@@ -276,7 +276,7 @@ public sealed class RedSampler : IDisposable
             await _http.GetAsync(Bajada + bytes, HttpCompletionOption.ResponseHeadersRead, token);
         respuesta.EnsureSuccessStatusCode();
 
-        await using Stream flujo = await respuesta.Content.ReadAsStreamAsync(token);
+        using Stream flujo = await respuesta.Content.ReadAsStreamAsync(token);
 
         // The clock starts only once the headers are in and the body stream is open, so connection
         // setup and time to first byte are left out of the download rate.

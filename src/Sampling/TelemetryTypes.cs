@@ -1,4 +1,4 @@
-using Vigia.Agent.Native.WlanApi;
+using static Vigia.Agent.Native.WlanApi;
 
 namespace Vigia.Agent.Sampling;
 

@@ -5,13 +5,14 @@ namespace Vigia.Agent.Sampling;
 public enum Culpa
 {
     /// <summary>
-    /// Value zero, so default(Culpa) and any unset Causa read as Calma.
+    /// Value zero, so default(Culpa) and any unset Causa read as Ninguna.
     /// </summary>
-    Calma,
+    Ninguna,
     Disco,
     Memoria,
     Interrupciones,
-    Procesador,
+    Cpu,
+    Termico,
     Red,
     Oscilador,
     Cable,

@@ -136,7 +136,7 @@ public sealed class AuditorDocker
                 $"CI, Portainer), ponle delante un proxy que solo deje pasar las rutas que use, o dale " +
                 "acceso a un demonio sin privilegios.",
                 $"{m.Source} → {m.Destination}{(m.RW ? " (lectura y escritura)" : " (solo lectura)")}",
-                CweId: "CWE-250"));
+                Referencia: "CWE-250"));
             // Only one finding per container, even if the socket is mounted more than once. The
             // finding id is keyed by container name, so a second entry would repeat it.
             return;
@@ -157,7 +157,7 @@ public sealed class AuditorDocker
             "Montar el disco del anfitrión desde dentro es un solo comando.",
             "Quítalo y añade solo las capacidades que necesite con --cap-add. Si hacía falta para acceder a " +
             "un dispositivo, pásalo con --device en su lugar.",
-            "HostConfig.Privileged = true", CweId: "CWE-250"));
+            "HostConfig.Privileged = true", Referencia: "CWE-250"));
     }
 
     // ---- aislamiento de red y pids ------------------------------------------
@@ -290,7 +290,7 @@ public sealed class AuditorDocker
             "Ata los puertos al bucle local: «127.0.0.1:puerto:puerto» en el compose, o " +
             "«-p 127.0.0.1:puerto:puerto» en docker run. Hay que recrear el contenedor para que surta efecto.",
             string.Join("  ·  ", _publican.Select(p => p.Quien)),
-            Posible: "Te conectas a la wifi de un sitio público y tu base de datos de desarrollo —con su " +
+            Riesgo: "Te conectas a la wifi de un sitio público y tu base de datos de desarrollo —con su " +
                      "contraseña de desarrollo, y a menudo con una copia de datos reales dentro— queda " +
                      "accesible para cualquiera que escanee la red. No hace falta vulnerar nada: está " +
                      "escuchando y aceptando conexiones.",
@@ -300,13 +300,13 @@ public sealed class AuditorDocker
                 "Vigía no recrea contenedores: cambiar cómo se publica un puerto obliga a destruir y " +
                 "volver a levantar, y eso decide sobre un servicio que puede estar en uso ahora " +
                 "mismo. Este es el cambio que hay que hacer en el compose.",
-                Texto: $"# docker-compose.yml — servicio «{pub.Nombre}», atar al bucle local:{Environment.NewLine}" +
+                Comando: $"# docker-compose.yml — servicio «{pub.Nombre}», atar al bucle local:{Environment.NewLine}" +
                        $"ports:{Environment.NewLine}" +
                        $"  - \"127.0.0.1:{puertoHost}:{puertoContenedor}\"" +
                        $"   # antes: \"{puertoHost}:{puertoContenedor}\"{Environment.NewLine}" +
                        $"{Environment.NewLine}# después:  docker compose up -d --force-recreate",
-                MostrarSalida: false, SoloUsuario: false,
-                LoQuePuedeRomper: "Si algún otro equipo se conecta a ese servicio a propósito, dejará de poder hacerlo.",
+                RequiereAdmin: false, RequiereReinicio: false,
+                Advertencia: "Si algún otro equipo se conecta a ese servicio a propósito, dejará de poder hacerlo.",
                 Registro: null, Permisos: null)));
     }
 
@@ -356,21 +356,21 @@ public sealed class AuditorDocker
             "(«secrets:» en el compose), que se montan como fichero y no aparecen en la inspección.",
             string.Join("  ·  ", _secretos.Select(s => $"{s.Nombre}: {s.Claves}")) +
                 "  (no se muestran los valores)",
-            CweId: "CWE-215",
-            Posible: "Cualquier proceso de tu sesión que pueda hablar con Docker lee esas contraseñas " +
+            Referencia: "CWE-215",
+            Riesgo: "Cualquier proceso de tu sesión que pueda hablar con Docker lee esas contraseñas " +
                      "con un solo comando. Si además el compose está en el repositorio, la contraseña " +
                      "está en el historial de git para siempre, aunque la cambies mañana.",
             Correccion: new Correccion(
                 TipoCorreccion.Copiar, "Copiar la corrección",
                 "El patrón para sacar los secretos del entorno sin cambiar cómo arranca el servicio.",
-                Texto: "# docker-compose.yml" + Environment.NewLine + "services:" + Environment.NewLine +
+                Comando: "# docker-compose.yml" + Environment.NewLine + "services:" + Environment.NewLine +
                        "  db:" + Environment.NewLine + "    environment:" + Environment.NewLine +
                        "      POSTGRES_PASSWORD_FILE: /run/secrets/db_password" + Environment.NewLine +
                        "    secrets: [db_password]" + Environment.NewLine + "secrets:" + Environment.NewLine +
                        "  db_password:" + Environment.NewLine +
                        "    file: ./secrets/db_password.txt   # y esta ruta al .gitignore",
-                MostrarSalida: false, SoloUsuario: false,
-                LoQuePuedeRomper: "Si el secreto ya estuvo en un commit, cambiarlo de sitio no lo borra " +
+                RequiereAdmin: false, RequiereReinicio: false,
+                Advertencia: "Si el secreto ya estuvo en un commit, cambiarlo de sitio no lo borra " +
                                   "del historial: hay que rotar la contraseña.")));
     }
 
@@ -400,8 +400,8 @@ public sealed class AuditorDocker
             "Añade «USER» al Dockerfile o «user:» al compose. Muchas imágenes oficiales ya traen un " +
             "usuario sin privilegios preparado.",
             string.Join("  ·  ", _root),
-            CweId: null,
-            Posible: "Por sí solo, ninguno: hace falta además un fallo en la aplicación y otro en el " +
+            Referencia: null,
+            Riesgo: "Por sí solo, ninguno: hace falta además un fallo en la aplicación y otro en el " +
                      "aislamiento del contenedor. Importa como multiplicador — cuando aparece una " +
                      "vulnerabilidad de escapada, la diferencia entre ser root dentro y no serlo suele " +
                      "ser la diferencia entre que funcione y que no.",
@@ -409,10 +409,10 @@ public sealed class AuditorDocker
                 TipoCorreccion.Copiar, "Copiar la corrección",
                 "El cambio en el compose. Hay que comprobar que la imagen trae ese usuario y que los " +
                 "volúmenes le dejan escribir.",
-                Texto: "# docker-compose.yml" + Environment.NewLine + "services:" + Environment.NewLine +
+                Comando: "# docker-compose.yml" + Environment.NewLine + "services:" + Environment.NewLine +
                        "  app:" + Environment.NewLine + "    user: \"1000:1000\"     # o el usuario que traiga la imagen",
-                MostrarSalida: false, SoloUsuario: false,
-                LoQuePuedeRomper: "Si el contenedor escribe en volúmenes cuyos permisos son de root, dejará de " +
+                RequiereAdmin: false, RequiereReinicio: false,
+                Advertencia: "Si el contenedor escribe en volúmenes cuyos permisos son de root, dejará de " +
                                   "poder hacerlo. Es el motivo habitual de que esto se quede sin arreglar."
             )));
     }

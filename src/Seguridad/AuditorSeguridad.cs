@@ -1,4 +1,3 @@
-using Vigia.Shared;
 
 namespace Vigia.Agent.Seguridad;
 
@@ -95,7 +94,7 @@ public sealed class AuditorSeguridad
         // tardar los primeros segundos, así que va en un hilo aparte.
         var windows = await Task.Run(() => new AuditorWindows().Revisar(token), token);
         hallazgos.AddRange(windows.Hallazgos);
-        comprobaciones += windows.Comprobaciones;
+        comprobaciones += windows.Comprobadas;
         noAplicables.AddRange(windows.NoAplicables);
 
         // El software compara lo instalado con el catálogo. Si el catálogo está vacío

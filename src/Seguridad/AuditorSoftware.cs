@@ -1,4 +1,3 @@
-using Vigia.Shared;
 
 namespace Vigia.Agent.Seguridad;
 

@@ -113,22 +113,22 @@ public sealed class AuditorWindows
                 Gravedad: Gravedad.Alta,
                 Area: "Windows",
                 Titulo: $"El servicio «{nombre}» tiene la ruta sin comillas y es explotable",
-                Consecuencia: "Windows parte la ruta por los espacios y prueba cada trozo por orden. Como se puede escribir en uno de esos " +
+                Detalle: "Windows parte la ruta por los espacios y prueba cada trozo por orden. Como se puede escribir en uno de esos " +
                               "sitios, plantar ahí un ejecutable hace que el servicio lo arranque en el siguiente reinicio, con la cuenta del servicio.",
-                Arreglo: "Pon la ruta entre comillas. Si el servicio es de un programa instalado, avisa además a su fabricante: el instalador lo está haciendo mal.",
+                Remedio: "Pon la ruta entre comillas. Si el servicio es de un programa instalado, avisa además a su fabricante: el instalador lo está haciendo mal.",
                 Evidencia: $"ImagePath = {ruta}  ·  se puede escribir en {carpeta}",
                 Referencia: "CWE-428",
-                Vector: $"Guardas un ejecutable tuyo como «{Path.Combine(carpeta, partesDe(binario))}». En el siguiente arranque Windows lo " +
+                Riesgo: $"Guardas un ejecutable tuyo como «{Path.Combine(carpeta, partesDe(binario))}». En el siguiente arranque Windows lo " +
                         "ejecuta a él en vez de al servicio real, con la cuenta del servicio —normalmente SYSTEM, que es más que administrador—. " +
                         "No hace falta explotar nada: es cómo Windows resuelve las rutas con espacios.",
                 Correccion: new Correccion(TipoCorreccion.Registro,
-                    Avisa: $"Poner la ruta entre comillas",
-                    Explica: $"Reescribe ImagePath del servicio {nombre} entrecomillando la ruta del ejecutable, para que Windows deje de probar los trozos sueltos.",
-                    Ejecutar: "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\" + nombre +
+                    Titulo: $"Poner la ruta entre comillas",
+                    Descripcion: $"Reescribe ImagePath del servicio {nombre} entrecomillando la ruta del ejecutable, para que Windows deje de probar los trozos sueltos.",
+                    Comando: "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\" + nombre +
                               "\" /v ImagePath /t REG_EXPAND_SZ /d \"\\\"" + binario + "\\\"" + argumentosDe(ruta, binario) + "\" /f",
-                    LoHaga: true, LoHagaHaOcultos: false,
-                    Reversion: "El servicio seguirá arrancando igual; solo cambia cómo se interpreta la ruta.",
-                    CambioRegistro: new("SYSTEM\\CurrentControlSet\\Services\\" + nombre, "ImagePath", null,
+                    RequiereAdmin: true, RequiereReinicio: false,
+                    Advertencia: "El servicio seguirá arrancando igual; solo cambia cómo se interpreta la ruta.",
+                    Registro: new("SYSTEM\\CurrentControlSet\\Services\\" + nombre, "ImagePath", null,
                                         "\"" + binario + "\"" + argumentosDe(ruta, binario), true))));
         }
 
@@ -196,20 +196,20 @@ public sealed class AuditorWindows
                 Gravedad: Gravedad.Critica,
                 Area: "Windows",
                 Titulo: $"El binario del servicio «{nombre}» se puede sustituir sin ser administrador",
-                Consecuencia: escribo
+                Detalle: escribo
                     ? "Este usuario tiene permiso de escritura sobre el ejecutable del servicio. Cambiarlo y esperar al siguiente arranque da ejecución con la cuenta del servicio."
                     : "Este usuario puede crear ficheros en la carpeta del servicio, lo que permite colocar una DLL que el ejecutable cargue al arrancar.",
-                Arreglo: "Retira el permiso de escritura del grupo Usuarios. Suele ser un programa instalado fuera de Archivos de programa, en una carpeta que hereda permisos de la raíz del disco.",
+                Remedio: "Retira el permiso de escritura del grupo Usuarios. Suele ser un programa instalado fuera de Archivos de programa, en una carpeta que hereda permisos de la raíz del disco.",
                 Evidencia: binario + "  ·  " + (escribo ? "fichero" : "carpeta") + " con escritura",
                 Referencia: "CWE-732",
-                Vector: "Sustituyes el ejecutable por otro y esperas al siguiente arranque del equipo. Windows lo ejecuta con la cuenta del servicio, casi siempre SYSTEM. No hay que engañar a nadie ni explotar ningún fallo: el sistema simplemente arranca lo que encuentra en esa ruta.",
+                Riesgo: "Sustituyes el ejecutable por otro y esperas al siguiente arranque del equipo. Windows lo ejecuta con la cuenta del servicio, casi siempre SYSTEM. No hay que engañar a nadie ni explotar ningún fallo: el sistema simplemente arranca lo que encuentra en esa ruta.",
                 Correccion: new Correccion(TipoCorreccion.Permisos,
-                    Avisa: "Quitar la escritura a Usuarios",
-                    Explica: $"Retira el permiso de escritura del grupo Usuarios sobre {carpeta}, dejando solo a Administradores y SYSTEM.",
-                    Ejecutar: $"icacls \"{carpeta}\" /remove:g *S-1-5-32-545 /T /C",
-                    LoHaga: true, LoHagaHaOcultos: false,
-                    Reversion: "Si el programa se actualiza solo escribiendo en su propia carpeta sin pedir permisos, dejará de poder hacerlo y habrá que actualizarlo a mano. Es reversible desde el historial.",
-                    CambioPermisos: new(carpeta, "*S-1-5-32-545"))));
+                    Titulo: "Quitar la escritura a Usuarios",
+                    Descripcion: $"Retira el permiso de escritura del grupo Usuarios sobre {carpeta}, dejando solo a Administradores y SYSTEM.",
+                    Comando: $"icacls \"{carpeta}\" /remove:g *S-1-5-32-545 /T /C",
+                    RequiereAdmin: true, RequiereReinicio: false,
+                    Advertencia: "Si el programa se actualiza solo escribiendo en su propia carpeta sin pedir permisos, dejará de poder hacerlo y habrá que actualizarlo a mano. Es reversible desde el historial.",
+                    Permisos: new(carpeta, "*S-1-5-32-545"))));
         }
 
         return revisados;
@@ -258,30 +258,30 @@ public sealed class AuditorWindows
             Titulo: escribibles.Count == 1
                 ? "Hay una carpeta del PATH del equipo con permiso de escritura"
                 : $"Hay {escribibles.Count} carpetas del PATH del equipo con permiso de escritura",
-            Consecuencia: "Los programas que se invocan por nombre se buscan por orden en el PATH. Con permiso de " +
+            Detalle: "Los programas que se invocan por nombre se buscan por orden en el PATH. Con permiso de " +
                           "escritura en una de esas carpetas se puede colocar un ejecutable con el nombre de una " +
                           "herramienta corriente y quedará interceptado lo que ejecuten los demás usuarios del " +
                           "equipo, administradores incluidos. Suele venir de descomprimir una herramienta en la " +
                           "raíz del disco: C:\\ deja crear carpetas al grupo Usuarios, y la carpeta nueva hereda ese permiso.",
-            Arreglo: "Quita el permiso de escritura del grupo Usuarios sobre esas carpetas, o mueve las " +
+            Remedio: "Quita el permiso de escritura del grupo Usuarios sobre esas carpetas, o mueve las " +
                      "herramientas a Archivos de programa, que no lo concede.",
             Evidencia: string.Join("  ·  ", escribibles),
             Referencia: "CWE-427",
-            Vector: "Dejas ahí un fichero llamado como una herramienta que se usa a diario (git.exe, kubectl.exe, " +
+            Riesgo: "Dejas ahí un fichero llamado como una herramienta que se usa a diario (git.exe, kubectl.exe, " +
                     "python.exe). Cuando cualquier otra cuenta del equipo la escriba en una consola, Windows " +
                     "recorre el PATH en orden y puede encontrar el tuyo primero. Si quien la escribe es un " +
                     "administrador, tu ejecutable corre con sus permisos.",
             Correccion: new Correccion(TipoCorreccion.Permisos,
-                Avisa: "Quitar la escritura a Usuarios",
-                Explica: $"Retira el permiso de escritura del grupo Usuarios sobre las {escribibles.Count} " +
+                Titulo: "Quitar la escritura a Usuarios",
+                Descripcion: $"Retira el permiso de escritura del grupo Usuarios sobre las {escribibles.Count} " +
                          "carpetas, dejándolas de solo lectura para quien no sea administrador.",
-                Ejecutar: string.Join(Environment.NewLine, escribibles.Select(r =>
+                Comando: string.Join(Environment.NewLine, escribibles.Select(r =>
                     $"icacls \"{r}\" /remove:g *S-1-5-32-545 /T /C")),
-                LoHaga: true, LoHagaHaOcultos: false,
-                Reversion: "Las herramientas que se actualizan solas escribiendo en su propia carpeta (nvm, " +
+                RequiereAdmin: true, RequiereReinicio: false,
+                Advertencia: "Las herramientas que se actualizan solas escribiendo en su propia carpeta (nvm, " +
                            "algunos SDK) dejarán de poder hacerlo sin permisos. Revisa la lista antes: es " +
                            "reversible, pero mejor no tener que deshacerlo.",
-                CambioPermisos: new(string.Join('|', escribibles), "*S-1-5-32-545"))));
+                Permisos: new(string.Join('|', escribibles), "*S-1-5-32-545"))));
 
         if (deUsuario.Count > 0)
         salida.Add(new(
@@ -291,27 +291,27 @@ public sealed class AuditorWindows
             Titulo: deUsuario.Count == 1
                 ? "El PATH del equipo incluye una carpeta del perfil de un usuario"
                 : $"El PATH del equipo incluye {deUsuario.Count} carpetas del perfil de un usuario",
-            Consecuencia: "Esas carpetas pertenecen a un usuario concreto, que puede escribir en ellas por " +
+            Detalle: "Esas carpetas pertenecen a un usuario concreto, que puede escribir en ellas por " +
                           "definición, pero están en el PATH de TODO el equipo. Cualquier otra cuenta que " +
                           "abra una consola —incluida la de un administrador— las hereda, así que su dueño " +
                           "puede colocar ahí un ejecutable y que lo ejecute otro con más permisos. Es " +
                           "escalada entre cuentas, aunque no lo parezca porque «es mi carpeta».",
-            Arreglo: "Sácalas del PATH del equipo y ponlas en el del usuario que las necesita. Instaladores " +
+            Remedio: "Sácalas del PATH del equipo y ponlas en el del usuario que las necesita. Instaladores " +
                      "como npm o nvm a veces lo hacen mal.",
             Evidencia: string.Join("  ·  ", deUsuario),
             Referencia: "CWE-427",
-            Vector: "El dueño del perfil deja un ejecutable ahí con el nombre de una herramienta corriente. " +
+            Riesgo: "El dueño del perfil deja un ejecutable ahí con el nombre de una herramienta corriente. " +
                     "Cuando un administrador abre una consola, esa carpeta está en su PATH porque es del " +
                     "equipo, y acaba ejecutando algo que escribió un usuario sin privilegios. La cuenta de " +
                     "origen no necesita ningún permiso especial: es su propia carpeta.",
             Correccion: new Correccion(TipoCorreccion.Path,
-                Avisa: "Sacarlas del PATH del equipo",
-                Explica: $"Quita las {deUsuario.Count} entradas del PATH del equipo. No borra ninguna " +
+                Titulo: "Sacarlas del PATH del equipo",
+                Descripcion: $"Quita las {deUsuario.Count} entradas del PATH del equipo. No borra ninguna " +
                          "carpeta ni toca el PATH del usuario, que es donde deberían estar.",
-                Ejecutar: "# Variables de entorno del sistema → Path → quitar:" + Environment.NewLine +
+                Comando: "# Variables de entorno del sistema → Path → quitar:" + Environment.NewLine +
                           string.Join(Environment.NewLine, deUsuario.Select(r => "#   " + r)),
-                LoHaga: true, LoHagaHaOcultos: false,
-                Reversion: "Las herramientas de esas carpetas dejarán de encontrarse desde otras cuentas. Para " +
+                RequiereAdmin: true, RequiereReinicio: false,
+                Advertencia: "Las herramientas de esas carpetas dejarán de encontrarse desde otras cuentas. Para " +
                            "el usuario dueño del perfil, añádelas a su PATH personal.",
                 null, null, string.Join('|', deUsuario))));
 
@@ -338,26 +338,26 @@ public sealed class AuditorWindows
                 Gravedad: Gravedad.Critica,
                 Area: "Windows",
                 Titulo: "Cualquier usuario puede instalar paquetes MSI como SYSTEM",
-                Consecuencia: "La directiva AlwaysInstallElevated está activada en las dos ramas del registro. Con " +
+                Detalle: "La directiva AlwaysInstallElevated está activada en las dos ramas del registro. Con " +
                               "eso, un usuario sin privilegios solo tiene que preparar un MSI y ejecutarlo para " +
                               "obtener control total del equipo. No hay ningún paso intermedio.",
-                Arreglo: "Pon a 0 el valor en HKLM. Si viene de una directiva de grupo del dominio, hay que " +
+                Remedio: "Pon a 0 el valor en HKLM. Si viene de una directiva de grupo del dominio, hay que " +
                          "corregirla allí o la volverá a poner.",
                 Evidencia: "HKLM y HKCU · AlwaysInstallElevated = 1",
                 Referencia: "CWE-250",
-                Vector: "Un usuario cualquiera prepara un paquete .msi con lo que quiera dentro, lo ejecuta con " +
+                Riesgo: "Un usuario cualquiera prepara un paquete .msi con lo que quiera dentro, lo ejecuta con " +
                         "doble clic y Windows lo instala como SYSTEM sin preguntar nada. Es administrador total " +
                         "en un paso, sin explotar ningún fallo: es la directiva funcionando como está escrita.",
                 Correccion: new Correccion(TipoCorreccion.Registro,
-                    Avisa: "Desactivar la instalación elevada",
-                    Explica: "Pone AlwaysInstallElevated a 0 en la rama del equipo. Con eso el vector queda " +
+                    Titulo: "Desactivar la instalación elevada",
+                    Descripcion: "Pone AlwaysInstallElevated a 0 en la rama del equipo. Con eso el vector queda " +
                              "cerrado aunque el valor de HKCU siga puesto: hacen falta las dos ramas.",
-                    Ejecutar: @"reg add ""HKLM\SOFTWARE\Policies\Microsoft\Windows\Installer"" /v AlwaysInstallElevated /t REG_DWORD /d 0 /f",
-                    LoHaga: true,
-                    LoHagaHaOcultos: false,
-                    Reversion: "Si alguien lo puso a propósito para que los usuarios pudieran instalar programas " +
+                    Comando: @"reg add ""HKLM\SOFTWARE\Policies\Microsoft\Windows\Installer"" /v AlwaysInstallElevated /t REG_DWORD /d 0 /f",
+                    RequiereAdmin: true,
+                    RequiereReinicio: false,
+                    Advertencia: "Si alguien lo puso a propósito para que los usuarios pudieran instalar programas " +
                                "sin llamar a soporte, dejarán de poder hacerlo.",
-                    CambioRegistro: new(@"SOFTWARE\Policies\Microsoft\Windows\Installer", "AlwaysInstallElevated", 0, null, false))));
+                    Registro: new(@"SOFTWARE\Policies\Microsoft\Windows\Installer", "AlwaysInstallElevated", 0, null, false))));
         }
 
         return 1;
@@ -379,26 +379,26 @@ public sealed class AuditorWindows
                 Gravedad: Gravedad.Alta,
                 Area: "Windows",
                 Titulo: "Hay una contraseña de inicio de sesión automático guardada en claro",
-                Consecuencia: "El valor DefaultPassword del registro guarda la contraseña sin cifrar, y esa parte del " +
+                Detalle: "El valor DefaultPassword del registro guarda la contraseña sin cifrar, y esa parte del " +
                               "registro la puede leer cualquier usuario del equipo.",
-                Arreglo: "Borra el valor. Si necesitas el inicio automático, configúralo con Autologon de " +
+                Remedio: "Borra el valor. Si necesitas el inicio automático, configúralo con Autologon de " +
                          "Sysinternals, que guarda la contraseña cifrada en el almacén de secretos (LSA).",
                 Evidencia: @"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon\DefaultPassword (presente, no se muestra)",
                 Referencia: "CWE-256",
-                Vector: "Cualquier cuenta del equipo lee esa clave sin permisos especiales y se lleva la contraseña " +
+                Riesgo: "Cualquier cuenta del equipo lee esa clave sin permisos especiales y se lleva la contraseña " +
                         "tal cual. Si es la misma que se usa en otros sitios —que suele serlo— el problema deja de " +
                         "ser este equipo.",
                 Correccion: new Correccion(TipoCorreccion.Registro,
-                    Avisa: "Borrar la contraseña guardada",
-                    Explica: "Elimina el valor DefaultPassword del registro. No escribe una cadena vacía: la borra, " +
+                    Titulo: "Borrar la contraseña guardada",
+                    Descripcion: "Elimina el valor DefaultPassword del registro. No escribe una cadena vacía: la borra, " +
                              "que es lo único que la quita de verdad de ahí.",
-                    Ejecutar: @"reg delete ""HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon"" /v DefaultPassword /f",
-                    LoHaga: true,
-                    LoHagaHaOcultos: false,
-                    Reversion: "Si el equipo iniciaba sesión solo al arrancar, dejará de hacerlo y pedirá la " +
+                    Comando: @"reg delete ""HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon"" /v DefaultPassword /f",
+                    RequiereAdmin: true,
+                    RequiereReinicio: false,
+                    Advertencia: "Si el equipo iniciaba sesión solo al arrancar, dejará de hacerlo y pedirá la " +
                                "contraseña: asegúrate de saberla antes de aplicarlo. Y esto NO se puede deshacer — guardar el valor anterior significaría copiar la contraseña a " +
                                "otro fichero en claro, que es justo lo que se está arreglando.",
-                    CambioRegistro: new(
+                    Registro: new(
                         @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon", "DefaultPassword", null, null, false, true, true))));
         }
 
@@ -419,26 +419,26 @@ public sealed class AuditorWindows
                 Gravedad: Gravedad.Alta,
                 Area: "Windows",
                 Titulo: "Las contraseñas se guardan en claro en la memoria del sistema",
-                Consecuencia: "WDigest está configurado para conservar las credenciales en texto plano dentro de " +
+                Detalle: "WDigest está configurado para conservar las credenciales en texto plano dentro de " +
                               "LSASS. Windows lo desactivó por defecto hace años justamente porque es lo que hace " +
                               "que un volcado de memoria entregue las contraseñas directamente.",
-                Arreglo: "Pon UseLogonCredential a 0 en " +
+                Remedio: "Pon UseLogonCredential a 0 en " +
                          @"HKLM\SYSTEM\CurrentControlSet\Control\SecurityProviders\WDigest, o borra el valor.",
                 Evidencia: "UseLogonCredential = 1",
                 Referencia: "CWE-522",
-                Vector: "Quien consiga permisos de administrador un momento vuelca la memoria de LSASS y sale de ahí " +
+                Riesgo: "Quien consiga permisos de administrador un momento vuelca la memoria de LSASS y sale de ahí " +
                         "con las contraseñas en texto plano, no con hashes. La diferencia importa: un hash sirve en " +
                         "esta red, una contraseña sirve en el correo, en la VPN y en todo lo demás donde esté " +
                         "repetida.",
                 Correccion: new Correccion(TipoCorreccion.Registro,
-                    Avisa: "Dejar de guardar contraseñas en claro",
-                    Explica: "Pone UseLogonCredential a 0, que es el comportamiento por defecto de Windows desde hace años.",
-                    Ejecutar: @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\SecurityProviders\WDigest"" /v UseLogonCredential /t REG_DWORD /d 0 /f",
-                    LoHaga: true,
-                    LoHagaHaOcultos: true,
-                    Reversion: "Las sesiones ya iniciadas mantienen las credenciales en memoria hasta que se " +
+                    Titulo: "Dejar de guardar contraseñas en claro",
+                    Descripcion: "Pone UseLogonCredential a 0, que es el comportamiento por defecto de Windows desde hace años.",
+                    Comando: @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\SecurityProviders\WDigest"" /v UseLogonCredential /t REG_DWORD /d 0 /f",
+                    RequiereAdmin: true,
+                    RequiereReinicio: true,
+                    Advertencia: "Las sesiones ya iniciadas mantienen las credenciales en memoria hasta que se " +
                                "reinicie el equipo.",
-                    CambioRegistro: new(
+                    Registro: new(
                         @"SYSTEM\CurrentControlSet\Control\SecurityProviders\WDigest", "UseLogonCredential", 0, null, false))));
         }
 
@@ -475,26 +475,26 @@ public sealed class AuditorWindows
             Gravedad: Gravedad.Alta,
             Area: "Windows",
             Titulo: "El protocolo SMBv1 sigue activado",
-            Consecuencia: "Es la versión que explotaron EternalBlue y WannaCry. No tiene firma ni cifrado y está " +
+            Detalle: "Es la versión que explotaron EternalBlue y WannaCry. No tiene firma ni cifrado y está " +
                           "obsoleta desde 2014; Windows la desinstala por defecto desde la 1709.",
-            Arreglo: "Desactívalo. Solo hace falta para equipos o NAS anteriores a 2008.",
+            Remedio: "Desactívalo. Solo hace falta para equipos o NAS anteriores a 2008.",
             Evidencia: smb1 is null
                 ? "El servidor SMB1 (srv) está instalado y LanmanServer depende de él; LanmanServer\\Parameters\\SMB1 no está definido, que equivale a activado"
                 : $"LanmanServer\\Parameters\\SMB1 = {smb1}",
             Referencia: "CVE-2017-0144",
-            Vector: "Un equipo infectado en la misma red ataca el puerto 445 y ejecuta código sin que nadie abra " +
+            Riesgo: "Un equipo infectado en la misma red ataca el puerto 445 y ejecuta código sin que nadie abra " +
                     "nada ni haga clic en nada. Así se movió WannaCry por dentro de las organizaciones en 2017, y " +
                     "el protocolo sigue siendo el mismo.",
             Correccion: new Correccion(TipoCorreccion.Registro,
-                Avisa: "Desactivar SMBv1",
-                Explica: "Pone SMB1 a 0 en el servidor de archivos. Para quitar también el cliente hace falta " +
+                Titulo: "Desactivar SMBv1",
+                Descripcion: "Pone SMB1 a 0 en el servidor de archivos. Para quitar también el cliente hace falta " +
                          "desinstalar la característica de Windows; el comando de abajo hace las dos cosas.",
-                Ejecutar: "Disable-WindowsOptionalFeature -Online -FeatureName SMB1Protocol -NoRestart",
-                LoHaga: true,
-                LoHagaHaOcultos: true,
-                Reversion: "Si compartes archivos con un NAS o un equipo anterior a Windows 7, dejarán de verse. " +
+                Comando: "Disable-WindowsOptionalFeature -Online -FeatureName SMB1Protocol -NoRestart",
+                RequiereAdmin: true,
+                RequiereReinicio: true,
+                Advertencia: "Si compartes archivos con un NAS o un equipo anterior a Windows 7, dejarán de verse. " +
                            "Compruébalo antes si tienes hardware viejo en la red.",
-                CambioRegistro: new(
+                Registro: new(
                     @"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "SMB1", 0, null, false))));
 
         return 1;
@@ -515,28 +515,28 @@ public sealed class AuditorWindows
             Gravedad: Gravedad.Media,
             Area: "Windows",
             Titulo: "LLMNR está activo: la red local puede capturar credenciales",
-            Consecuencia: "Cuando el DNS no resuelve un nombre, Windows lo pregunta a gritos a toda la red. Cualquiera puede " +
+            Detalle: "Cuando el DNS no resuelve un nombre, Windows lo pregunta a gritos a toda la red. Cualquiera puede " +
                           "contestar «ese soy yo» y quedarse con el hash de autenticación del equipo. Es el primer paso " +
                           "de casi todo ataque interno, y basta con estar en la misma wifi.",
-            Arreglo: "Pon EnableMulticast a 0. El DNS normal sigue funcionando igual: esto solo apaga el grito a la " +
+            Remedio: "Pon EnableMulticast a 0. El DNS normal sigue funcionando igual: esto solo apaga el grito a la " +
                      "red cuando el DNS no sabe responder.",
             Evidencia: apagado is null ? "EnableMulticast no está definido (equivale a activado)" : $"EnableMulticast = {apagado}",
             Referencia: "CWE-290",
-            Vector: "Escribes mal el nombre de un servidor, o abres un acceso directo que apunta a uno que ya no " +
+            Riesgo: "Escribes mal el nombre de un servidor, o abres un acceso directo que apunta a uno que ya no " +
                     "existe. Tu equipo pregunta a toda la red quién es. Alguien conectado a la misma wifi responde " +
                     "«yo», tu equipo le manda tus credenciales para autenticarse, y las reenvía a otro servidor " +
                     "haciéndose pasar por ti. Es el primer paso de casi todo ataque interno y no requiere ningún " +
                     "permiso previo.",
             Correccion: new Correccion(TipoCorreccion.Registro,
-                Avisa: "Desactivar LLMNR",
-                Explica: "Escribe EnableMulticast = 0 en la directiva del cliente DNS. La resolución por DNS no " +
+                Titulo: "Desactivar LLMNR",
+                Descripcion: "Escribe EnableMulticast = 0 en la directiva del cliente DNS. La resolución por DNS no " +
                          "cambia; solo deja de usarse la multidifusión como último recurso.",
-                Ejecutar: "reg add \"HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows NT\\DNSClient\" /v EnableMulticast /t REG_DWORD /d 0 /f",
-                LoHaga: true,
-                LoHagaHaOcultos: false,
-                Reversion: "En redes domésticas pequeñas sin DNS propio, algunos equipos se localizan por nombre " +
+                Comando: "reg add \"HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows NT\\DNSClient\" /v EnableMulticast /t REG_DWORD /d 0 /f",
+                RequiereAdmin: true,
+                RequiereReinicio: false,
+                Advertencia: "En redes domésticas pequeñas sin DNS propio, algunos equipos se localizan por nombre " +
                            "gracias a esto y dejarán de verse. Si te pasa, se deshace desde el historial.",
-                CambioRegistro: new(
+                Registro: new(
                     @"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient", "EnableMulticast", 0, null))));
 
         return 1;
@@ -559,9 +559,9 @@ public sealed class AuditorWindows
             salida.Add(new(
                 Id: "win:rdp", Gravedad: Gravedad.Baja, Area: "Windows",
                 Titulo: "El escritorio remoto está activado",
-                Consecuencia: "Está bien configurado (exige autenticación a nivel de red), así que esto es solo un " +
+                Detalle: "Está bien configurado (exige autenticación a nivel de red), así que esto es solo un " +
                               "recordatorio de superficie: es el puerto que más fuerza bruta recibe de internet.",
-                Arreglo: "Si no lo usas, desactívalo. Si lo usas, comprueba en la sección Puertos que el 3389 no " +
+                Remedio: "Si no lo usas, desactívalo. Si lo usas, comprueba en la sección Puertos que el 3389 no " +
                          "esté escuchando en todas las interfaces y que llegue solo por VPN.",
                 Evidencia: "fDenyTSConnections = 0 · NLA activo"));
         }
@@ -571,25 +571,25 @@ public sealed class AuditorWindows
             Gravedad: Gravedad.Alta,
             Area: "Windows",
             Titulo: "El escritorio remoto acepta conexiones sin autenticar primero",
-            Consecuencia: "Sin autenticación a nivel de red (NLA), cualquiera que llegue al puerto obtiene una " +
+            Detalle: "Sin autenticación a nivel de red (NLA), cualquiera que llegue al puerto obtiene una " +
                           "sesión de escritorio antes de demostrar quién es. Eso expone la pantalla de inicio a la " +
                           "red y deja el servicio abierto a ataques previos al inicio de sesión.",
-            Arreglo: "Actívala. Los clientes de escritorio remoto la soportan desde Windows Vista, así que en la " +
+            Remedio: "Actívala. Los clientes de escritorio remoto la soportan desde Windows Vista, así que en la " +
                      "práctica no deja fuera a nadie.",
             Evidencia: "fDenyTSConnections = 0 y UserAuthentication ≠ 1",
             Referencia: "CWE-306",
-            Vector: "Cualquiera que alcance el puerto 3389 llega a la pantalla de inicio de sesión sin haber " +
+            Riesgo: "Cualquiera que alcance el puerto 3389 llega a la pantalla de inicio de sesión sin haber " +
                     "demostrado quién es. Eso permite probar contraseñas en bucle y deja expuesta la parte del " +
                     "servicio que corre antes de autenticar, que es donde han aparecido los fallos graves de RDP.",
             Correccion: new Correccion(TipoCorreccion.Registro,
-                Avisa: "Exigir autenticación de red (NLA)",
-                Explica: "Pone UserAuthentication a 1: el cliente tendrá que autenticarse antes de que se cree la sesión de escritorio.",
-                Ejecutar: "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Control\\Terminal Server\\WinStations\\RDP-Tcp\" /v UserAuthentication /t REG_DWORD /d 1 /f",
-                LoHaga: true,
-                LoHagaHaOcultos: false,
-                Reversion: "Clientes muy antiguos (anteriores a Windows Vista, o algunas apps de terceros) " +
+                Titulo: "Exigir autenticación de red (NLA)",
+                Descripcion: "Pone UserAuthentication a 1: el cliente tendrá que autenticarse antes de que se cree la sesión de escritorio.",
+                Comando: "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Control\\Terminal Server\\WinStations\\RDP-Tcp\" /v UserAuthentication /t REG_DWORD /d 1 /f",
+                RequiereAdmin: true,
+                RequiereReinicio: false,
+                Advertencia: "Clientes muy antiguos (anteriores a Windows Vista, o algunas apps de terceros) " +
                            "dejarán de poder conectarse.",
-                CambioRegistro: new(@"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp",
+                Registro: new(@"SYSTEM\CurrentControlSet\Control\Terminal Server\WinStations\RDP-Tcp",
                                     "UserAuthentication", 1, null))));
 
         return 2;
@@ -606,23 +606,23 @@ public sealed class AuditorWindows
                 Gravedad: Gravedad.Critica,
                 Area: "Windows",
                 Titulo: "El control de cuentas de usuario (UAC) está desactivado",
-                Consecuencia: "Sin UAC, todo lo que ejecuta un administrador corre elevado sin preguntar. Desaparece " +
+                Detalle: "Sin UAC, todo lo que ejecuta un administrador corre elevado sin preguntar. Desaparece " +
                               "el último aviso antes de que algo se instale con permisos totales.",
-                Arreglo: "Pon EnableLUA a 1 y reinicia.",
+                Remedio: "Pon EnableLUA a 1 y reinicia.",
                 Evidencia: "EnableLUA = 0",
                 Referencia: "CWE-250",
-                Vector: "Todo lo que ejecute una cuenta de administrador corre con permisos totales sin preguntar. Un " +
+                Riesgo: "Todo lo que ejecute una cuenta de administrador corre con permisos totales sin preguntar. Un " +
                         "instalador descargado por error, una macro, un ejecutable adjunto: ninguno encuentra el aviso " +
                         "que normalmente da la oportunidad de decir que no.",
                 Correccion: new Correccion(TipoCorreccion.Registro,
-                    Avisa: "Volver a activar UAC",
-                    Explica: "Pone EnableLUA a 1. Es el valor de fábrica de Windows.",
-                    Ejecutar: @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v EnableLUA /t REG_DWORD /d 1 /f",
-                    LoHaga: true,
-                    LoHagaHaOcultos: true,
-                    Reversion: "Exige reiniciar para surtir efecto. Algunos programas antiguos que se instalaron " +
+                    Titulo: "Volver a activar UAC",
+                    Descripcion: "Pone EnableLUA a 1. Es el valor de fábrica de Windows.",
+                    Comando: @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v EnableLUA /t REG_DWORD /d 1 /f",
+                    RequiereAdmin: true,
+                    RequiereReinicio: true,
+                    Advertencia: "Exige reiniciar para surtir efecto. Algunos programas antiguos que se instalaron " +
                                "con UAC apagado pueden empezar a pedir permisos al arrancar.",
-                    CambioRegistro: new(
+                    Registro: new(
                         @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", "EnableLUA", 1, null, false))));
         }
         else if (LeerDword(Registry.LocalMachine,
@@ -634,21 +634,21 @@ public sealed class AuditorWindows
                 Gravedad: Gravedad.Media,
                 Area: "Windows",
                 Titulo: "UAC está en «no avisar nunca»",
-                Consecuencia: "El control sigue activo pero eleva sin preguntar, así que en la práctica no avisa de " +
+                Detalle: "El control sigue activo pero eleva sin preguntar, así que en la práctica no avisa de " +
                               "nada. Es la posición más baja del deslizador.",
-                Arreglo: "Sube el nivel, al menos a «Notificarme solo cuando una aplicación intente realizar cambios».",
+                Remedio: "Sube el nivel, al menos a «Notificarme solo cuando una aplicación intente realizar cambios».",
                 Evidencia: "ConsentPromptBehaviorAdmin = 0",
-                Vector: "Cualquier programa que pida elevarse la consigue en silencio. El aviso de UAC es el " +
+                Riesgo: "Cualquier programa que pida elevarse la consigue en silencio. El aviso de UAC es el " +
                         "único momento en que alguien puede darse cuenta de que algo que no esperaba está " +
                         "pidiendo permisos de administrador.",
                 Correccion: new Correccion(TipoCorreccion.Registro,
-                    Avisa: "Volver a avisar al elevar",
-                    Explica: "Pone ConsentPromptBehaviorAdmin a 5, que es el valor por defecto de Windows (avisar en el escritorio seguro).",
-                    Ejecutar: @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v ConsentPromptBehaviorAdmin /t REG_DWORD /d 5 /f",
-                    LoHaga: true,
-                    LoHagaHaOcultos: false,
-                    Reversion: "Volverán a aparecer los avisos de UAC al instalar o cambiar cosas del sistema.",
-                    CambioRegistro: new(
+                    Titulo: "Volver a avisar al elevar",
+                    Descripcion: "Pone ConsentPromptBehaviorAdmin a 5, que es el valor por defecto de Windows (avisar en el escritorio seguro).",
+                    Comando: @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v ConsentPromptBehaviorAdmin /t REG_DWORD /d 5 /f",
+                    RequiereAdmin: true,
+                    RequiereReinicio: false,
+                    Advertencia: "Volverán a aparecer los avisos de UAC al instalar o cambiar cosas del sistema.",
+                    Registro: new(
                         @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", "ConsentPromptBehaviorAdmin", 5, null, false))));
         }
 
@@ -682,27 +682,27 @@ public sealed class AuditorWindows
                 Gravedad: apagados.Contains("público") ? Gravedad.Alta : Gravedad.Media,
                 Area: "Windows",
                 Titulo: $"El cortafuegos está apagado en el perfil {string.Join(" y ", apagados)}",
-                Consecuencia: "Todo lo que escuche en el equipo queda accesible desde la red de ese perfil sin " +
+                Detalle: "Todo lo que escuche en el equipo queda accesible desde la red de ese perfil sin " +
                               "ningún filtro. En el perfil público —wifi de hotel, de aeropuerto, de cafetería— " +
                               "eso significa exponer los puertos a desconocidos.",
-                Arreglo: "Vuelve a activarlo. Si lo apagaste para que funcionara algo concreto, crea la regla para " +
+                Remedio: "Vuelve a activarlo. Si lo apagaste para que funcionara algo concreto, crea la regla para " +
                          "ese programa en vez de dejar el perfil entero abierto.",
                 Evidencia: "EnableFirewall = 0 en: " + string.Join(", ", apagados),
                 Referencia: "CWE-693",
-                Vector: "Todo lo que esté escuchando en el equipo queda alcanzable desde esa red sin ningún filtro: " +
+                Riesgo: "Todo lo que esté escuchando en el equipo queda alcanzable desde esa red sin ningún filtro: " +
                         "bases de datos de desarrollo, servidores de pruebas, recursos compartidos. En el perfil " +
                         "público —la wifi de un hotel o una cafetería— eso significa ofrecérselo a desconocidos que " +
                         "están en la misma red.",
                 Correccion: new Correccion(TipoCorreccion.Registro,
-                    Avisa: $"Reactivar el perfil {apagados[0]}",
-                    Explica: $"Pone EnableFirewall a 1 en el perfil {apagados[0]}." +
+                    Titulo: $"Reactivar el perfil {apagados[0]}",
+                    Descripcion: $"Pone EnableFirewall a 1 en el perfil {apagados[0]}." +
                              (apagados.Count > 1 ? $" Los otros {apagados.Count - 1} hay que activarlos aparte: son decisiones distintas." : ""),
-                    Ejecutar: $"netsh advfirewall set {(primero == "DomainProfile" ? "domainprofile" : primero == "PublicProfile" ? "publicprofile" : "privateprofile")} state on",
-                    LoHaga: true,
-                    LoHagaHaOcultos: false,
-                    Reversion: "Lo que dependiera de tener el cortafuegos apagado dejará de funcionar hasta que " +
+                    Comando: $"netsh advfirewall set {(primero == "DomainProfile" ? "domainprofile" : primero == "PublicProfile" ? "publicprofile" : "privateprofile")} state on",
+                    RequiereAdmin: true,
+                    RequiereReinicio: false,
+                    Advertencia: "Lo que dependiera de tener el cortafuegos apagado dejará de funcionar hasta que " +
                                "tenga su regla. Suele ser un servidor de desarrollo al que se accede desde otro equipo.",
-                    CambioRegistro: new(
+                    Registro: new(
                         $@"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\{primero}",
                         "EnableFirewall", 1, null))));
 
@@ -724,21 +724,21 @@ public sealed class AuditorWindows
             Gravedad: Gravedad.Media,
             Area: "Windows",
             Titulo: "El motor de PowerShell 2.0 sigue instalado",
-            Consecuencia: "PowerShell 2 no registra los bloques de script que ejecuta. Basta con «powershell " +
+            Detalle: "PowerShell 2 no registra los bloques de script que ejecuta. Basta con «powershell " +
                           "-version 2» para saltarse el registro y las restricciones de las versiones modernas, " +
                           "aunque el equipo tenga PowerShell 5 o 7.",
-            Arreglo: "Desinstálalo. No lo necesita nada escrito en la última década.",
+            Remedio: "Desinstálalo. No lo necesita nada escrito en la última década.",
             Evidencia: $@"PowerShellEngine\PowerShellVersion = {version}",
-            Vector: "Todo lo que ejecutes con «powershell -version 2» se salta el registro de bloques de " +
+            Riesgo: "Todo lo que ejecutes con «powershell -version 2» se salta el registro de bloques de " +
                     "script y las restricciones de lenguaje de las versiones modernas. Es la forma " +
                     "estándar de ejecutar cosas en un equipo sin dejar rastro en los registros que " +
                     "alguien miraría después.",
             Correccion: new Correccion(TipoCorreccion.Copiar,
-                Avisa: "Copiar el comando",
-                Explica: "Desinstalar una característica de Windows no es un cambio de registro y puede pedir " +
+                Titulo: "Copiar el comando",
+                Descripcion: "Desinstalar una característica de Windows no es un cambio de registro y puede pedir " +
                          "reinicio, así que Vigía no lo hace por su cuenta: te deja el comando.",
-                Ejecutar: "Disable-WindowsOptionalFeature -Online -FeatureName MicrosoftWindowsPowerShellV2Root -NoRestart",
-                LoHaga: true, LoHagaHaOcultos: true)));
+                Comando: "Disable-WindowsOptionalFeature -Online -FeatureName MicrosoftWindowsPowerShellV2Root -NoRestart",
+                RequiereAdmin: true, RequiereReinicio: true)));
 
         return 1;
     }
@@ -893,7 +893,7 @@ public sealed class AuditorWindows
             Gravedad: sev,
             Area: "Windows",
             Titulo: $"Hay {ajenos.Count} entidad(es) de terceros que pueden emitir certificados de confianza",
-            Consecuencia: "Estas raíces están instaladas en este equipo, no vienen con Windows. Quien tenga la clave " +
+            Detalle: "Estas raíces están instaladas en este equipo, no vienen con Windows. Quien tenga la clave " +
                           "privada de cualquiera de ellas puede generar un certificado para cualquier web y este " +
                           "equipo lo dará por bueno sin avisar. Suelen instalarlas antivirus, VPN y herramientas de " +
                           "desarrollo que necesitan mirar dentro del tráfico cifrado." +
@@ -902,12 +902,12 @@ public sealed class AuditorWindows
                                 "corresponde a una autoridad pública: es el patrón de un certificado generado en " +
                                 "esta máquina para interceptar tráfico."
                               : ""),
-            Arreglo: "Repasa la lista y quita las que no reconozcas o ya no uses, desde certlm.msc → Entidades de " +
+            Remedio: "Repasa la lista y quita las que no reconozcas o ya no uses, desde certlm.msc → Entidades de " +
                      "certificación raíz de confianza. Si desinstalaste el programa que la puso, la raíz " +
                      "normalmente se queda.",
             Evidencia: string.Join("  ·  ", nombres),
             Referencia: "CWE-296",
-            Vector: "Quien controle una de esas claves privadas puede ponerse en medio de tu conexión con el banco o " +
+            Riesgo: "Quien controle una de esas claves privadas puede ponerse en medio de tu conexión con el banco o " +
                     "con tu correo, presentar un certificado firmado por ella y tu navegador no dirá nada: el " +
                     "candado sale verde. Es el mismo mecanismo que usa un antivirus para inspeccionar HTTPS, y " +
                     "funciona igual de bien para otras cosas.",
@@ -915,7 +915,7 @@ public sealed class AuditorWindows
                 "Abre el administrador de certificados del equipo para revisar la lista y quitar las que " +
                 "sobren. Vigía no borra raíces por su cuenta: quitar la equivocada deja sin funcionar el " +
                 "programa que la puso, y a veces es el antivirus.",
-                Ejecutar: "certlm.msc", LoHaga: false, LoHagaHaOcultos: false, null, null, null, "certlm.msc")));
+                Comando: "certlm.msc", RequiereAdmin: false, RequiereReinicio: false, null, null, null, "certlm.msc")));
 
         return 1;
     }
@@ -957,23 +957,23 @@ public sealed class AuditorWindows
             Titulo: compartidos.Count == 1
                 ? $"Hay una carpeta compartida en la red: «{compartidos[0].Nombre}»"
                 : $"Hay {compartidos.Count} carpetas compartidas en la red",
-            Consecuencia: "Estas carpetas se ofrecen por SMB a la red a la que esté conectado el equipo. No son las " +
+            Detalle: "Estas carpetas se ofrecen por SMB a la red a la que esté conectado el equipo. No son las " +
                           "administrativas que crea Windows: alguien las compartió a propósito. Los permisos del " +
                           "recurso y los de la carpeta se combinan, y es fácil que uno de los dos sea más abierto " +
                           "de lo que se recuerda." +
                           (raiz ? " Además, una de ellas comparte la raíz de una unidad entera." : ""),
-            Arreglo: "Repasa quién tiene acceso en Administración de equipos → Carpetas compartidas. Si el recurso " +
+            Remedio: "Repasa quién tiene acceso en Administración de equipos → Carpetas compartidas. Si el recurso " +
                      "ya no se usa, quítalo: lo que no se comparte no hay que vigilarlo.",
             Evidencia: string.Join("  ·  ", compartidos.Select(p => $"{p.Nombre} → {p.Ruta}")),
             Referencia: "CWE-732",
-            Vector: "Cualquiera en la misma red —la oficina, la wifi de un local, una VPN mal segmentada— puede " +
+            Riesgo: "Cualquiera en la misma red —la oficina, la wifi de un local, una VPN mal segmentada— puede " +
                     "intentar montar el recurso. Si los permisos permiten a «Todos» leer, se lleva el contenido; " +
                     "si permiten escribir, puede dejar dentro un ejecutable con el nombre de algo que alguien vaya a abrir.",
             Correccion: new Correccion(TipoCorreccion.Abrir, "Abrir carpetas compartidas",
                 "Abre Administración de equipos en la vista de carpetas compartidas, para revisar permisos y " +
                 "sesiones abiertas. Vigía no deja de compartir nada por su cuenta: puede ser el recurso del que " +
                 "depende otro equipo.",
-                Ejecutar: "fsmgmt.msc", LoHaga: false, LoHagaHaOcultos: false, null, null, null, "fsmgmt.msc")));
+                Comando: "fsmgmt.msc", RequiereAdmin: false, RequiereReinicio: false, null, null, null, "fsmgmt.msc")));
 
         return 1;
     }
@@ -993,26 +993,26 @@ public sealed class AuditorWindows
             Gravedad: Gravedad.Media,
             Area: "Windows",
             Titulo: "SMB no exige firma: las credenciales capturadas se pueden reutilizar",
-            Consecuencia: "La firma de SMB ata cada conexión a quien la inició. Sin ella, un intermediario que " +
+            Detalle: "La firma de SMB ata cada conexión a quien la inició. Sin ella, un intermediario que " +
                           "consiga una autenticación tuya puede reenviarla tal cual a otro equipo y entrar como " +
                           "tú, sin llegar a saber tu contraseña en ningún momento.",
-            Arreglo: "Pon RequireSecuritySignature a 1. Todos los Windows con soporte lo admiten; el coste es un " +
+            Remedio: "Pon RequireSecuritySignature a 1. Todos los Windows con soporte lo admiten; el coste es un " +
                      "poco de CPU por transferencia.",
             Evidencia: firma is null
                 ? "RequireSecuritySignature no está definido (equivale a no exigirla)"
                 : "RequireSecuritySignature = 0",
             Referencia: "CWE-290",
-            Vector: "Se encadena con LLMNR y es lo que convierte «alguien vio pasar tu hash» en «alguien entró en " +
+            Riesgo: "Se encadena con LLMNR y es lo que convierte «alguien vio pasar tu hash» en «alguien entró en " +
                     "otro equipo siendo tú». Con la firma activada, el hash capturado no sirve para conectarse a " +
                     "ningún sitio.",
             Correccion: new Correccion(TipoCorreccion.Registro,
-                Avisa: "Exigir firma de SMB",
-                Explica: "Pone RequireSecuritySignature a 1 en el servidor SMB de este equipo.",
-                Ejecutar: @"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters"" /v RequireSecuritySignature /t REG_DWORD /d 1 /f",
-                LoHaga: true, LoHagaHaOcultos: false,
-                Reversion: "Equipos o dispositivos muy antiguos que no sepan firmar dejarán de poder conectarse " +
+                Titulo: "Exigir firma de SMB",
+                Descripcion: "Pone RequireSecuritySignature a 1 en el servidor SMB de este equipo.",
+                Comando: @"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters"" /v RequireSecuritySignature /t REG_DWORD /d 1 /f",
+                RequiereAdmin: true, RequiereReinicio: false,
+                Advertencia: "Equipos o dispositivos muy antiguos que no sepan firmar dejarán de poder conectarse " +
                            "a los recursos compartidos de esta máquina.",
-                CambioRegistro: new(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters",
+                Registro: new(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters",
                                     "RequireSecuritySignature", 1, null))));
 
         return 1;
@@ -1044,22 +1044,22 @@ public sealed class AuditorWindows
             Gravedad: Gravedad.Media,
             Area: "Windows",
             Titulo: $"NetBIOS sobre TCP/IP sigue activo en {activos} de {totales} adaptadores",
-            Consecuencia: "Es el mecanismo de resolución de nombres anterior a LLMNR, y se aprovecha exactamente " +
+            Detalle: "Es el mecanismo de resolución de nombres anterior a LLMNR, y se aprovecha exactamente " +
                           "igual: cuando el DNS falla, el equipo pregunta a la red y acepta la primera respuesta. " +
                           "Desactivar solo LLMNR y dejar esto deja el camino abierto por el otro lado.",
-            Arreglo: "Desactívalo en cada adaptador: Propiedades de red → IPv4 → Opciones avanzadas → WINS → " +
+            Remedio: "Desactívalo en cada adaptador: Propiedades de red → IPv4 → Opciones avanzadas → WINS → " +
                      "«Deshabilitar NetBIOS sobre TCP/IP».",
             Evidencia: $"NetbiosOptions distinto de 2 en {activos} interfaz(es)",
             Referencia: "CWE-290",
-            Vector: "El mismo que LLMNR: alguien en la red contesta antes que nadie haciéndose pasar por el recurso " +
+            Riesgo: "El mismo que LLMNR: alguien en la red contesta antes que nadie haciéndose pasar por el recurso " +
                     "que buscabas, y se queda con tu autenticación. Cerrar solo una de las dos puertas no sirve de nada.",
             Correccion: new Correccion(TipoCorreccion.Copiar,
-                Avisa: "Copiar el comando",
-                Explica: "Hay que aplicarlo adaptador por adaptador y el identificador de cada uno cambia " +
+                Titulo: "Copiar el comando",
+                Descripcion: "Hay que aplicarlo adaptador por adaptador y el identificador de cada uno cambia " +
                          "entre equipos, así que Vigía no lo hace solo: este comando los recorre todos.",
-                Ejecutar: "Get-ChildItem 'HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NetBT\\Parameters\\Interfaces' | ForEach-Object { Set-ItemProperty $_.PSPath -Name NetbiosOptions -Value 2 }",
-                LoHaga: true, LoHagaHaOcultos: true,
-                Reversion: "Equipos muy antiguos o algún NAS pueden dejar de localizarse por nombre. La " +
+                Comando: "Get-ChildItem 'HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NetBT\\Parameters\\Interfaces' | ForEach-Object { Set-ItemProperty $_.PSPath -Name NetbiosOptions -Value 2 }",
+                RequiereAdmin: true, RequiereReinicio: true,
+                Advertencia: "Equipos muy antiguos o algún NAS pueden dejar de localizarse por nombre. La " +
                            "resolución por DNS no cambia.")));
 
         return totales;
@@ -1078,25 +1078,25 @@ public sealed class AuditorWindows
             Gravedad: Gravedad.Media,
             Area: "Windows",
             Titulo: "LSASS no está protegido contra volcados de memoria",
-            Consecuencia: "LSASS es el proceso donde Windows guarda las credenciales de la sesión. Con la " +
+            Detalle: "LSASS es el proceso donde Windows guarda las credenciales de la sesión. Con la " +
                           "protección activada, ni siquiera un administrador puede abrirlo para leer su memoria " +
                           "sin cargar antes un controlador firmado, que es un obstáculo real.",
-            Arreglo: "Pon RunAsPPL a 1. Es compatible con cualquier Windows 10 u 11 razonablemente actualizado.",
+            Remedio: "Pon RunAsPPL a 1. Es compatible con cualquier Windows 10 u 11 razonablemente actualizado.",
             Evidencia: LeerDword(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Lsa", "RunAsPPL") is null
                 ? "RunAsPPL no está definido"
                 : $"RunAsPPL = {LeerDword(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Lsa", "RunAsPPL")}",
             Referencia: "CWE-522",
-            Vector: "Es el paso siguiente a conseguir administrador en un equipo: volcar LSASS y salir con las " +
+            Riesgo: "Es el paso siguiente a conseguir administrador en un equipo: volcar LSASS y salir con las " +
                     "credenciales de todos los que hayan iniciado sesión, incluidas cuentas de dominio. Así se " +
                     "salta un atacante de un equipo comprometido al resto de la red.",
             Correccion: new Correccion(TipoCorreccion.Registro,
-                Avisa: "Proteger LSASS",
-                Explica: "Pone RunAsPPL a 1 para que LSASS arranque como proceso protegido.",
-                Ejecutar: @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\Lsa"" /v RunAsPPL /t REG_DWORD /d 1 /f",
-                LoHaga: true, LoHagaHaOcultos: true,
-                Reversion: "Algunos controladores antiguos o herramientas de accesibilidad que se enganchan a " +
+                Titulo: "Proteger LSASS",
+                Descripcion: "Pone RunAsPPL a 1 para que LSASS arranque como proceso protegido.",
+                Comando: @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\Lsa"" /v RunAsPPL /t REG_DWORD /d 1 /f",
+                RequiereAdmin: true, RequiereReinicio: true,
+                Advertencia: "Algunos controladores antiguos o herramientas de accesibilidad que se enganchan a " +
                            "LSASS pueden dejar de cargar. Es reversible desde el historial.",
-                CambioRegistro: new(@"SYSTEM\CurrentControlSet\Control\Lsa", "RunAsPPL", 1, null))));
+                Registro: new(@"SYSTEM\CurrentControlSet\Control\Lsa", "RunAsPPL", 1, null))));
 
         return 1;
     }
@@ -1121,34 +1121,34 @@ public sealed class AuditorWindows
                 salida.Add(new(
                     Id: "win:defender-tiemporeal", Gravedad: Gravedad.Alta, Area: "Windows",
                     Titulo: "La protección en tiempo real de Defender está desactivada",
-                    Consecuencia: "Defender no está inspeccionando los archivos según se abren o se escriben. Puede " +
+                    Detalle: "Defender no está inspeccionando los archivos según se abren o se escriben. Puede " +
                                   "que lo haya desactivado otro antivirus al instalarse —lo cual es normal— o que " +
                                   "alguien lo apagara para que dejara de molestar.",
-                    Arreglo: "Si tienes otro antivirus, comprueba que está activo y al día. Si no, vuelve a " +
+                    Remedio: "Si tienes otro antivirus, comprueba que está activo y al día. Si no, vuelve a " +
                              "activar la protección en tiempo real en Seguridad de Windows.",
                     Evidencia: "RealTimeProtectionEnabled = false",
-                    Vector: "Lo que se descargue o se copie al equipo no se revisa en el momento. Un ejecutable " +
+                    Riesgo: "Lo que se descargue o se copie al equipo no se revisa en el momento. Un ejecutable " +
                             "malicioso se ejecuta sin encontrar ningún obstáculo.",
                     Correccion: new Correccion(TipoCorreccion.Abrir, "Abrir Seguridad de Windows",
                         "Abre el panel de protección antivirus. Vigía no reactiva Defender por su cuenta: si hay " +
                         "otro antivirus instalado, activarlo puede dejar los dos peleándose por los mismos " +
-                        "archivos.", Ejecutar: "windowsdefender://threat", LoHaga: false, LoHagaHaOcultos: false,
+                        "archivos.", Comando: "windowsdefender://threat", RequiereAdmin: false, RequiereReinicio: false,
                         null, null, null, "windowsdefender://threat")));
             else if (edad > 7)
                 salida.Add(new(
                     Id: "win:defender-firmas", Gravedad: Gravedad.Media, Area: "Windows",
                     Titulo: $"Las firmas de Defender tienen {edad} días",
-                    Consecuencia: "Defender está activo pero no ha podido actualizar su base de detección. " +
+                    Detalle: "Defender está activo pero no ha podido actualizar su base de detección. " +
                                   "Normalmente significa que el equipo lleva tiempo sin conectarse, o que la " +
                                   "actualización está fallando en silencio.",
-                    Arreglo: "Fuerza la actualización desde Seguridad de Windows, o con «Update-MpSignature» en " +
+                    Remedio: "Fuerza la actualización desde Seguridad de Windows, o con «Update-MpSignature» en " +
                              "PowerShell.",
                     Evidencia: $"AntivirusSignatureAge = {edad} días",
-                    Vector: "Detecta lo de hace una semana pero no lo de esta. La mayor parte del malware que " +
+                    Riesgo: "Detecta lo de hace una semana pero no lo de esta. La mayor parte del malware que " +
                             "circula hoy es más nuevo que eso.",
                     Correccion: new Correccion(TipoCorreccion.Copiar, "Copiar el comando",
-                        "Fuerza la descarga de firmas nuevas.", Ejecutar: "Update-MpSignature",
-                        LoHaga: false, LoHagaHaOcultos: false)));
+                        "Fuerza la descarga de firmas nuevas.", Comando: "Update-MpSignature",
+                        RequiereAdmin: false, RequiereReinicio: false)));
 
             return 2;
         }
@@ -1181,22 +1181,22 @@ public sealed class AuditorWindows
             Gravedad: Gravedad.Baja,
             Area: "Windows",
             Titulo: "La cola de impresión arranca sola y corre como SYSTEM",
-            Consecuencia: "El servicio de cola de impresión acepta trabajos y controladores, corre con los máximos " +
+            Detalle: "El servicio de cola de impresión acepta trabajos y controladores, corre con los máximos " +
                           "privilegios y ha sido el origen de varias vulnerabilidades graves de ejecución remota. En " +
                           "un equipo que imprime hace falta; en un servidor o en una máquina de desarrollo normalmente no.",
-            Arreglo: "Si este equipo no imprime, desactívalo. Si imprime, déjalo y asegúrate de que los parches están al día.",
+            Remedio: "Si este equipo no imprime, desactívalo. Si imprime, déjalo y asegúrate de que los parches están al día.",
             Evidencia: "Spooler · inicio automático",
             Referencia: "CVE-2021-34527",
-            Vector: "Con las variantes de PrintNightmare bastaba con alcanzar el servicio para ejecutar código como " +
+            Riesgo: "Con las variantes de PrintNightmare bastaba con alcanzar el servicio para ejecutar código como " +
                     "SYSTEM, en remoto, sin credenciales de administrador. Cada parche cerró una variante y apareció " +
                     "otra; el servicio apagado no tiene ese problema.",
             Correccion: new Correccion(TipoCorreccion.Copiar,
-                Avisa: "Copiar el comando",
-                Explica: "Detiene y deshabilita el servicio. Vigía no lo hace solo porque en un equipo que imprime " +
+                Titulo: "Copiar el comando",
+                Descripcion: "Detiene y deshabilita el servicio. Vigía no lo hace solo porque en un equipo que imprime " +
                          "a diario dejar de imprimir sin previo aviso es peor que el riesgo.",
-                Ejecutar: "Stop-Service Spooler -Force; Set-Service Spooler -StartupType Disabled",
-                LoHaga: true, LoHagaHaOcultos: false,
-                Reversion: "Este equipo dejará de poder imprimir, incluso a PDF.")));
+                Comando: "Stop-Service Spooler -Force; Set-Service Spooler -StartupType Disabled",
+                RequiereAdmin: true, RequiereReinicio: false,
+                Advertencia: "Este equipo dejará de poder imprimir, incluso a PDF.")));
         return 1;
     }
 
@@ -1229,32 +1229,32 @@ public sealed class AuditorWindows
             Titulo: invitado
                 ? "La cuenta Invitado está habilitada"
                 : "La cuenta de Administrador integrada está habilitada",
-            Consecuencia: invitado
+            Detalle: invitado
                 ? "La cuenta Invitado permite entrar sin contraseña y Windows la deja desactivada de fábrica " +
                   "precisamente por eso. Casi siempre se habilita para resolver un problema puntual de acceso a " +
                   "un recurso compartido y se olvida encendida."
                 : "La cuenta Administrador integrada tiene un identificador conocido y fijo, así que es contra la " +
                   "que se prueban contraseñas primero. Además no queda claro en los registros quién la usó: todos " +
                   "los que la comparten aparecen igual.",
-            Arreglo: invitado
+            Remedio: invitado
                 ? "Deshabilítala:  net user Invitado /active:no"
                 : "Deshabilítala y usa cuentas nominales con permisos de administrador.",
             Evidencia: string.Join(" · ", cuentas),
             Referencia: "CWE-1188",
-            Vector: invitado
+            Riesgo: invitado
                 ? "Cualquiera con acceso físico o de red al equipo puede iniciar sesión sin credenciales y ver todo " +
                   "lo que sea legible para «Todos»."
                 : "Es el primer usuario contra el que se prueba fuerza bruta desde la red, y si entra no hay forma " +
                   "de saber por los registros quién fue.",
             Correccion: new Correccion(TipoCorreccion.Copiar,
-                Avisa: "Copiar el comando",
-                Explica: "Deshabilitar una cuenta es un cambio que puede dejar a alguien fuera del equipo, así que " +
+                Titulo: "Copiar el comando",
+                Descripcion: "Deshabilitar una cuenta es un cambio que puede dejar a alguien fuera del equipo, así que " +
                          "Vigía deja el comando en vez de ejecutarlo.",
-                Ejecutar: invitado
+                Comando: invitado
                     ? "Disable-LocalUser -SID (Get-LocalUser | Where-Object { $_.SID -like '*-501' }).SID"
                     : "Disable-LocalUser -SID (Get-LocalUser | Where-Object { $_.SID -like '*-500' }).SID",
-                LoHaga: true, LoHagaHaOcultos: false,
-                Reversion: "Asegúrate de tener otra cuenta con permisos de administrador que funcione antes de " +
+                RequiereAdmin: true, RequiereReinicio: false,
+                Advertencia: "Asegúrate de tener otra cuenta con permisos de administrador que funcione antes de " +
                            "deshabilitar esta.")));
 
         return 2;
@@ -1284,18 +1284,18 @@ public sealed class AuditorWindows
             Gravedad: dias > 120 ? Gravedad.Alta : Gravedad.Media,
             Area: "Windows",
             Titulo: $"El último parche de Windows se instaló hace {dias} días",
-            Consecuencia: "Microsoft publica correcciones de seguridad el segundo martes de cada mes. Este equipo " +
+            Detalle: "Microsoft publica correcciones de seguridad el segundo martes de cada mes. Este equipo " +
                           $"se ha saltado al menos {dias / 30} tanda(s), así que arrastra los fallos corregidos en " +
                           "ellas, incluidos los que ya se explotan de forma activa.",
-            Arreglo: "Comprueba Windows Update. Si dice estar al día, suele significar que el servicio está " +
+            Remedio: "Comprueba Windows Update. Si dice estar al día, suele significar que el servicio está " +
                      "detenido o que una directiva lo tiene pausado.",
             Evidencia: $"Último parche: {ultimo:yyyy-MM-dd}",
-            Vector: "Las vulnerabilidades corregidas se hacen públicas el mismo día del parche, con detalle " +
+            Riesgo: "Las vulnerabilidades corregidas se hacen públicas el mismo día del parche, con detalle " +
                     "suficiente para reproducirlas. Un equipo sin actualizar es vulnerable a fallos cuyo " +
                     "funcionamiento exacto está publicado.",
             Correccion: new Correccion(TipoCorreccion.Abrir, "Abrir Windows Update",
                 "Abre la página de actualizaciones para ver si hay algo pendiente o algún error.",
-                Ejecutar: "ms-settings:windowsupdate", LoHaga: false, LoHagaHaOcultos: false,
+                Comando: "ms-settings:windowsupdate", RequiereAdmin: false, RequiereReinicio: false,
                 null, null, null, "ms-settings:windowsupdate")));
 
         return 1;
@@ -1341,23 +1341,23 @@ public sealed class AuditorWindows
             Titulo: escribibles.Count == 1
                 ? "Un programa de arranque del equipo se puede sustituir sin ser administrador"
                 : $"{escribibles.Count} programas de arranque del equipo se pueden sustituir sin ser administrador",
-            Consecuencia: "Estos programas arrancan con la sesión de cualquier usuario del equipo, y este usuario " +
+            Detalle: "Estos programas arrancan con la sesión de cualquier usuario del equipo, y este usuario " +
                           "puede reescribir su ejecutable. No hace falta tocar el registro: basta con cambiar el " +
                           "archivo al que ya apunta.",
-            Arreglo: "Retira el permiso de escritura del grupo Usuarios sobre esos ejecutables o sus carpetas.",
+            Remedio: "Retira el permiso de escritura del grupo Usuarios sobre esos ejecutables o sus carpetas.",
             Evidencia: string.Join("  ·  ", escribibles),
             Referencia: "CWE-732",
-            Vector: "Sustituyes el ejecutable y esperas. La próxima vez que un administrador inicie sesión en este " +
+            Riesgo: "Sustituyes el ejecutable y esperas. La próxima vez que un administrador inicie sesión en este " +
                     "equipo, tu programa arranca con sus permisos, sin aviso de UAC porque no está pidiendo " +
                     "elevarse: ya lo arranca el sistema por él.",
             Correccion: new Correccion(TipoCorreccion.Permisos,
-                Avisa: "Quitar la escritura a Usuarios",
-                Explica: $"Retira el permiso de escritura del grupo Usuarios sobre {escribibles.Count} ejecutable(s).",
-                Ejecutar: string.Join(Environment.NewLine, escribibles.Select(v =>
+                Titulo: "Quitar la escritura a Usuarios",
+                Descripcion: $"Retira el permiso de escritura del grupo Usuarios sobre {escribibles.Count} ejecutable(s).",
+                Comando: string.Join(Environment.NewLine, escribibles.Select(v =>
                     "icacls \"" + v.Split('→')[1].Trim() + "\" /remove:g *S-1-5-32-545 /C")),
-                LoHaga: true, LoHagaHaOcultos: false,
-                Reversion: "Si alguno se actualiza solo reescribiéndose, dejará de poder hacerlo sin permisos.",
-                CambioPermisos: new(string.Join('|', escribibles.Select(v => v.Split('→')[1].Trim())), "*S-1-5-32-545"))));
+                RequiereAdmin: true, RequiereReinicio: false,
+                Advertencia: "Si alguno se actualiza solo reescribiéndose, dejará de poder hacerlo sin permisos.",
+                Permisos: new(string.Join('|', escribibles.Select(v => v.Split('→')[1].Trim())), "*S-1-5-32-545"))));
 
         return revisados;
     }

@@ -37,7 +37,7 @@ public sealed class Corrector
         if (correccion.RequiereAdmin && !Sampling.StaticInfo.IsElevated())
             return new ResultadoCorreccion(false,
                 "Este cambio necesita permisos de administrador. Reinicia Vigía como administrador y vuelve a intentarlo.",
-                SeNecesitaElevar: true);
+                PideElevacion: true);
 
         try
         {
@@ -115,7 +115,7 @@ public sealed class Corrector
         if (cambio.Sensible)
             aviso += " No queda copia del valor anterior, así que esto no se puede deshacer.";
 
-        return new ResultadoCorreccion(true, $"{c.Titulo}: hecho.{aviso}", RequiereReinicio: c.RequiereReinicio);
+        return new ResultadoCorreccion(true, $"{c.Titulo}: hecho.{aviso}", PideReinicio: c.RequiereReinicio);
     }
 
     // Rutas sobre las que Vigía no va a aplicar ningún cambio de permisos.
@@ -327,7 +327,7 @@ public sealed class Corrector
     public async Task<ResultadoCorreccion> DeshacerAsync(CorreccionAplicada aplicada, CancellationToken token = default)
     {
         if (!Sampling.StaticInfo.IsElevated())
-            return new ResultadoCorreccion(false, "Deshacer necesita permisos de administrador.", SeNecesitaElevar: true);
+            return new ResultadoCorreccion(false, "Deshacer necesita permisos de administrador.", PideElevacion: true);
 
         try
         {

@@ -254,14 +254,14 @@ ORDER BY cubo;";
                 ordenada.Sort();
                 resultado.Add(new PuntoPerfil(
                     Hora: h,
-                    Mediana: Percentil(ordenada, 0.5),
+                    P50: Percentil(ordenada, 0.5),
                     P90: Percentil(ordenada, 0.9),
                     Maximo: maxPorHora[h],
                     // Días DISTINTOS con dato en esa hora, no la cantidad de minutos: es la
                     // medida de "cuánto he observado este patrón en distintos días".
-                    DiasObservados: diasPorHora[h].Count,
-                    Actual: actualPorHora[h].Count > 0 ? actualPorHora[h].Average() : null,
-                    MuestrasHistorial: ordenada.Count));
+                    Dias: diasPorHora[h].Count,
+                    Hoy: actualPorHora[h].Count > 0 ? actualPorHora[h].Average() : null,
+                    Muestras: ordenada.Count));
             }
             return resultado;
         }

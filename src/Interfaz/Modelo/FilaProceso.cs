@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Windows;
-using Vigia.Agent.Comun;
 using Vigia.Agent.Sampling;
 
 namespace Vigia.Agent.Interfaz.Modelo;

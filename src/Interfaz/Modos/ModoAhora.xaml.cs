@@ -2,9 +2,7 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Vigia.Agent.Docker;
 using Vigia.Agent.Host;
-using Vigia.Agent.Interfaz.Chrome;
 using Vigia.Agent.Interfaz.Modelo;
 using Vigia.Agent.Sampling;
 using Vigia.Agent.Storage;
@@ -80,7 +78,7 @@ public partial class ModoAhora : System.Windows.Controls.UserControl
         // Only "Temperature" readings that have a value count. The highest one is shown, and NaN
         // marks the case where there are none.
         var mejorTemperatura = s.Termico
-            .Where(t => t.Tipo == "Temperature" && t.Valor.HasValue)
+            .Where(t => t.Tipo == SensorType.Temperature && t.Valor.HasValue)
             .Select(t => t.Valor!.Value)
             .DefaultIfEmpty(double.NaN)
             .Max();
@@ -413,7 +411,7 @@ public partial class ModoAhora : System.Windows.Controls.UserControl
     {
         var veredicto = s.Lentitud;
         // A missing verdict and Causa.Ninguna both hide the card.
-        if (veredicto is null || veredicto.Causa == Causa.Ninguna)
+        if (veredicto is null || veredicto.Causa == Culpa.Ninguna)
         {
             TarjetaLentitud.Visibility = Visibility.Collapsed;
             return;

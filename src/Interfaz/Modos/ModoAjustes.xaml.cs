@@ -955,10 +955,10 @@ public partial class ModoAjustes : UserControl
         try
         {
             using var cliente = new Chat.ClienteOllama { Url = _collector.Settings.ChatOllamaUrl };
-            var sondeo = await cliente.SondearAsync();
+            var sondeo = await cliente.SondearAsync(CancellationToken.None);
             ResultadoChat.Text = sondeo.Mensaje;
             ResultadoChat.SetResourceReference(TextBlock.ForegroundProperty,
-                sondeo.Estado == Chat.EstadoOllama.Correcto ? "Correcto" : "Critico");
+                sondeo.Estado == Chat.EstadoOllama.Listo ? "Correcto" : "Critico");
             if (sondeo.Modelos.Count > 0)
             {
                 MontarListaChat(sondeo.Modelos);
@@ -970,7 +970,7 @@ public partial class ModoAjustes : UserControl
                     : "El modelo guardado —«" + _collector.Settings.ChatModelo + "»— ya no está descargado. Elige otro de la lista.";
             }
 
-            if (sondeo.Estado == Chat.EstadoOllama.Correcto) Avisar("Ollama " + sondeo.Version + " responde.");
+            if (sondeo.Estado == Chat.EstadoOllama.Listo) Avisar("Ollama " + sondeo.Version + " responde.");
             else Avisar("No se pudo hablar con Ollama; el detalle está bajo el botón.", error: true);
         }
         catch (Exception ex)

@@ -1,0 +1,3 @@
+namespace Vigia.Agent.Web;
+
+public sealed record ActionResult(bool Ok, string Mensaje);
