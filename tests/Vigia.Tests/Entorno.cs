@@ -1,0 +1,78 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Vigia.Tests;
+
+/// <summary>Arranca Vigia.exe y los stand-ins como lo haría un usuario, con su HOME propio.</summary>
+public static class Entorno
+{
+    public static string Raiz { get; } = BuscarRaiz();
+    public static string Exe => Path.Combine(Raiz, "src", "bin", "Debug", "net48", "Vigia.exe");
+
+    public static string Temporal()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "vigia-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    public static int PuertoLibre()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int puerto = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return puerto;
+    }
+
+    /// <summary>Lo que ve el programa: HOME y datos en <paramref name="home"/>, el stand-in de Win32 y stubs/bin delante.</summary>
+    public static void Preparar(ProcessStartInfo psi, string home)
+    {
+        psi.UseShellExecute = false;
+        psi.EnvironmentVariables["HOME"] = home;
+        psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
+        psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "registro");
+        psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Raiz, "stubs", "win32");
+        psi.EnvironmentVariables["PATH"] = Path.Combine(Raiz, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+    }
+
+    /// <summary>Corre <c>mono Vigia.exe args</c> hasta que acaba y devuelve el código y lo que escribió.</summary>
+    public static (int Codigo, string Salida) Vigia(string home, params string[] args) =>
+        Correr(home, TimeSpan.FromMinutes(2), "mono", [Exe, .. args]);
+
+    public static (int Codigo, string Salida) Correr(string home, TimeSpan plazo, string programa, params string[] args)
+    {
+        var psi = new ProcessStartInfo(programa) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        Preparar(psi, home);
+        using var p = Process.Start(psi)!;
+        var salida = p.StandardOutput.ReadToEndAsync();
+        var errores = p.StandardError.ReadToEndAsync();
+        if (!p.WaitForExit((int)plazo.TotalMilliseconds))
+        {
+            p.Kill();
+            throw new TimeoutException($"{programa} {string.Join(" ", args)} no acabó");
+        }
+        return (p.ExitCode, salida.Result + errores.Result);
+    }
+
+    /// <summary>Arranca un stand-in de stubs/ y espera a que diga «listo». Se para con <c>Kill()</c>.</summary>
+    public static Process Stub(params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        psi.ArgumentList.Add(Path.Combine(Raiz, "stubs", "bin", "Debug", "net10.0", "Stubs.dll"));
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        var p = Process.Start(psi)!;
+        for (string? l; (l = p.StandardOutput.ReadLine()) != "listo";)
+            if (l is null) throw new InvalidOperationException("el stand-in " + args[0] + " no arrancó");
+        return p;
+    }
+
+    private static string BuscarRaiz()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "Vigia.sln"))) dir = Path.GetDirectoryName(dir)!;
+        return dir;
+    }
+}
