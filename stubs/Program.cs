@@ -10,6 +10,10 @@ static class Program
         var resto = args[1..];
         switch (args[0])
         {
+            case "ollama": return await Ollama.Run(resto);
+            case "smtp": return await Smtp.Run(resto);
+            case "webhook": return await Webhook.Run(resto);
+            case "velocidad": return await Velocidad.Run(resto);
             default: Console.Error.WriteLine($"desconocido: {args[0]}"); return 2;
         }
     }
