@@ -11,6 +11,10 @@ static class Program
         switch (args[0])
         {
             case "docker": return await Docker.Run(resto);
+            case "ollama": return await Ollama.Run(resto);
+            case "smtp": return await Smtp.Run(resto);
+            case "webhook": return await Webhook.Run(resto);
+            case "velocidad": return await Velocidad.Run(resto);
             default: Console.Error.WriteLine($"desconocido: {args[0]}"); return 2;
         }
     }
