@@ -514,13 +514,14 @@ internal static class Program
 
         // Contrastar also stores the current snapshot, so the first run reports nothing and
         // records the baseline for the next.
+        var desde = inventario.Desde();
         var cambios = inventario.Contrastar(puertos, servicios, arranque, DateTimeOffset.Now);
 
         if (cambios.Count == 0)
         {
             // Desde() is null only when there was no earlier snapshot, which separates "first
             // photo" from "nothing changed".
-            Console.WriteLine(inventario.Desde() == null
+            Console.WriteLine(desde == null
                 ? "Primera foto tomada. Vuelve a ejecutarlo para ver que ha cambiado."
                 : "Nada ha cambiado desde la ultima comprobacion.");
             return 0;

@@ -82,7 +82,8 @@ public sealed class Collector : IDisposable
     /// trimmed so the value matches disk letters by prefix.
     /// </summary>
     internal static readonly string SystemDriveLetter =
-        Path.GetPathRoot(Environment.SystemDirectory)?.TrimEnd('\\') ?? "C:";
+        // Mono deja SystemDirectory vacío, y GetPathRoot("") lanza en .NET Framework.
+        Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } dir ? dir : null)?.TrimEnd('\\') ?? "C:";
 
     public Collector(Settings settings, HistoryStore history)
     {

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using Vigia.Agent.Native;
+using Vigia.Agent.Storage;
 
 namespace Vigia.Agent.Sampling;
 
@@ -196,7 +197,7 @@ public sealed class RedSampler : IDisposable
 
     /// <summary>
     /// Destinos sugeridos para evaluar el enlace: el router (la primera puerta de enlace de
-    /// un adaptador activo), la frontera hacia Internet (<c>1.1.1.1</c>) y el host de medida
+    /// un adaptador activo), la frontera hacia Internet (ajuste RedReferencia, <c>1.1.1.1</c>) y el host de medida
     /// de velocidad.
     /// </summary>
     public static IReadOnlyList<Destino> DestinosSugeridos()
@@ -216,13 +217,13 @@ public sealed class RedSampler : IDisposable
         }
         catch (NetworkInformationException) { }
 
-        lista.Add(new Destino("Internet", "1.1.1.1"));
-        lista.Add(new Destino("Punto de medida", "speed.cloudflare.com"));
+        lista.Add(new Destino("Internet", SettingsStore.Load().RedReferencia));
+        lista.Add(new Destino("Punto de medida", new Uri(SettingsStore.Load().RedPuntoMedida).Host));
         return lista;
     }
 
-    private const string Bajada = "https://speed.cloudflare.com/__down?bytes=";
-    private const string Subida = "https://speed.cloudflare.com/__up";
+    private static string Bajada => SettingsStore.Load().RedPuntoMedida + "/__down?bytes=";
+    private static string Subida => SettingsStore.Load().RedPuntoMedida + "/__up";
 
     private int _midiendoVelocidad;
 
@@ -238,7 +239,7 @@ public sealed class RedSampler : IDisposable
 
         try
         {
-            CalidadEnlace enlace = await MedirUnoAsync(new Destino("Internet", "1.1.1.1"), 5, token);
+            CalidadEnlace enlace = await MedirUnoAsync(new Destino("Internet", SettingsStore.Load().RedReferencia), 5, token);
             double bajada = await MedirBajadaAsync(megas, token);
             // Upload uses half the download size, never below 1 MB; integer division makes megas =
             // 5 send 2 MB.

@@ -83,6 +83,10 @@ public sealed class Settings
     public string MemoriaModeloEmbeddings { get; set; } = "nomic-embed-text";
     public int MemoriaPuerto { get; set; } = 6333;
 
+    // -------- Red: a qué se mide el enlace y la velocidad --------
+    public string RedReferencia { get; set; } = "1.1.1.1";
+    public string RedPuntoMedida { get; set; } = "https://speed.cloudflare.com";
+
     [JsonIgnore]
     public int IntervaloMs {
         get {
