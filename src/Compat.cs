@@ -156,7 +156,10 @@ public sealed class SocketsHttpHandler : HttpMessageHandler
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage peticion, CancellationToken token)
     {
-        var flujo = await ConnectCallback!(peticion, token).ConfigureAwait(false);
+        Stream flujo;
+        // Como en .NET 8, un fallo al conectar llega como HttpRequestException.
+        try { flujo = await ConnectCallback!(peticion, token).ConfigureAwait(false); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { throw new HttpRequestException(ex.Message, ex); }
         try
         {
             var cuerpo = peticion.Content is null ? [] : await peticion.Content.ReadAsByteArrayAsync().ConfigureAwait(false);

@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Vigia.Tests;
 
 /// <summary>Arranca Vigia.exe y los stand-ins como lo haría un usuario, con su HOME propio.</summary>
