@@ -327,9 +327,9 @@ public sealed class ServicioActualizacion : IDisposable
             var aviso = CatalogoVulnerabilidades.DiagnosticarCarga(catalogo);
             if (aviso is not null) { CatalogoVulnerabilidades.RegistrarDescarga(aviso); return; }
 
-            // The signed text is stored exactly as received, so it can be verified again from
+            // The envelope is stored exactly as received, so it can be verified again from
             // disk.
-            Guardar(sobre.Contenido, catalogo);
+            Guardar(texto, catalogo);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception e)
