@@ -11,6 +11,7 @@ static class Program
         switch (args[0])
         {
             case "docker": return await Docker.Run(resto);
+            case "router": return await Router.Run(resto);
             default: Console.Error.WriteLine($"desconocido: {args[0]}"); return 2;
         }
     }

@@ -74,10 +74,11 @@ static class TiempoRouter
 			return null;
 		}
 
-		long segundos = 0, acumulado = 0;
+		long segundos = 0, acumulado = 0, milisegundos = 0;
 		var hay = false;
 		var numeros = new List<long>();
-		foreach (var caracter in texto) {
+		for (var i = 0; i < texto.Length; i++) {
+			var caracter = texto[i];
 			if (char.IsAsciiDigit(caracter)) {
 				acumulado = acumulado * 10 + (caracter - '0');
 				hay = true;
@@ -88,6 +89,7 @@ static class TiempoRouter
 				case 'w': segundos += acumulado * 604800; break;
 				case 'd': segundos += acumulado * 86400; break;
 				case 'h': segundos += acumulado * 3600; break;
+				case 'm' when i + 1 < texto.Length && texto[i + 1] == 's': milisegundos += acumulado; i++; break; // «ms»
 				case 'm': segundos += acumulado * 60; break;
 				case 's': segundos += acumulado; break;
 				case ':': numeros.Add(acumulado); break;
@@ -116,7 +118,7 @@ static class TiempoRouter
 			segundos += acumulado;
 		}
 
-		return TimeSpan.FromSeconds(segundos);
+		return TimeSpan.FromSeconds(segundos) + TimeSpan.FromMilliseconds(milisegundos);
 	}
 
 	// Texto de salida: días y horas si los hay, si no horas y minutos, si no minutos, y los segundos si no llega a un

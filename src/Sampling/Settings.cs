@@ -70,6 +70,7 @@ public sealed class Settings
     public bool RouterTls { get; set; }
     public string RouterUsuario { get; set; } = "";
     public string RouterClaveProtegida { get; set; } = "";
+    public string RouterHuella { get; set; } = ""; // SHA-256 del certificado aceptado a mano; vacío = el que Windows verifique
 
     // -------- Chat (modelo local) --------
     public bool ChatActivo { get; set; }

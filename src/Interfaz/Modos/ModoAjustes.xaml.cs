@@ -782,6 +782,7 @@ public partial class ModoAjustes : UserControl
 
             if (prueba.Estado == Vigia.Agent.Router.EstadoConexion.Correcto)
             {
+                if (aceptarCertificado) Guardar(); // la huella aceptada, en RouterHuella
                 Avisar("Router accesible. Ya puedes abrir la sección «Red local».");
             }
             else if (prueba.Estado == Vigia.Agent.Router.EstadoConexion.CertificadoNoVerificado
