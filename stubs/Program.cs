@@ -15,6 +15,7 @@ static class Program
             case "smtp": return await Smtp.Run(resto);
             case "webhook": return await Webhook.Run(resto);
             case "velocidad": return await Velocidad.Run(resto);
+            case "router": return await Router.Run(resto);
             default: Console.Error.WriteLine($"desconocido: {args[0]}"); return 2;
         }
     }
