@@ -10,7 +10,7 @@ internal static class Consola
 {
     private const int ProcesoPadre = -1;
 
-    [DllImport("kernel32.dll", SetLastError = true)]
+    [DllImport(Native.Kernel32.Dll, SetLastError = true)]
     private static extern bool AttachConsole(int pid);
 
     public static void Enganchar()
