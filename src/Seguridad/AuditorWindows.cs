@@ -24,13 +24,18 @@ public sealed class AuditorWindows
         // Los grupos privilegiados a los que pertenezco no cuentan: lo que solo ellos pueden escribir ya lo
         // controla quien administra el equipo
         var mios = new HashSet<SecurityIdentifier>();
-        foreach (var grupo in _yo.Groups ?? new IdentityReferenceCollection())
-            if (grupo is SecurityIdentifier s && !administrativos.Contains(s)) mios.Add(s);
-
         _misSids = mios;
-        // Mi propio SID no figura entre mis grupos: se añade aparte
-        var yo = _yo.User;
-        if (yo is not null) _misSids.Add(yo);
+        try
+        {
+            foreach (var grupo in _yo.Groups ?? new IdentityReferenceCollection())
+                if (grupo is SecurityIdentifier s && !administrativos.Contains(s)) mios.Add(s);
+
+            // Mi propio SID no figura entre mis grupos: se añade aparte
+            var yo = _yo.User;
+            if (yo is not null) _misSids.Add(yo);
+        }
+        // Mono no implementa Groups ni User: sin SIDs legibles, ningún permiso cuenta como mío
+        catch (NotImplementedException) { }
     }
 
     /// <summary>Revisa la configuración de seguridad del equipo. Sólo lee — el arreglo es otra cosa.</summary>

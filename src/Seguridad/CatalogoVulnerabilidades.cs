@@ -41,7 +41,7 @@ public sealed class CatalogoVulnerabilidades
 
     public static long Revision => Interlocked.Read(ref _revision);
 
-    public static void RegistrarDescarga(string aviso)
+    public static void RegistrarDescarga(string? aviso)
     {
         lock (CandadoDescarga)
         {
@@ -62,6 +62,15 @@ public sealed class CatalogoVulnerabilidades
     }
 
     internal static int Esquema => EsquemaSoportado;
+
+    /// <summary>Las mismas opciones con que se lee el catálogo, para quien lo descarga.</summary>
+    internal static JsonSerializerOptions OpcionesCatalogo => Json;
+
+    /// <summary>Null si un catálogo descargado se puede usar; si no, por qué se descarta.</summary>
+    internal static string? DiagnosticarCarga(CatalogoJson catalogo)
+        => catalogo.Esquema == EsquemaSoportado ? null
+            : $"El catálogo descargado usa el formato {catalogo.Esquema} y esta versión de Vigía entiende el " +
+              $"{EsquemaSoportado}: se conserva el anterior. Actualiza Vigía para poder usarlo.";
 
     /// <summary>
     /// El catálogo descargado (mismo envoltorio firmado y comprobación de firma que usa la

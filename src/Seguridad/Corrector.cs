@@ -73,7 +73,7 @@ public sealed class Corrector
 
         // The previous value and its kind are read before writing. A null previous value means the
         // value did not exist, and undo then deletes it.
-        var anterior = clave.GetValue(cambio.Valor);
+        var anterior = clave.GetValue(cambio.Valor, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
         string? tipoAnterior = null;
         if (anterior is not null)
         {

@@ -15,7 +15,7 @@ public sealed record Correccion(TipoCorreccion Tipo, string Titulo, string Descr
     CambioRegistro? Registro = null, CambioPermisos? Permisos = null, string? Destino = null)
 {
     /// <summary>Si se puede deshacer después, sin sorpresas.</summary>
-    public bool Reversible => Tipo is TipoCorreccion.Permisos or TipoCorreccion.Asistente
+    public bool Reversible => Tipo is TipoCorreccion.Permisos or TipoCorreccion.Asistente or TipoCorreccion.Path
                                || (Tipo == TipoCorreccion.Registro && Registro?.Sensible != true);
 
     /// <summary>Si cambia algo del equipo y no solo lo abre.</summary>
