@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Win32;
+using Vigia.Agent.Sampling;
 using Vigia.Agent.Seguridad;
 using Vigia.Agent.Storage;
 using Xunit;
@@ -24,24 +27,45 @@ public class SeguridadTests
         k.SetValue("Publisher", editor);
     }
 
+    /// <summary>Como Program antes de auditar: una foto del equipo y el auditor que la lee.</summary>
+    private static async Task<Auditoria> Auditar()
+    {
+        var ajustes = SettingsStore.Load();
+        ajustes.RedReferencia = "127.0.0.1";
+        ajustes.RedPuntoMedida = "http://127.0.0.1:9";
+        SettingsStore.Save(ajustes);
+        using var history = new HistoryStore(SettingsStore.HistoryPath);
+        using var collector = new Collector(ajustes, history);
+        await collector.Docker.RefrescarAsync();
+        collector.Start();
+        for (int i = 0; i < 40 && collector.Latest == null; i++) await Task.Delay(100);
+        return await new AuditorSeguridad(collector).RevisarAsync();
+    }
+
     [Fact]
-    public void LaAuditoriaSaleDelRegistroYDelCatalogo()
+    public async Task LaAuditoriaSaleDelRegistroDelCatalogoYDeLosPuertos()
     {
         Poner(@"SYSTEM\CurrentControlSet\Control\SecurityProviders\WDigest", "UseLogonCredential", 1, RegistryValueKind.DWord);
         Poner(Lsa, "RunAsPPL", 1, RegistryValueKind.DWord);
         Instalar("WinRAR archiver", "WinRAR 6.22 (64-bit)", "6.22.0", "win.rar GmbH");
         Instalar("7-Zip", "7-Zip 24.09 (x64)", "24.09", "Igor Pavlov");
+        var postgres = new TcpListener(IPAddress.Any, 5432);
+        var redis = new TcpListener(IPAddress.Loopback, 6379);
+        postgres.Start();
+        redis.Start();
+        try
+        {
+            var auditoria = await Auditar();
+            var ids = auditoria.Hallazgos.Select(h => h.Id).ToList();
 
-        var windows = new AuditorWindows().Revisar();
-        var sw = new AuditorSoftware(CatalogoVulnerabilidades.Cargar()).Revisar();
-        var ids = windows.Hallazgos.Concat(sw.Hallazgos).Select(h => h.Id).ToList();
-        foreach (var n in windows.NoAplicables) Console.WriteLine(n);
-        Console.WriteLine(string.Join(" ", ids));
-
-        Assert.Contains("win:wdigest", ids);
-        Assert.DoesNotContain("win:lsapp", ids);
-        var winrar = Assert.Single(sw.Hallazgos);
-        Assert.Equal(("sw:winrar-cve-2023-38831", Gravedad.Alta, "CVE-2023-38831"), (winrar.Id, winrar.Gravedad, winrar.Referencia));
+            Assert.Contains("win:wdigest", ids);
+            Assert.DoesNotContain("win:lsapp", ids);
+            var sw = Assert.Single(auditoria.Hallazgos, h => h.Area == "Software");
+            Assert.Equal(("sw:winrar-cve-2023-38831", Gravedad.Alta, "CVE-2023-38831"), (sw.Id, sw.Gravedad, sw.Referencia));
+            var red = Assert.Single(auditoria.Hallazgos, h => h.Area == "Red");
+            Assert.Equal(("red:5432/TCP", "CWE-668"), (red.Id, red.Referencia));
+        }
+        finally { postgres.Stop(); redis.Stop(); }
     }
 
     [Fact]
@@ -49,7 +73,7 @@ public class SeguridadTests
     {
         Poner(Smb, "RequireSecuritySignature", 0, RegistryValueKind.DWord);
         Poner(Lsa, "RunAsPPL", @"%HOME%\ppl", RegistryValueKind.ExpandString);
-        var hallazgos = new AuditorWindows().Revisar().Hallazgos;
+        var hallazgos = (await Auditar()).Hallazgos;
 
         var corrector = new Corrector();
         foreach (var id in new[] { "win:smbfirma", "win:lsapp" })
