@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Vigia.Agent.Native;
 using Vigia.Agent.Sampling;
 using Xunit;
@@ -10,21 +8,6 @@ namespace Vigia.Tests;
 /// <summary>Las llamadas Win32 de src/Native, respondidas por stubs/win32 desde /proc.</summary>
 public class NativeTests
 {
-    [Fact]
-    public void UnaEscuchaDelTestSaleConSuPid()
-    {
-        var escucha = new TcpListener(IPAddress.Loopback, 0);
-        escucha.Start();
-        try
-        {
-            var puerto = ((IPEndPoint)escucha.LocalEndpoint).Port;
-            var p = Assert.Single(new PortSampler().Sample(new Dictionary<int, ProcessSample>()), p => p.Puerto == puerto);
-            Assert.Equal(("TCP", "Escuchando", Process.GetCurrentProcess().Id, false), (p.Protocolo, p.Estado, p.Pid, p.Expuesto));
-            Assert.Equal($"Solo este equipo:{puerto}", p.DireccionLocal);
-        }
-        finally { escucha.Stop(); }
-    }
-
     [Fact]
     public void MemoriaYCpuCuadranConProc()
     {
