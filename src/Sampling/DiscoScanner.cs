@@ -222,7 +222,8 @@ public sealed class DiscoScanner
             if (unidad.DriveType != DriveType.Fixed || !unidad.IsReady) continue;
             // Name is a root such as "C:\", which is the same form GetPathRoot returns. The user
             // profile added above usually sits on that skipped drive.
-            if (string.Equals(unidad.Name, Path.GetPathRoot(Environment.SystemDirectory),
+            // Mono deja SystemDirectory vacío, y GetPathRoot("") lanza en .NET Framework.
+            if (string.Equals(unidad.Name, Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } dir ? dir : null),
                               StringComparison.OrdinalIgnoreCase)) continue;
             lista.Add(unidad.RootDirectory.FullName);
         }
