@@ -59,6 +59,39 @@ public static class Entorno
         return (p.ExitCode, salida.Result + errores.Result);
     }
 
+    /// <summary>
+    /// Arranca <c>mono Vigia.exe args</c> en segundo plano con una pantalla Xvfb (las ventanas la piden)
+    /// y espera a que publique panel.url; devuelve el proceso y la dirección del panel. Se para con Kill().
+    /// </summary>
+    public static (Process Vigia, string Panel) VigiaFondo(string home, params string[] args)
+    {
+        var psi = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add(Exe);
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        Preparar(psi, home);
+        psi.EnvironmentVariables["DISPLAY"] = Pantalla.Value;
+        var p = Process.Start(psi)!;
+        p.OutputDataReceived += (_, _) => { };
+        p.ErrorDataReceived += (_, _) => { };
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        var url = Path.Combine(home, ".local", "share", "Vigia", "panel.url");
+        for (int i = 0; i < 600 && !p.HasExited; i++, Thread.Sleep(100))
+            if (File.Exists(url) && File.ReadAllText(url).Length > 0) return (p, File.ReadAllText(url).Trim());
+        if (!p.HasExited) p.Kill();
+        throw new InvalidOperationException("Vigia.exe no publicó panel.url");
+    }
+
+    /// <summary>Una pantalla Xvfb para toda la ejecución de las pruebas; se para al salir.</summary>
+    public static readonly Lazy<string> Pantalla = new(() =>
+    {
+        var numero = 50 + Environment.ProcessId % 400;
+        var xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{numero} -nolisten tcp -screen 0 1280x800x24") { UseShellExecute = false })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { xvfb.Kill(); } catch { } };
+        for (int i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{numero}"); i++) Thread.Sleep(100);
+        return ":" + numero;
+    });
+
     /// <summary>Arranca un stand-in de stubs/ y espera a que diga «listo». Se para con <c>Kill()</c>.</summary>
     public static Process Stub(params string[] args)
     {
