@@ -54,7 +54,7 @@ public sealed class Aplicacion : Application
     /// <summary>
     /// Qué paleta toca. En modo automático manda la preferencia del sistema.
     /// </summary>
-    private bool EsOscuro() => _collector.Settings.Tema switch
+    internal bool EsOscuro() => _collector.Settings.Tema switch
     {
         "claro" => false,
         "oscuro" => true,

@@ -56,7 +56,7 @@ internal static class Mica
     {
         var hwnd = new WindowInteropHelper(ventana).Handle;
         // Before Show the handle is zero, and the method returns without setting anything.
-        if (hwnd == nint.Zero) return;
+        if (hwnd == IntPtr.Zero) return;
 
         try
         {

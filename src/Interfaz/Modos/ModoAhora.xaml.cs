@@ -605,7 +605,10 @@ public partial class ModoAhora : System.Windows.Controls.UserControl
     private void AlPulsarAviso(object sender, RoutedEventArgs e)
     {
         // Only the "elevar" action does anything on click.
-        if (sender is System.Windows.Controls.Button { Tag: "elevar" })
-            Elevacion.Relanzar();
+        if (sender is not System.Windows.Controls.Button { Tag: "elevar" }) return;
+        // La copia elevada espera a que esta suelte el mutex: si ya arrancó, esta se cierra.
+        var r = Elevacion.Relanzar();
+        if (r.DebeCerrar) Elevacion.Salir?.Invoke();
+        else (Window.GetWindow(this) as VentanaPrincipal)?.Avisar(r.Mensaje, error: !r.Ok);
     }
 }

@@ -8,6 +8,8 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Vigia.Agent.Actualizacion;
 using Vigia.Agent.Avisos;
+using Vigia.Agent.Chat;
+using Vigia.Agent.Memoria;
 using Vigia.Agent.Router;
 using Vigia.Agent.Sampling;
 using Vigia.Agent.Storage;
@@ -39,6 +41,7 @@ public partial class ModoAjustes : UserControl
         MontarAvisos();
         MontarRouter();
         MontarChat();
+        MontarMemoria();
         // The form is reloaded every time it becomes visible. Values changed elsewhere while
         // Ajustes was hidden, such as the update state or the history row count, are shown fresh.
         IsVisibleChanged += (_, e) => { if ((bool)e.NewValue) Cargar(); };
@@ -104,6 +107,10 @@ public partial class ModoAjustes : UserControl
         ChatTemperatura.Value = Math.Clamp(s.ChatTemperatura, 0.0, 1.0);
         SincronizarSegmentos(ChatEncendido, Etiqueta(s.ChatActivo));
         PintarChat();
+        MemoriaModelo.Text = s.MemoriaModeloEmbeddings;
+        MemoriaPuertoCaja.Text = s.MemoriaPuerto.ToString();
+        SincronizarSegmentos(MemoriaEncendida, Etiqueta(s.MemoriaActiva));
+        PintarMemoria(Memoria?.Estado ?? "La memoria no está levantada en esta ejecución.");
         PintarSistema();
         PintarCanal();
         PintarAvisos();
@@ -983,6 +990,70 @@ public partial class ModoAjustes : UserControl
             BotonProbarChat.IsEnabled = true;
             BotonProbarChat.Content = "Probar";
         }
+    }
+
+    // ---- Memoria del chat ---------------------------------------------------------------
+
+    private static MemoriaSemantica? Memoria => RegistroMemoria.Actual as MemoriaSemantica;
+
+    private void MontarMemoria()
+    {
+        var s = _collector.Settings;
+        MontarSegmentos(MemoriaEncendida, SiNo, Etiqueta(s.MemoriaActiva), async opcion =>
+        {
+            s.MemoriaActiva = EsSi(opcion);
+            Guardar();
+            await EnMemoriaAsync(m => s.MemoriaActiva ? m.AplicarAjustesAsync() : m.ApagarAsync());
+        });
+    }
+
+    // Al perder el foco, como los demás campos: un cambio de modelo o de puerto se aplica ya.
+    private async void AlCambiarMemoria(object sender, RoutedEventArgs e)
+    {
+        if (_cargando) return;
+        var s = _collector.Settings;
+        string modelo = MemoriaModelo.Text.Trim();
+        if (modelo.Length == 0) modelo = "nomic-embed-text";
+        if (!int.TryParse(MemoriaPuertoCaja.Text.Trim(), out int puerto) || puerto is < 1 or > 65535)
+        {
+            Avisar("El puerto tiene que ser un número entre 1 y 65535.", error: true);
+            MemoriaPuertoCaja.Text = s.MemoriaPuerto.ToString();
+            return;
+        }
+        MemoriaModelo.Text = modelo;
+        if (modelo == s.MemoriaModeloEmbeddings && puerto == s.MemoriaPuerto) return;
+        s.MemoriaModeloEmbeddings = modelo;
+        s.MemoriaPuerto = puerto;
+        Guardar();
+        await EnMemoriaAsync(m => m.AplicarAjustesAsync());
+    }
+
+    private async void AlDescargarModelo(object sender, RoutedEventArgs e) =>
+        await EnMemoriaAsync(async m => await m.DescargarModeloAsync() + " " + m.Estado);
+
+    private async void AlBorrarRecuerdos(object sender, RoutedEventArgs e)
+    {
+        if (MessageBox.Show("Se borran el contenedor de la memoria y el volumen con todo lo que recuerda. ¿Seguir?",
+                "Borrar todos mis recuerdos", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        await EnMemoriaAsync(m => m.BorrarTodoAsync());
+    }
+
+    /// <summary>Cada acción devuelve la frase que se enseña debajo; mientras dura, la sección no responde.</summary>
+    private async Task EnMemoriaAsync(Func<MemoriaSemantica, Task<string>> accion)
+    {
+        if (Memoria is not { } m) return;
+        PanelMemoria.IsEnabled = false;
+        EstadoMemoria.Text = "Un momento…";
+        try { PintarMemoria(await accion(m)); }
+        finally { PanelMemoria.IsEnabled = true; }
+    }
+
+    /// <summary>El botón de descarga solo cuando Ollama responde pero le falta el modelo.</summary>
+    private void PintarMemoria(string estado)
+    {
+        EstadoMemoria.Text = estado;
+        BotonDescargarModelo.Visibility = Memoria is { FaltaModelo: true } ? Visibility.Visible : Visibility.Collapsed;
+        if (Memoria is { } m) BotonDescargarModelo.Content = "Descargar el modelo (" + m.TamanoModelo + ")";
     }
 
     /// <summary>
