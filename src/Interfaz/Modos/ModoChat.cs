@@ -570,6 +570,8 @@ public partial class ModoChat : UserControl
         }
         catch (ErrorOllama ex)
         {
+            // Sin respuesta, la pregunta sale del historial: la siguiente no debe ir tras otro turno del usuario.
+            if (_historial.Count > 0 && _historial[^1].Rol == "user") _historial.RemoveAt(_historial.Count - 1);
             Rematar(respuesta, acumulado.ToString());
             Fallo(respuesta, ex.Message, Consejo(ex.Estado));
         }
