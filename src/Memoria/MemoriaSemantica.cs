@@ -128,8 +128,9 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
         }
         try
         {
-            // Once available, the method returns at once without touching Docker or Ollama again.
-            if (_disponible)
+            // Once available, the method returns at once without touching Docker or Ollama again,
+            // unless the model or the port changed in Ajustes since.
+            if (_disponible && _coleccion == NombreColeccion(Modelo) && _qdrant?.Puerto == PuertoFuera)
             {
                 return true;
             }
