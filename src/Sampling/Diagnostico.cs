@@ -115,6 +115,8 @@ public sealed class Diagnostico : IDisposable
         if (_inactivo is not null) return;
         try
         {
+            // Mono no lanza con una categoría que no tiene: la lee siempre a cero. Es un fallo igual.
+            if (!PerformanceCounterCategory.Exists("PhysicalDisk")) throw new InvalidOperationException("Sin contadores de disco.");
             _inactivo = new PerformanceCounter("PhysicalDisk", "% Idle Time", "_Total", readOnly: true);
             _espera = new PerformanceCounter("PhysicalDisk", "Avg. Disk sec/Read", "_Total", readOnly: true);
             _cola = new PerformanceCounter("PhysicalDisk", "Avg. Disk Queue Length", "_Total", readOnly: true);
