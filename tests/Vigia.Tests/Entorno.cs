@@ -28,15 +28,18 @@ public static class Entorno
         return puerto;
     }
 
-    /// <summary>Lo que ve el programa: HOME y datos en <paramref name="home"/>, el stand-in de Win32 y stubs/bin delante.</summary>
+    /// <summary>
+    /// Lo que ve el programa: HOME y datos en <paramref name="home"/>, el stand-in de Win32 y stubs/bin delante. HKLM
+    /// (MONO_REGISTRY_PATH) es el de las pruebas, que lo siembran.
+    /// </summary>
     public static void Preparar(ProcessStartInfo psi, string home)
     {
         psi.UseShellExecute = false;
         psi.EnvironmentVariables["HOME"] = home;
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
-        psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "registro");
         psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Raiz, "stubs", "win32");
         psi.EnvironmentVariables["PATH"] = Path.Combine(Raiz, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+        psi.EnvironmentVariables["DISPLAY"] = Pantalla.Value;
     }
 
     /// <summary>Corre <c>mono Vigia.exe args</c> hasta que acaba y devuelve el código y lo que escribió.</summary>
@@ -60,7 +63,7 @@ public static class Entorno
     }
 
     /// <summary>
-    /// Arranca <c>mono Vigia.exe args</c> en segundo plano con una pantalla Xvfb (las ventanas la piden)
+    /// Arranca <c>mono Vigia.exe args</c> en segundo plano (la pantalla Xvfb de Preparar)
     /// y espera a que publique panel.url; devuelve el proceso y la dirección del panel. Se para con Kill().
     /// </summary>
     public static (Process Vigia, string Panel) VigiaFondo(string home, params string[] args)
@@ -69,7 +72,6 @@ public static class Entorno
         psi.ArgumentList.Add(Exe);
         foreach (var a in args) psi.ArgumentList.Add(a);
         Preparar(psi, home);
-        psi.EnvironmentVariables["DISPLAY"] = Pantalla.Value;
         var p = Process.Start(psi)!;
         p.OutputDataReceived += (_, _) => { };
         p.ErrorDataReceived += (_, _) => { };
