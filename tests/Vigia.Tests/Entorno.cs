@@ -84,12 +84,13 @@ public static class Entorno
         throw new InvalidOperationException("Vigia.exe no publicó panel.url");
     }
 
-    /// <summary>Una pantalla Xvfb para toda la ejecución de las pruebas; se para al salir.</summary>
+    /// <summary>Una pantalla Xvfb para toda la ejecución de las pruebas; un vigilante la para cuando estas acaban.</summary>
     public static readonly Lazy<string> Pantalla = new(() =>
     {
         var numero = 50 + Environment.ProcessId % 400;
-        var xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{numero} -nolisten tcp -screen 0 1280x800x24") { UseShellExecute = false })!;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { xvfb.Kill(); } catch { } };
+        var vigilante = $"Xvfb :{numero} -nolisten tcp -screen 0 1280x800x24 & x=$!; " +
+                        $"while kill -0 {Environment.ProcessId} 2>/dev/null; do sleep 1; done; kill $x";
+        Process.Start(new ProcessStartInfo("sh") { UseShellExecute = false, ArgumentList = { "-c", vigilante } });
         for (int i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{numero}"); i++) Thread.Sleep(100);
         return ":" + numero;
     });
