@@ -1,4 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using Vigia.Agent.Sampling;
+using Vigia.Agent.Seguridad;
+using Vigia.Agent.Storage;
 using Xunit;
 
 namespace Vigia.Tests;
@@ -43,6 +47,32 @@ public class DockerTests
             Assert.DoesNotContain(docker.Imagenes, i => i.Id.Contains("i2"));
         }
         finally { motor.Kill(); }
+    }
+
+    [Fact]
+    public async Task ElMotorAvisaDelPuertoPublicadoYLaAuditoriaDelContenedorPeligroso()
+    {
+        using var motor = Motor("""
+            {"containers":[{"id":"d1","name":"db","image":"postgres:16","state":"running","privileged":true,
+                            "ports":[{"ip":"0.0.0.0","private":5432,"public":5432,"type":"tcp"}],
+                            "binds":["/var/run/docker.sock:/var/run/docker.sock"]}],
+             "images":[{"id":"i1","tags":["postgres:16"]}]}
+            """);
+        // Lo que en Docker abre docker-proxy: la escucha del puerto publicado en el equipo.
+        var proxy = new TcpListener(IPAddress.Any, 5432);
+        proxy.Start();
+        try
+        {
+            using var history = new HistoryStore(Path.Combine(Entorno.Temporal(), "historial.db"));
+            using var collector = new Collector(new Settings(), history);
+            var foto = MotorTests.Foto(collector, s => s.Alertas.Any(a => a.Id == "puerto:5432/TCP"));
+            Assert.Contains("Lo publica el contenedor db (postgres:16).", foto.Alertas.Single(a => a.Id == "puerto:5432/TCP").Detalle);
+
+            var (hallazgos, _) = await new AuditorDocker(collector.Docker).RevisarAsync();
+            Assert.Contains(hallazgos, h => h.Id == "docker:privilegiado:db" && h.Gravedad == Gravedad.Critica);
+            Assert.Contains(hallazgos, h => h.Id == "docker:socket:db" && h.Gravedad == Gravedad.Critica);
+        }
+        finally { proxy.Stop(); motor.Kill(); }
     }
 
     [Fact]
