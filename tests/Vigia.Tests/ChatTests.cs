@@ -75,6 +75,35 @@ public class ChatTests
     }
 
     [Fact]
+    public async Task SinVentanaLaMemoriaIndexaLaAuditoriaLanzadaDesdeElPanel()
+    {
+        using var servidores = new Servidores();
+        using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\Lsa"))
+            k.SetValue("RunAsPPL", 0, Microsoft.Win32.RegistryValueKind.DWord);
+        var home = Entorno.Temporal();
+        var a = servidores.Ajustes;
+        Directory.CreateDirectory(Path.Combine(home, ".local", "share", "Vigia"));
+        File.WriteAllText(Path.Combine(home, ".local", "share", "Vigia", "ajustes.json"),
+            $$"""{"memoriaActiva":true,"chatOllamaUrl":"{{a.ChatOllamaUrl}}","memoriaPuerto":{{a.MemoriaPuerto}}}""");
+        var (vigia, panel) = Entorno.VigiaFondo(home, "--no-window");
+        try
+        {
+            using var http = new System.Net.Http.HttpClient();
+            await http.GetStringAsync(panel);
+            (await http.PostAsync(panel[..panel.IndexOf('?')] + "api/seguridad", new System.Net.Http.StringContent(""))).EnsureSuccessStatusCode();
+
+            using var docker = new DockerSampler();
+            using var memoria = new MemoriaSemantica(a, docker);
+            IReadOnlyList<Recuerdo> recuerdos = [];
+            for (int i = 0; i < 60 && recuerdos.Count == 0; i++, await Task.Delay(500))
+                if (await memoria.PrepararAsync()) recuerdos = await memoria.BuscarAsync("¿Está LSASS protegido contra volcados de memoria?", 1, default);
+            Assert.StartsWith("LSASS no está protegido contra volcados de memoria", recuerdos.Single().Texto);
+            Assert.Equal("seguridad", recuerdos.Single().Origen);
+        }
+        finally { vigia.Kill(); }
+    }
+
+    [Fact]
     public async Task LaMemoriaRecuerdaLoMasParecidoSigueLosAjustesYBorrarTodoLaVacia()
     {
         using var servidores = new Servidores();
