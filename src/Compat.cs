@@ -66,11 +66,13 @@ public static class Compat
         return sb.Append(texto, desde, texto.Length - desde).ToString();
     }
 
-    public static Task<PingReply> SendPingAsync(this Ping ping, string host, TimeSpan plazo, byte[]? buffer = null,
+    /// <summary>Como en .NET 8, cualquier fallo (también un nombre que no resuelve) llega como PingException.</summary>
+    public static async Task<PingReply> SendPingAsync(this Ping ping, string host, TimeSpan plazo, byte[]? buffer = null,
         PingOptions? opciones = null, CancellationToken token = default)
     {
         using var registro = token.Register(ping.SendAsyncCancel);
-        return ping.SendPingAsync(host, (int)plazo.TotalMilliseconds, buffer ?? new byte[32], opciones ?? new PingOptions());
+        try { return await ping.SendPingAsync(host, (int)plazo.TotalMilliseconds, buffer ?? new byte[32], opciones ?? new PingOptions()); }
+        catch (Exception ex) when (ex is not PingException and not OperationCanceledException) { throw new PingException(ex.Message, ex); }
     }
 
     /// <summary>SendMailAsync con token: al cancelarse se aborta el envío en curso.</summary>

@@ -185,8 +185,11 @@ public class ProgramaTests
             Assert.True(double.Parse(System.Text.RegularExpressions.Regex.Match(r.Salida, sentido + @"\s+([\d.]+) Mb/s").Groups[1].Value,
                 System.Globalization.CultureInfo.InvariantCulture) > 10, sentido);
 
+        // Con el punto de medida parado y una referencia que no resuelve: se dice, no se cae.
+        Ajustes(home, $$"""{"redReferencia":"nohay.invalid","redPuntoMedida":"http://127.0.0.1:{{puerto}}"}""");
         var sinPunto = Entorno.Vigia(home, "--velocidad");
         Assert.Equal(2, sinPunto.Codigo);
+        Assert.Matches(@"nohay\.invalid\s+sin respuesta", sinPunto.Salida);
         Assert.Contains("No se pudo medir", sinPunto.Salida);
     }
 
