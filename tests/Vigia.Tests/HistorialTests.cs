@@ -26,4 +26,27 @@ public class HistorialTests
         Assert.Equal(30, hora.P50);
         Assert.Equal(ahora.Hour == ayer.Hour ? 90 : null, store.Perfil(Metrica.Cpu)[ahora.Hour].Hoy);
     }
+
+    [Fact]
+    public async Task LaPruebaDeVelocidadDeLaPantallaRedQuedaEnElHistorial()
+    {
+        var puerto = Entorno.PuertoLibre();
+        var ajustes = SettingsStore.Load();
+        ajustes.RedReferencia = "127.0.0.1";
+        ajustes.RedPuntoMedida = $"http://127.0.0.1:{puerto}";
+        SettingsStore.Save(ajustes);
+        var punto = Entorno.Stub("velocidad", puerto.ToString());
+        try
+        {
+            using var red = new Vigia.Agent.Sampling.RedSampler();
+            var r = await red.MedirAsync(2);
+            Assert.Equal(Vigia.Agent.Sampling.EstadoMedida.Ok, r.Estado);
+            using var store = new HistoryStore(Path.Combine(Entorno.Temporal(), "historial.db"));
+            store.AddRed(r.Prueba!);
+            var guardada = Assert.Single(store.QueryRed(TimeSpan.FromDays(30)));
+            Assert.Equal((r.Prueba!.BajadaMbps, r.Prueba.SubidaMbps), (guardada.BajadaMbps, guardada.SubidaMbps));
+            Assert.True(guardada.BajadaMbps > 10);
+        }
+        finally { punto.Kill(); }
+    }
 }
