@@ -16,6 +16,7 @@ static class Program
             case "webhook": return await Webhook.Run(resto);
             case "velocidad": return await Velocidad.Run(resto);
             case "router": return await Router.Run(resto);
+            case "canal": return await Canal.Run(resto);
             default: Console.Error.WriteLine($"desconocido: {args[0]}"); return 2;
         }
     }
