@@ -28,15 +28,18 @@ public static class Entorno
         return puerto;
     }
 
-    /// <summary>Lo que ve el programa: HOME y datos en <paramref name="home"/>, el stand-in de Win32 y stubs/bin delante.</summary>
+    /// <summary>
+    /// Lo que ve el programa: HOME y datos en <paramref name="home"/>, el stand-in de Win32 y stubs/bin delante. HKLM
+    /// (MONO_REGISTRY_PATH) es el de las pruebas, que lo siembran.
+    /// </summary>
     public static void Preparar(ProcessStartInfo psi, string home)
     {
         psi.UseShellExecute = false;
         psi.EnvironmentVariables["HOME"] = home;
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
-        psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "registro");
         psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Raiz, "stubs", "win32");
         psi.EnvironmentVariables["PATH"] = Path.Combine(Raiz, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+        psi.EnvironmentVariables["DISPLAY"] = Pantalla.Value;
     }
 
     /// <summary>Corre <c>mono Vigia.exe args</c> hasta que acaba y devuelve el código y lo que escribió.</summary>
@@ -60,7 +63,7 @@ public static class Entorno
     }
 
     /// <summary>
-    /// Arranca <c>mono Vigia.exe args</c> en segundo plano con una pantalla Xvfb (las ventanas la piden)
+    /// Arranca <c>mono Vigia.exe args</c> en segundo plano (la pantalla Xvfb de Preparar)
     /// y espera a que publique panel.url; devuelve el proceso y la dirección del panel. Se para con Kill().
     /// </summary>
     public static (Process Vigia, string Panel) VigiaFondo(string home, params string[] args)
@@ -69,7 +72,6 @@ public static class Entorno
         psi.ArgumentList.Add(Exe);
         foreach (var a in args) psi.ArgumentList.Add(a);
         Preparar(psi, home);
-        psi.EnvironmentVariables["DISPLAY"] = Pantalla.Value;
         var p = Process.Start(psi)!;
         p.OutputDataReceived += (_, _) => { };
         p.ErrorDataReceived += (_, _) => { };
@@ -82,12 +84,13 @@ public static class Entorno
         throw new InvalidOperationException("Vigia.exe no publicó panel.url");
     }
 
-    /// <summary>Una pantalla Xvfb para toda la ejecución de las pruebas; se para al salir.</summary>
+    /// <summary>Una pantalla Xvfb para toda la ejecución de las pruebas; un vigilante la para cuando estas acaban.</summary>
     public static readonly Lazy<string> Pantalla = new(() =>
     {
         var numero = 50 + Environment.ProcessId % 400;
-        var xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{numero} -nolisten tcp -screen 0 1280x800x24") { UseShellExecute = false })!;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { xvfb.Kill(); } catch { } };
+        var vigilante = $"Xvfb :{numero} -nolisten tcp -screen 0 1280x800x24 & x=$!; " +
+                        $"while kill -0 {Environment.ProcessId} 2>/dev/null; do sleep 1; done; kill $x";
+        Process.Start(new ProcessStartInfo("sh") { UseShellExecute = false, ArgumentList = { "-c", vigilante } });
         for (int i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{numero}"); i++) Thread.Sleep(100);
         return ":" + numero;
     });
