@@ -65,8 +65,8 @@ public class DockerTests
         {
             using var history = new HistoryStore(Path.Combine(Entorno.Temporal(), "historial.db"));
             using var collector = new Collector(new Settings(), history);
-            var foto = MotorTests.Foto(collector, s => s.Alertas.Any(a => a.Id == "puerto:5432/TCP"));
-            Assert.Contains("Lo publica el contenedor db (postgres:16).", foto.Alertas.Single(a => a.Id == "puerto:5432/TCP").Detalle);
+            // La primera foto puede llegar antes que la primera lectura de Docker: se espera a la que ya la tiene.
+            MotorTests.Foto(collector, s => s.Alertas.Any(a => a.Id == "puerto:5432/TCP" && a.Detalle.Contains("Lo publica el contenedor db (postgres:16).")));
 
             var (hallazgos, _) = await new AuditorDocker(collector.Docker).RevisarAsync();
             Assert.Contains(hallazgos, h => h.Id == "docker:privilegiado:db" && h.Gravedad == Gravedad.Critica);
