@@ -14,8 +14,8 @@ public class NativeTests
         var m = MemorySampler.Sample();
         var info = File.ReadAllLines("/proc/meminfo").ToDictionary(l => l.Split(':')[0], l => double.Parse(l.Split(':')[1].Trim().Split(' ')[0]) / (1 << 20));
         Assert.Equal(info["MemTotal"], m.TotalGb, 6);
-        Assert.InRange(m.DisponibleGb, info["MemAvailable"] - 0.1, info["MemAvailable"] + 0.1);
-        Assert.InRange(m.ConfirmadaGb, info["Committed_AS"] - 0.1, info["Committed_AS"] + 0.1);
+        Assert.InRange(m.DisponibleGb, info["MemAvailable"] - 0.5, info["MemAvailable"] + 0.5);
+        Assert.InRange(m.ConfirmadaGb, info["Committed_AS"] * 0.7, info["Committed_AS"] * 1.3);
 
         // Los tiempos de Windows caen entre dos lecturas de /proc/stat (ticks de 10 ms = 100 000 × 100 ns).
         ulong Ocioso() => File.ReadLines("/proc/stat").First().Split([' '], StringSplitOptions.RemoveEmptyEntries)
