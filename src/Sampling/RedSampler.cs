@@ -217,13 +217,12 @@ public sealed class RedSampler : IDisposable
         }
         catch (NetworkInformationException) { }
 
-        lista.Add(new Destino("Internet", SettingsStore.Load().RedReferencia));
-        lista.Add(new Destino("Punto de medida", new Uri(SettingsStore.Load().RedPuntoMedida).Host));
+        var ajustes = SettingsStore.Load();
+        lista.Add(new Destino("Internet", ajustes.RedReferencia));
+        lista.Add(new Destino("Punto de medida", new Uri(ajustes.RedPuntoMedida).Host));
         return lista;
     }
 
-    private static string Bajada => SettingsStore.Load().RedPuntoMedida + "/__down?bytes=";
-    private static string Subida => SettingsStore.Load().RedPuntoMedida + "/__up";
 
     private int _midiendoVelocidad;
 
@@ -239,11 +238,12 @@ public sealed class RedSampler : IDisposable
 
         try
         {
-            CalidadEnlace enlace = await MedirUnoAsync(new Destino("Internet", SettingsStore.Load().RedReferencia), 5, token);
-            double bajada = await MedirBajadaAsync(megas, token);
+            var ajustes = SettingsStore.Load();
+            CalidadEnlace enlace = await MedirUnoAsync(new Destino("Internet", ajustes.RedReferencia), 5, token);
+            double bajada = await MedirBajadaAsync(ajustes.RedPuntoMedida, megas, token);
             // Upload uses half the download size, never below 1 MB; integer division makes megas =
             // 5 send 2 MB.
-            double subida = await MedirSubidaAsync(Math.Max(1, megas / 2), token);
+            double subida = await MedirSubidaAsync(ajustes.RedPuntoMedida, Math.Max(1, megas / 2), token);
 
             var prueba = new PruebaVelocidad(
                 DateTimeOffset.Now, bajada, subida, enlace.LatenciaMs, enlace.JitterMs, enlace.PerdidaPct);
@@ -270,11 +270,11 @@ public sealed class RedSampler : IDisposable
     /// Descarga cronometrada: desde que el cuerpo está disponible hasta el último byte leído. El ancho
     /// de banda es lo descargado entre ese tiempo; la respuesta no se conserva en ningún sitio.
     /// </summary>
-    private async Task<double> MedirBajadaAsync(int megas, CancellationToken token)
+    private async Task<double> MedirBajadaAsync(string punto, int megas, CancellationToken token)
     {
         long bytes = megas * 1024L * 1024L;
         using HttpResponseMessage respuesta =
-            await _http.GetAsync(Bajada + bytes, HttpCompletionOption.ResponseHeadersRead, token);
+            await _http.GetAsync(punto + "/__down?bytes=" + bytes, HttpCompletionOption.ResponseHeadersRead, token);
         respuesta.EnsureSuccessStatusCode();
 
         using Stream flujo = await respuesta.Content.ReadAsStreamAsync(token);
@@ -296,7 +296,7 @@ public sealed class RedSampler : IDisposable
     /// Subida de datos aleatorios generados en memoria: el tiempo es lo que tarda el cuerpo
     /// en salir, o el de toda la petición si ese no llegó a anotarse.
     /// </summary>
-    private async Task<double> MedirSubidaAsync(int megas, CancellationToken token)
+    private async Task<double> MedirSubidaAsync(string punto, int megas, CancellationToken token)
     {
         int mb = Math.Clamp(megas, 1, 256);
 
@@ -307,7 +307,7 @@ public sealed class RedSampler : IDisposable
 
         Stopwatch total = Stopwatch.StartNew();
         using var contenido = new ContenidoCronometrado(datos);
-        using HttpResponseMessage respuesta = await _http.PostAsync(Subida, contenido, token);
+        using HttpResponseMessage respuesta = await _http.PostAsync(punto + "/__up", contenido, token);
         respuesta.EnsureSuccessStatusCode();
 
         // Si el cuerpo no reportara su tiempo se toma el de toda la petición, respuesta incluida.
