@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net.Mail;
 using System.Net.NetworkInformation;
@@ -42,7 +43,8 @@ public static class Compat
 
     extension(Environment)
     {
-        public static long TickCount64 => Environment.TickCount & int.MaxValue;
+        // TickCount (32 bits) da la vuelta a los 24,9 días; el reloj de alta resolución cuenta desde el arranque.
+        public static long TickCount64 => (long)(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency * 1000);
     }
 
     /// <summary>Split con TrimEntries, que 4.8 rechaza.</summary>
