@@ -220,11 +220,9 @@ public sealed class DiscoScanner
         foreach (var unidad in DriveInfo.GetDrives())
         {
             if (unidad.DriveType != DriveType.Fixed || !unidad.IsReady) continue;
-            // Name is a root such as "C:\", which is the same form GetPathRoot returns. The user
-            // profile added above usually sits on that skipped drive.
-            // Mono deja SystemDirectory vacío, y GetPathRoot("") lanza en .NET Framework.
-            if (string.Equals(unidad.Name, Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } dir ? dir : null),
-                              StringComparison.OrdinalIgnoreCase)) continue;
+            // Name is a root such as "C:\"; without its backslash it is the system drive letter. The
+            // user profile added above usually sits on that skipped drive.
+            if (string.Equals(unidad.Name.TrimEnd('\\'), Collector.SystemDriveLetter, StringComparison.OrdinalIgnoreCase)) continue;
             lista.Add(unidad.RootDirectory.FullName);
         }
         return lista;
