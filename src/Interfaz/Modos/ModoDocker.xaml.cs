@@ -50,9 +50,15 @@ public partial class ModoDocker : UserControl
                     consumo?.CpuPct is { } cpu ? Formato.Pct1(cpu) : "—",
                     consumo is null ? "—" : Formato.Mb(consumo.MemoriaMb)));
             }
+            // Listas nuevas borran la selección: se vuelve a marcar lo que el usuario había elegido.
+            var (contenedor, imagen, volumen) = ((Contenedores.SelectedItem as FilaContenedor)?.Contenedor.Id,
+                (Imagenes.SelectedItem as Imagen)?.Id, (Volumenes.SelectedItem as Volumen)?.Nombre);
             Contenedores.ItemsSource = filas;
+            Contenedores.SelectedItem = filas.FirstOrDefault(f => f.Contenedor.Id == contenedor);
             Imagenes.ItemsSource = Docker.Imagenes;
+            Imagenes.SelectedItem = Docker.Imagenes.FirstOrDefault(i => i.Id == imagen);
             Volumenes.ItemsSource = Docker.Volumenes;
+            Volumenes.SelectedItem = Docker.Volumenes.FirstOrDefault(v => v.Nombre == volumen);
             Ocupaciones.ItemsSource = Docker.Ocupaciones;
             Resumen.Text = Docker.Disponible
                 ? $"{filas.Count(f => f.Contenedor.Corriendo)} de {filas.Count} contenedores en marcha · " +

@@ -97,14 +97,17 @@ public partial class ModoExplorar : UserControl
         if (sender is FrameworkElement { DataContext: FilaProceso fila }) _arbol.Alternar(fila);
     }
 
-    private void AlFinalizar(object sender, RoutedEventArgs e) => Finalizar(arbol: false);
+    private void AlFinalizar(object sender, RoutedEventArgs e) => Finalizar(sender, arbol: false);
 
-    private void AlFinalizarArbol(object sender, RoutedEventArgs e) => Finalizar(arbol: true);
+    private void AlFinalizarArbol(object sender, RoutedEventArgs e) => Finalizar(sender, arbol: true);
 
-    /// <summary>Con el ejecutable visto: si el PID se recicló, Actions no toca el proceso nuevo.</summary>
-    private void Finalizar(bool arbol)
+    /// <summary>
+    /// La fila del botón, como en AlPlegar: la selección se pierde cuando Absorber reordena. Con el
+    /// ejecutable visto: si el PID se recicló, Actions no toca el proceso nuevo.
+    /// </summary>
+    private void Finalizar(object boton, bool arbol)
     {
-        if (Procesos.SelectedItem is not FilaProceso fila) return;
+        if (boton is not FrameworkElement { DataContext: FilaProceso fila }) return;
         var que = arbol ? $"{fila.App} (PID {fila.Pid}) y todos sus hijos" : $"{fila.App} (PID {fila.Pid})";
         if (MessageBox.Show("¿Finalizar " + que + "? Lo que no se haya guardado se pierde.", "Finalizar",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
