@@ -1,5 +1,5 @@
 // Stand-ins for the servers Vigía talks to, on 127.0.0.1 (see README, "Stand-ins").
-// dotnet run --project stubs -- NAME ARGS…
+// dotnet stubs/bin/Debug/net10.0/Stubs.dll NAME ARGS…
 namespace Stubs;
 
 static class Program

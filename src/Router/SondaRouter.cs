@@ -21,17 +21,23 @@ public sealed record PruebaRouter(EstadoConexion Estado, string Mensaje, HuellaC
 /// Lee un MikroTik por su API, solo con comandos «print». Conserva la conexión entre lecturas y
 /// los contadores de bytes de la anterior, de los que salen las tasas.
 /// </summary>
-public sealed class SondaRouter(Settings ajustes)
+public sealed class SondaRouter
 {
     private static readonly TimeSpan Plazo = TimeSpan.FromSeconds(15);
     private static string? _ofrecida; // la huella que enseñó la última prueba: la única que se puede aceptar
 
+    private readonly Settings _ajustes;
     private TcpClient? _tcp;
     private Stream? _flujo;
     private HuellaCertificado? _rechazado;
     private string _huella = "";
     private bool _aceptada;
     private (long Marca, Dictionary<string, (long Rx, long Tx)> Bytes)? _anterior;
+
+    public SondaRouter(Settings ajustes)
+    {
+        _ajustes = ajustes;
+    }
 
     public FotoRouter? Ultima { get; private set; }
 
@@ -95,26 +101,26 @@ public sealed class SondaRouter(Settings ajustes)
     private string Explicar(Exception ex, bool agotado) =>
         agotado ? $"El router no contestó en {Plazo.TotalSeconds:0} s."
         : _rechazado is { } c ? $"El certificado del router no se pudo verificar: {c.Motivo}."
-        : ex is SocketException ? $"No se pudo conectar con {ajustes.RouterHost}:{ajustes.RouterPuerto}: {ex.Message}"
+        : ex is SocketException ? $"No se pudo conectar con {_ajustes.RouterHost}:{_ajustes.RouterPuerto}: {ex.Message}"
         : ex.Message;
 
     private async Task ConectarAsync(bool aceptar, CancellationToken token)
     {
-        if (ajustes.RouterHost.Length == 0) throw new RouterExcepcion("Falta la dirección del router en Ajustes.");
+        if (_ajustes.RouterHost.Length == 0) throw new RouterExcepcion("Falta la dirección del router en Ajustes.");
         _rechazado = null;
         _tcp = new TcpClient();
-        await _tcp.ConnectAsync(ajustes.RouterHost, ajustes.RouterPuerto);
+        await _tcp.ConnectAsync(_ajustes.RouterHost, _ajustes.RouterPuerto);
         Stream flujo = _tcp.GetStream();
-        if (ajustes.RouterTls)
+        if (_ajustes.RouterTls)
         {
             var ssl = new SslStream(flujo, false, (_, cert, _, errores) => Validar(cert, errores, aceptar));
             flujo = ssl;
-            await ssl.AuthenticateAsClientAsync(ajustes.RouterHost);
+            await ssl.AuthenticateAsClientAsync(_ajustes.RouterHost);
         }
         _flujo = flujo;
         // Entrada de RouterOS 6.43 en adelante: usuario y contraseña en la propia orden.
-        var (_, error) = await HablarAsync(["/login", "=name=" + ajustes.RouterUsuario,
-            "=password=" + (Secreto.Revelar(ajustes.RouterClaveProtegida) ?? "")], token);
+        var (_, error) = await HablarAsync(["/login", "=name=" + _ajustes.RouterUsuario,
+            "=password=" + (Secreto.Revelar(_ajustes.RouterClaveProtegida) ?? "")], token);
         if (error is not null) throw new UnauthorizedAccessException("El router rechazó el acceso: " + error);
     }
 
@@ -126,8 +132,8 @@ public sealed class SondaRouter(Settings ajustes)
         _huella = Convert.ToHexString(SHA256.HashData(c.RawData)).ToLowerInvariant();
         _aceptada = aceptar && _huella == _ofrecida;
         string? motivo = _aceptada ? null
-            : ajustes.RouterHuella.Length > 0
-                ? string.Equals(_huella, ajustes.RouterHuella, StringComparison.OrdinalIgnoreCase) ? null : "no es el certificado que se aceptó antes"
+            : _ajustes.RouterHuella.Length > 0
+                ? string.Equals(_huella, _ajustes.RouterHuella, StringComparison.OrdinalIgnoreCase) ? null : "no es el certificado que se aceptó antes"
             : errores == SslPolicyErrors.None ? null
             : errores.HasFlag(SslPolicyErrors.RemoteCertificateChainErrors) ? "no lo firma ninguna autoridad de confianza (autofirmado)"
             : "no está emitido para esta dirección";
@@ -246,8 +252,8 @@ public sealed class SondaRouter(Settings ajustes)
                 Campos.Texto(w, "tx-rate").Split('-')[0].Replace("Mbps", " Mb/s"), TiempoRouter.Legible(Campos.Texto(w, "uptime")));
         }).OrderBy(c => c.SenalDbm ?? 0).ToList(); // de peor a mejor señal
 
-        string? avisoTls = ajustes.RouterTls && ajustes.RouterHuella.Length > 0
-            ? $"El certificado del router no lo verifica Windows: se confía en él por su huella SHA-256 ({ajustes.RouterHuella[..16]}…), aceptada en Ajustes."
+        string? avisoTls = _ajustes.RouterTls && _ajustes.RouterHuella.Length > 0
+            ? $"El certificado del router no lo verifica Windows: se confía en él por su huella SHA-256 ({_ajustes.RouterHuella[..16]}…), aceptada en Ajustes."
             : null;
         return new FotoRouter(DateTimeOffset.Now, estado, interfaces, dispositivos, wifi, hayRadio, anterior is not null, avisoTls, noSePudo);
     }

@@ -223,7 +223,6 @@ public sealed class RedSampler : IDisposable
         return lista;
     }
 
-
     private int _midiendoVelocidad;
 
     /// <summary>

@@ -1,4 +1,3 @@
-
 namespace Vigia.Agent.Seguridad;
 
 /// <summary>

@@ -16,7 +16,7 @@ namespace Vigia.Agent.Web;
 /// El panel local: sirve wwwroot y su API en 127.0.0.1. Cada arranque crea una credencial que
 /// viaja en la dirección (?t=) y, tras la primera visita, en una cookie; sin ella no se responde.
 /// </summary>
-public sealed class WebHost(Collector collector) : IAsyncDisposable
+public sealed class WebHost : IAsyncDisposable
 {
     private static readonly JsonSerializerOptions Json = new()
     {
@@ -26,6 +26,7 @@ public sealed class WebHost(Collector collector) : IAsyncDisposable
     private static readonly string[] Temas = ["claro", "oscuro", "sistema"];
     private static readonly object NoExiste = new();
 
+    private readonly Collector _collector;
     private HttpListener? _listener;
     private string _wwwroot = "";
     private string _token = "";
@@ -40,6 +41,11 @@ public sealed class WebHost(Collector collector) : IAsyncDisposable
 
     /// <summary>"claro", "oscuro" o "sistema", elegido en el panel.</summary>
     public event Action<string>? TemaCambiado;
+
+    public WebHost(Collector collector)
+    {
+        _collector = collector;
+    }
 
     public Task StartAsync(string wwwroot)
     {
@@ -122,8 +128,8 @@ public sealed class WebHost(Collector collector) : IAsyncDisposable
         if (accion == "informe")
         {
             // El mismo HTML que guarda --informe, byte a byte.
-            var s = collector.Latest;
-            var informe = InformeIncidente.Generar(collector);
+            var s = _collector.Latest;
+            var informe = InformeIncidente.Generar(_collector);
             if (s is null || informe is null)
             {
                 await Enviar(res, 503, "text/plain; charset=utf-8", "Aún no hay ninguna muestra.");
@@ -135,7 +141,7 @@ public sealed class WebHost(Collector collector) : IAsyncDisposable
         }
         object? r = (accion, post) switch
         {
-            ("muestra", false) => collector.Latest,
+            ("muestra", false) => _collector.Latest,
             ("finalizar", true) => q["arbol"] == "1"
                 ? Actions.KillTree(Num("pid"), q["exe"] ?? "")
                 : Actions.KillProcess(Num("pid"), q["exe"] ?? ""),
@@ -147,7 +153,7 @@ public sealed class WebHost(Collector collector) : IAsyncDisposable
             ("actualizaciones", false) => Actualizaciones?.Estado,
             ("actualizaciones", true) => Actualizaciones is null ? null : await Actualizaciones.ComprobarAsync(),
             ("elevar", true) => Elevacion.Relanzar(),
-            ("tema", false) => collector.Settings.Tema,
+            ("tema", false) => _collector.Settings.Tema,
             ("tema", true) => CambiarTema(q["valor"]),
             _ => NoExiste,
         };
@@ -164,7 +170,7 @@ public sealed class WebHost(Collector collector) : IAsyncDisposable
     private string CambiarTema(string? tema)
     {
         if (tema is null || !Temas.Contains(tema)) throw new ArgumentException("Tema desconocido: " + tema);
-        collector.Settings.Tema = tema;
+        _collector.Settings.Tema = tema;
         TemaCambiado?.Invoke(tema);
         return tema;
     }

@@ -31,7 +31,7 @@ public class AvisosTests(SumideroSmtp smtp) : IClassFixture<SumideroSmtp>
     /// <summary>El webhook en marcha, el SMTP de la clase y unos ajustes con las dos vías hacia ellos.</summary>
     private sealed class Sumideros : IDisposable
     {
-        public readonly Settings Ajustes = new() { RedReferencia = "127.0.0.1", RedPuntoMedida = "http://127.0.0.1:9" };
+        public readonly Settings Ajustes = new();
         private readonly string _webhook = Entorno.Temporal(), _correo;
         private readonly System.Diagnostics.Process _stub;
         private readonly int _previos;

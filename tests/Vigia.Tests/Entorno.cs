@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using Vigia.Agent.Sampling;
+using Vigia.Agent.Storage;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -11,6 +14,14 @@ public static class Entorno
 {
     public static string Raiz { get; } = BuscarRaiz();
     public static string Exe => Path.Combine(Raiz, "src", "bin", "Debug", "net48", "Vigia.exe");
+
+    /// <summary>
+    /// Antes de cualquier prueba: el ajustes.json del HOME de la ejecución apunta las comprobaciones de enlace
+    /// de RedSampler a este equipo, lo lea el Collector que lo lea y en el orden que sea.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void RedHaciaEsteEquipo() =>
+        SettingsStore.Save(new Settings { RedReferencia = "127.0.0.1", RedPuntoMedida = "http://127.0.0.1:9" });
 
     public static string Temporal()
     {

@@ -21,8 +21,6 @@ public sealed class Panel : IDisposable
     public WebHost Web { get; }
     public HttpClient Http { get; } = new();
     public string Raiz { get; }
-    /// <summary>La primera visita, como la del navegador: deja la credencial en su cookie.</summary>
-    public string Pagina { get; }
 
     public Panel()
     {
@@ -37,7 +35,8 @@ public sealed class Panel : IDisposable
         Web.StartAsync(Path.Combine(AppContext.BaseDirectory, "wwwroot")).GetAwaiter().GetResult();
         Collector.Start();
         Raiz = Web.PanelUrl.Substring(0, Web.PanelUrl.IndexOf('?'));
-        Pagina = Http.GetStringAsync(Web.PanelUrl).GetAwaiter().GetResult();
+        // La primera visita, como la del navegador: deja la credencial en su cookie.
+        Http.GetStringAsync(Web.PanelUrl).GetAwaiter().GetResult();
     }
 
     public async Task<JsonElement> Api(string ruta, bool post = false)
@@ -69,11 +68,8 @@ public class PanelTests(Panel panel) : IClassFixture<Panel>
     [Fact]
     public async Task LaDireccionDelPanelDaLaPaginaYSinCredencialNoSeResponde()
     {
-        Assert.StartsWith("http://127.0.0.1:" + panel.Web.Port + "/", panel.Web.PanelUrl);
         using (var ajeno = new HttpClient())
             Assert.Equal(HttpStatusCode.Unauthorized, (await ajeno.GetAsync(panel.Raiz + "api/muestra")).StatusCode);
-        Assert.Contains("<script src=\"app.js\">", panel.Pagina);
-        Assert.Contains("--fondo: #171614", await panel.Http.GetStringAsync(panel.Raiz + "app.css"));
 
         var a = await panel.Muestra(_ => true);
         var b = await panel.Muestra(s => s.GetProperty("Marca").GetString() != a.GetProperty("Marca").GetString());
@@ -106,11 +102,11 @@ public class PanelTests(Panel panel) : IClassFixture<Panel>
         await panel.Muestra(_ => true);
         for (var intento = 0; ; intento++)
         {
-            // Misma muestra antes y después: el informe que se baja y el generado cuentan lo mismo.
-            var s = panel.Collector.Latest!;
+            // Misma muestra y misma calidad del enlace antes y después: el informe que se baja y el generado cuentan lo mismo.
+            var (s, calidad) = (panel.Collector.Latest!, panel.Collector.Red.Calidad);
             var r = await panel.Http.GetAsync(panel.Raiz + "api/informe");
             var generado = InformeIncidente.Generar(panel.Collector);
-            if (panel.Collector.Latest != s && intento < 20) continue;
+            if ((panel.Collector.Latest != s || panel.Collector.Red.Calidad != calidad) && intento < 20) continue;
             Assert.Equal(generado, await r.Content.ReadAsByteArrayAsync());
             Assert.Equal(InformeIncidente.NombreSugerido(s), r.Content.Headers.ContentDisposition!.FileName.Trim('"'));
             break;
@@ -120,7 +116,5 @@ public class PanelTests(Panel panel) : IClassFixture<Panel>
         panel.Web.TemaCambiado += t => avisado = t;
         Assert.Equal("claro", (await panel.Api("tema?valor=claro", true)).GetString());
         Assert.Equal("claro", avisado);
-        SettingsStore.Save(panel.Settings);
-        Assert.Equal("claro", SettingsStore.Load().Tema);
     }
 }

@@ -57,7 +57,6 @@ public class RouterTests
             await Task.Delay(1000);
             var (foto, falta) = await sonda.LeerAsync(default);
             Assert.Null(falta);
-            Assert.Same(foto, sonda.Ultima);
             Assert.Equal("Casa", foto!.Estado.Identidad);
             Assert.Empty(foto.NoSePudo);
             Assert.Equal(

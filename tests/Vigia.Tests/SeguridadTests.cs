@@ -31,9 +31,6 @@ public class SeguridadTests
     private static async Task<Auditoria> Auditar()
     {
         var ajustes = SettingsStore.Load();
-        ajustes.RedReferencia = "127.0.0.1";
-        ajustes.RedPuntoMedida = "http://127.0.0.1:9";
-        SettingsStore.Save(ajustes);
         using var history = new HistoryStore(SettingsStore.HistoryPath);
         using var collector = new Collector(ajustes, history);
         await collector.Docker.RefrescarAsync();
