@@ -11,6 +11,7 @@ public class HistorialTests
         var ruta = Path.Combine(Path.GetTempPath(), "vigia-" + Guid.NewGuid().ToString("N"), "historial.db");
         using var store = new HistoryStore(ruta);
         var ayer = DateTimeOffset.Now.AddDays(-1);
+        ayer = ayer.AddSeconds(-ayer.Second); // los dos puntos de ayer, en el mismo minuto
         store.Add(ayer, 20, 50, 1, 30);
         store.Add(ayer.AddSeconds(1), 40, 70, 3, 30);
         var ahora = DateTimeOffset.Now;
