@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using Vigia.Agent.Sampling;
 using Vigia.Agent.Storage;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -15,13 +14,24 @@ public static class Entorno
     public static string Raiz { get; } = BuscarRaiz();
     public static string Exe => Path.Combine(Raiz, "src", "bin", "Debug", "net48", "Vigia.exe");
 
+    /// <summary>Las comprobaciones de enlace de RedSampler, hacia este equipo.</summary>
+    private const string RedLocal = """{"redReferencia":"127.0.0.1","redPuntoMedida":"http://127.0.0.1:9"}""";
+
+    /// <summary>El ajustes.json que lee Vigia.exe con ese HOME.</summary>
+    public static string AjustesDe(string home) => Path.Combine(home, ".local", "share", "Vigia", "ajustes.json");
+
+    public static void Ajustes(string ruta, string json)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ruta)!);
+        File.WriteAllText(ruta, json);
+    }
+
     /// <summary>
-    /// Antes de cualquier prueba: el ajustes.json del HOME de la ejecución apunta las comprobaciones de enlace
-    /// de RedSampler a este equipo, lo lea el Collector que lo lea y en el orden que sea.
+    /// Antes de cualquier prueba, los ajustes del HOME de la ejecución: lo lea el Collector que lo lea y en el
+    /// orden que sea. Los Vigia.exe que se lanzan los reciben en el suyo desde Preparar.
     /// </summary>
     [ModuleInitializer]
-    internal static void RedHaciaEsteEquipo() =>
-        SettingsStore.Save(new Settings { RedReferencia = "127.0.0.1", RedPuntoMedida = "http://127.0.0.1:9" });
+    internal static void RedHaciaEsteEquipo() => Ajustes(SettingsStore.SettingsPath, RedLocal);
 
     public static string Temporal()
     {
@@ -45,6 +55,8 @@ public static class Entorno
     /// </summary>
     public static void Preparar(ProcessStartInfo psi, string home)
     {
+        // Salvo que la prueba haya puesto los suyos.
+        if (!File.Exists(AjustesDe(home))) Ajustes(AjustesDe(home), RedLocal);
         psi.UseShellExecute = false;
         psi.EnvironmentVariables["HOME"] = home;
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");

@@ -17,14 +17,6 @@ public class ProgramaTests
         return Process.Start(psi)!;
     }
 
-    private static string Ajustes(string home, string json)
-    {
-        var dir = Path.Combine(home, ".local", "share", "Vigia");
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "ajustes.json"), json);
-        return dir;
-    }
-
     [Fact]
     public void ProyectosVeLaHerramientaQueTrabajaEnUnRepositorio()
     {
@@ -173,7 +165,7 @@ public class ProgramaTests
     {
         var home = Entorno.Temporal();
         var puerto = Entorno.PuertoLibre();
-        Ajustes(home, $$"""{"redReferencia":"127.0.0.1","redPuntoMedida":"http://127.0.0.1:{{puerto}}"}""");
+        Entorno.Ajustes(Entorno.AjustesDe(home), $$"""{"redReferencia":"127.0.0.1","redPuntoMedida":"http://127.0.0.1:{{puerto}}"}""");
         var punto = Entorno.Stub("velocidad", puerto.ToString());
         (int Codigo, string Salida) r;
         try { r = Entorno.Vigia(home, "--velocidad"); }
@@ -186,7 +178,7 @@ public class ProgramaTests
                 System.Globalization.CultureInfo.InvariantCulture) > 10, sentido);
 
         // Con el punto de medida parado y una referencia que no resuelve: se dice, no se cae.
-        Ajustes(home, $$"""{"redReferencia":"nohay.invalid","redPuntoMedida":"http://127.0.0.1:{{puerto}}"}""");
+        Entorno.Ajustes(Entorno.AjustesDe(home), $$"""{"redReferencia":"nohay.invalid","redPuntoMedida":"http://127.0.0.1:{{puerto}}"}""");
         var sinPunto = Entorno.Vigia(home, "--velocidad");
         Assert.Equal(2, sinPunto.Codigo);
         Assert.Matches(@"nohay\.invalid\s+sin respuesta", sinPunto.Salida);
@@ -241,6 +233,7 @@ public class ProgramaTests
         Assert.NotEqual(0, codigo);
         Assert.Contains("PresentationFramework", File.ReadAllText(Path.Combine(datos, "errores.log")));
         Assert.False(File.Exists(Path.Combine(datos, "panel.url")));
-        Assert.True(File.Exists(Path.Combine(datos, "ajustes.json")));
+        // Preparar dejó solo los de la red: al cerrarse, el programa los guardó enteros.
+        Assert.Contains("\"tema\"", File.ReadAllText(Path.Combine(datos, "ajustes.json")));
     }
 }
