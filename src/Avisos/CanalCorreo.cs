@@ -32,10 +32,10 @@ public static class CanalCorreo
         var falta = QueFalta(s);
         if (falta != null) return new Resultado("Correo", false, falta);
 
-        // The sender falls back to the user name and then to the recipient, so From always has
-        // some address.
+        // The sender falls back to the user name and then to the first recipient, so From always
+        // has some address.
         var de = string.IsNullOrWhiteSpace(s.AvisoSmtpDe) ? s.AvisoSmtpUsuario : s.AvisoSmtpDe;
-        if (string.IsNullOrWhiteSpace(de)) de = s.AvisoSmtpPara;
+        if (string.IsNullOrWhiteSpace(de)) de = s.AvisoSmtpPara.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
 
         string? clave = null;
         // A stored password that cannot be decrypted stops the send here, rather than logging in
@@ -98,7 +98,8 @@ public static class CanalCorreo
         {
             return new Resultado("Correo", false, Pista(s, $"{ex.StatusCode}: {ex.Message}"));
         }
-        catch (Exception ex)
+        // The caller's own cancellation goes back to the caller.
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new Resultado("Correo", false, Pista(s, ex.GetType().Name + ": " + ex.Message));
         }

@@ -106,14 +106,13 @@ public static class CanalWebhook
         catch (OperationCanceledException) when (!token.IsCancellationRequested)
         {
             // Only the deadline reaches this branch. If the caller's own token was cancelled, the
-            // filter fails and the general catch reports it as a failed result instead of
-            // rethrowing.
+            // filter fails and the cancellation goes back to the caller.
             return new Resultado("Webhook", false, $"sin respuesta en {Plazo.TotalSeconds:0} s.");
         }
-        catch (Exception e)
+        catch (Exception e) when (e is not OperationCanceledException)
         {
             // Every other failure, including an error while building the payload, becomes a failed
-            // Resultado, so this method never throws to the caller.
+            // Resultado, so this method throws only the caller's own cancellation.
             return new Resultado("Webhook", false, e.GetType().Name + ": " + Raiz(e).Message);
         }
     }

@@ -119,9 +119,14 @@ public class AvisosTests(SumideroSmtp smtp) : IClassFixture<SumideroSmtp>
         Assert.Contains("To: guardia@example.com", correo);
         Assert.StartsWith("Aviso de prueba de Vigía.", Cuerpo(correo));
 
+        // Sin remitente ni usuario, el remitente es el primero de los destinatarios.
+        (s.Ajustes.AvisoSmtpUsuario, s.Ajustes.AvisoSmtpPara) = ("", "guardia@example.com; jefe@example.com");
+        Assert.True(collector.Notificador.ProbarAsync().Result[1].Ok, collector.Notificador.UltimoResultado);
+        Assert.Contains("From: guardia@example.com", s.Correos(2)[1]);
+
         s.Ajustes.AvisoSmtpPuerto = Entorno.PuertoLibre();
         collector.Notificador.ProbarAsync().Wait();
         Assert.Matches("^Webhook: HTTP 200 .* · Correo: GeneralFailure: .+", collector.Notificador.UltimoResultado);
-        Assert.Single(s.Correos(0));
+        Assert.Equal(2, s.Correos(0).Length);
     }
 }
