@@ -924,9 +924,9 @@ internal static class Program
         }
 
         int bien = 0;
-        // Undo runs in history order, not the newest-first order shown above; one failure does not
-        // stop the rest and makes the exit code 2.
-        foreach (var h in filtrados)
+        // Undo runs newest first, as shown above, so a setting changed twice ends at its first
+        // value; one failure does not stop the rest and makes the exit code 2.
+        foreach (var h in filtrados.OrderByDescending(h => h.Cuando))
         {
             var r = corrector.DeshacerAsync(h).GetAwaiter().GetResult();
             Console.WriteLine(r.Ok ? "  OK · " + r.Mensaje : "  FALLO · " + r.Mensaje);

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Microsoft.Win32;
 using Xunit;
 
@@ -108,6 +109,14 @@ public class ProgramaTests
         var deshacer = Entorno.Vigia(home, "--deshacer");
         Assert.Contains("antes: 0  [DWord]", deshacer.Salida);
         Assert.Equal(1, Valor(Lsa, "RunAsPPL"));
+        // Un cambio posterior del mismo valor (1 → 2): deshacer los dos deja el de antes del primero.
+        var diario = Path.Combine(home, ".local", "share", "Vigia", "correcciones.json");
+        var entradas = JsonNode.Parse(File.ReadAllText(diario))!.AsArray();
+        var segundo = JsonNode.Parse(entradas[0]!.ToJsonString())!;
+        (segundo["hallazgoId"], segundo["anterior"], segundo["cuando"]) = ("win:otro", "1", DateTimeOffset.Now.AddMinutes(1));
+        entradas.Add(segundo);
+        File.WriteAllText(diario, entradas.ToJsonString());
+        using (var k = Registry.LocalMachine.CreateSubKey(Lsa)) { k.SetValue("RunAsPPL", 2, RegistryValueKind.DWord); }
         Assert.Equal(0, Entorno.Vigia(home, "--deshacer", "--si").Codigo);
         Assert.Equal(0, Valor(Lsa, "RunAsPPL"));
         Assert.Contains("Vigia no ha cambiado nada", Entorno.Vigia(home, "--deshacer").Salida);
