@@ -221,6 +221,14 @@ public static class Actions
         if (raiz <= 4)
             return new ActionResult(false, "No se puede finalizar un proceso del núcleo de Windows.");
 
+        // The root's executable is checked before any descendant dies: if its PID was reused, the
+        // other process and its children are left alone.
+        string actual;
+        try { using var proceso = System.Diagnostics.Process.GetProcessById(raiz); actual = proceso.ProcessName; }
+        catch (ArgumentException) { return new ActionResult(false, $"El proceso {raiz} ya no existe."); }
+        if (!string.IsNullOrEmpty(exeEsperado) && !exeEsperado.StartsWith(actual, StringComparison.OrdinalIgnoreCase))
+            return new ActionResult(false, $"El PID {raiz} ya no corresponde a {exeEsperado} sino a {actual}. No se hizo nada.");
+
         var self = Environment.ProcessId;
         var padres = Native.Toolhelp.Padres();
 

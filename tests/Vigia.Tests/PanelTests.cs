@@ -80,15 +80,26 @@ public class PanelTests(Panel panel) : IClassFixture<Panel>
     [Fact]
     public async Task FinalizaElProcesoQueSeVioYBloqueaYDesbloqueaPuertos()
     {
+        // El ejecutable de la fila del proceso en el panel, como lo manda su botón.
+        async Task<string> Exe(Process proceso) => Uri.EscapeDataString(
+            (await panel.Muestra(s => s.GetProperty("Procesos").EnumerateArray().Any(p => p.GetProperty("Pid").GetInt32() == proceso.Id)))
+            .GetProperty("Procesos").EnumerateArray().First(p => p.GetProperty("Pid").GetInt32() == proceso.Id).GetProperty("Exe").GetString()!);
         using var sleep = Process.Start("sleep", "60")!;
-        var fila = (await panel.Muestra(s => s.GetProperty("Procesos").EnumerateArray().Any(p => p.GetProperty("Pid").GetInt32() == sleep.Id)))
-            .GetProperty("Procesos").EnumerateArray().First(p => p.GetProperty("Pid").GetInt32() == sleep.Id);
-        var r = await panel.Api($"finalizar?pid={sleep.Id}&exe={Uri.EscapeDataString(fila.GetProperty("Exe").GetString()!)}", true);
+        var r = await panel.Api($"finalizar?pid={sleep.Id}&exe={await Exe(sleep)}", true);
         Assert.True(r.GetProperty("Ok").GetBoolean(), r.GetProperty("Mensaje").GetString());
         Assert.True(sleep.WaitForExit(5000));
         r = await panel.Api("finalizar?pid=1&exe=init", true);
         Assert.False(r.GetProperty("Ok").GetBoolean());
         Assert.Equal(Actions.KillProcess(1, "init").Mensaje, r.GetProperty("Mensaje").GetString());
+        // Con el árbol, un PID que ya es de otro ejecutable no pierde ni uno de sus hijos.
+        using var sh = Process.Start("sh", "-c \"sleep 60 & wait\"")!;
+        int hijo = 0;
+        for (int i = 0; i < 50 && hijo == 0; i++, Thread.Sleep(100))
+            hijo = Vigia.Agent.Native.Toolhelp.Padres().FirstOrDefault(p => p.Ppid == sh.Id).Pid;
+        Assert.False((await panel.Api($"finalizar?pid={sh.Id}&exe=otro&arbol=1", true)).GetProperty("Ok").GetBoolean());
+        Assert.False(Process.GetProcessById(hijo).HasExited);
+        Assert.True((await panel.Api($"finalizar?pid={sh.Id}&exe={await Exe(sh)}&arbol=1", true)).GetProperty("Ok").GetBoolean());
+        Assert.True(sh.WaitForExit(5000));
 
         Assert.True((await panel.Api("bloquear?puerto=47001&protocolo=UDP", true)).GetProperty("Ok").GetBoolean());
         Assert.Contains("47001/UDP", (await panel.Api("bloqueados")).EnumerateArray().Select(e => e.GetString()));
