@@ -308,10 +308,10 @@ public partial class ModoAhora : System.Windows.Controls.UserControl
 
         ContenedoresCuenta.Text = enMarcha == cuenta ? $"{cuenta} en marcha" : $"{enMarcha} de {cuenta} en marcha";
 
-        // Failures are stopped or unhealthy containers, sorted by name and capped at 6. The
-        // heading counts this capped list, so it never says more than 6.
+        // Failures are stopped or unhealthy containers, sorted by name. The heading counts all of
+        // them; the list shows the first 6.
         var fallos = todos.Where(c => !c.Corriendo || NoResponde(c.Estado))
-            .OrderBy(c => c.Nombre, StringComparer.CurrentCulture).Take(6).ToList();
+            .OrderBy(c => c.Nombre, StringComparer.CurrentCulture).ToList();
 
         if (fallos.Count == 0)
         {
@@ -327,7 +327,7 @@ public partial class ModoAhora : System.Windows.Controls.UserControl
                 : $"{fallos.Count} contenedores necesitan atención:";
         }
 
-        ListaContenedores.ItemsSource = fallos
+        ListaContenedores.ItemsSource = fallos.Take(6)
             .Select(c => new FilaFallo(
                 c.Nombre.Length > 0 ? c.Nombre : c.IdCorto,
                 c.Estado + " · " + c.Imagen,

@@ -344,8 +344,9 @@ public partial class ModoAjustes : UserControl
         }
         _collector.Settings.CanalActualizaciones = valor;
         Guardar();
-        // Every non-empty channel saved triggers an immediate check against it.
-        if (valor.Length > 0) AlBuscarActualizacion(sender, e);
+        // Every non-empty channel saved triggers an immediate check against it, unless the search
+        // button is off because a check, download or install is running.
+        if (valor.Length > 0 && BotonBuscar.IsEnabled) AlBuscarActualizacion(sender, e);
     }
 
     private async void AlBuscarActualizacion(object sender, RoutedEventArgs e)

@@ -773,6 +773,9 @@ public partial class ModoChat : UserControl
             NotaCarga.SetResourceReference(TextBlock.ForegroundProperty, "TextoTerciario");
             return;
         }
+        // Si ningún trozo llegó a tiempo de cambiarla (fallo, parada o Ollama sin la lista de
+        // cargados), la nota de carga ya no dice la verdad.
+        if (NotaCarga.Text == "Cargando el modelo en la tarjeta…") NotaCarga.Text = "";
         Entrada.Focus();
     }
 
