@@ -233,10 +233,11 @@ public sealed class MainForm : Form
             // Algunas versiones de Windows no repintan el marco hasta el primer cambio de tamaño.
             if (IsHandleCreated && WindowState == FormWindowState.Normal)
             {
-                // Shrinking and restoring by one pixel forces the frame to repaint without
-                // changing the final size.
-                Width -= 1;
+                // Growing by one pixel and going back to the width it had forces the frame to
+                // repaint without changing the final size, even at MinimumSize.
+                var ancho = Width;
                 Width += 1;
+                Width = ancho;
             }
         }
         catch { /* en equipos viejos la barra se queda como está */ }
