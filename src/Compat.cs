@@ -70,9 +70,9 @@ public static class Compat
 
     /// <summary>Como en .NET 8, cualquier fallo (también un nombre que no resuelve) llega como PingException.</summary>
     public static async Task<PingReply> SendPingAsync(this Ping ping, string host, TimeSpan plazo, byte[]? buffer = null,
-        PingOptions? opciones = null, CancellationToken token = default)
+        PingOptions? opciones = null, CancellationToken cancellationToken = default)
     {
-        using var registro = token.Register(ping.SendAsyncCancel);
+        using var registro = cancellationToken.Register(ping.SendAsyncCancel);
         try { return await ping.SendPingAsync(host, (int)plazo.TotalMilliseconds, buffer ?? new byte[32], opciones ?? new PingOptions()); }
         catch (Exception ex) when (ex is not PingException and not OperationCanceledException) { throw new PingException(ex.Message, ex); }
     }

@@ -166,7 +166,7 @@ public sealed class RedSampler : IDisposable
             try
             {
                 PingReply r = await ping.SendPingAsync(destino.Host, TimeSpan.FromSeconds(2),
-                    token: token);
+                    cancellationToken: token);
                 if (r.Status == IPStatus.Success) tiempos.Add(r.RoundtripTime);
                 else perdidos++;
             }
