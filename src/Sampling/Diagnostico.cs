@@ -262,8 +262,8 @@ public sealed class Diagnostico : IDisposable
                 contexto,
                 $"disco inactivo solo el {instante.DiscoInactivoPct:0} % del tiempo · " +
                 $"espera {instante.DiscoEsperaMs:0} ms por lectura · cola {instante.DiscoCola:0.0}",
-                culpable is not null
-                    ? $"Mira qué está haciendo {culpable.App}. Si es una copia, un antivirus o una actualización, lo normal es esperar a que acabe."
+                contexto is not null
+                    ? $"Mira qué está haciendo {culpable!.App}. Si es una copia, un antivirus o una actualización, lo normal es esperar a que acabe."
                     : "Ordena la tabla de procesos por disco para ver quién lo tiene ocupado.");
         }
 
