@@ -100,8 +100,8 @@ public sealed class DiskSampler : IDisposable
             if (!_io.TryGetValue(letra, out var contador))
             {
                 contador = new PerformanceCounter("LogicalDisk", "Disk Bytes/sec", letra, readOnly: true);
+                _io[letra] = contador;         // guardado antes de leer: si la lectura falla, el catch lo suelta
                 contador.NextValue();          // primera lectura: siempre 0, se descarta
-                _io[letra] = contador;
             }
 
             // Bytes per second to MB/s, so 10,485,760 becomes 10.
