@@ -277,10 +277,12 @@ namespace Vigia.Agent.Sampling
             catch (OperationCanceledException) { return; }
             try
             {
-                // pedido was taken before waiting for the lock. If another refresh finished after
-                // this call was made, its list is already at least as fresh, so this one returns
-                // without asking Docker again.
+                // pedido was taken before waiting for the lock. If another refresh asked Docker
+                // after this call was made, its list is already at least as fresh, so this one
+                // returns without asking Docker again. _leidoTicks holds when the read was asked,
+                // not when it finished: a refresh that asked before an action does not count.
                 if (Interlocked.Read(ref _leidoTicks) > pedido) return;   // otra lectura ya es más reciente
+                long leyendo = DateTime.UtcNow.Ticks;
                 using var plazo = ConPlazo(token, PlazoLista);
                 var lista = await _http.GetFromJsonAsync<ContenedorJson[]>(
                     "/v1.41/containers/json?all=true", Json, plazo.Token);
@@ -323,7 +325,7 @@ namespace Vigia.Agent.Sampling
                 // Every id in the list counts as alive, stopped containers included, since the
                 // list asks for all=true.
                 OlvidarConsumo(enMarcha.Select(c => c.Id));
-                Interlocked.Exchange(ref _leidoTicks, DateTime.UtcNow.Ticks);
+                Interlocked.Exchange(ref _leidoTicks, leyendo);
                 _disponible = true;
             }
             catch (Exception ex) when (ex is TimeoutException or IOException or HttpRequestException
@@ -458,9 +460,10 @@ namespace Vigia.Agent.Sampling
             catch (OperationCanceledException) { return; }
             try
             {
-                // Same coalescing as in RefrescarAsync: a refresh that finished after this request
-                // was made makes this one unnecessary.
+                // Same coalescing as in RefrescarAsync: a refresh that asked Docker after this
+                // request was made makes this one unnecessary.
                 if (Interlocked.Read(ref _inventarioTicks) > pedido) return;   // otra lectura ya es más reciente
+                long leyendo = DateTime.UtcNow.Ticks;
             // El recuento de la caché y de las capas va primero:
             // es, con diferencia, la parte lenta del inventario.
             using var plazo = ConPlazo(token, PlazoInventario);
@@ -520,7 +523,7 @@ namespace Vigia.Agent.Sampling
             Volatile.Write(ref _imagenes, listaImagenes);
             Volatile.Write(ref _volumenes, listaVolumenes);
             Volatile.Write(ref _redes, listaRedes);
-            Interlocked.Exchange(ref _inventarioTicks, DateTime.UtcNow.Ticks);
+            Interlocked.Exchange(ref _inventarioTicks, leyendo);
             }
             catch (Exception ex) when (ex is TimeoutException or IOException or HttpRequestException
                                           or UnauthorizedAccessException or OperationCanceledException
