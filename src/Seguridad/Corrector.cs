@@ -103,10 +103,15 @@ public sealed class Corrector
         // El valor anterior de un cambio sensible no se anota en el diario.
         if (!cambio.Sensible)
         {
-            // The journal stores the previous value as text. A DWord becomes its decimal string,
-            // which undo parses back.
+            // The journal stores the previous value as text. A DWord or QWord becomes its decimal
+            // string, a multi-string its JSON list and a binary value its hex, which undo parses back.
             Anotar(new CorreccionAplicada(hallazgo.Id, c.Titulo, DateTimeOffset.Now, c.Tipo, c.Descripcion,
-                anterior?.ToString(), $"HKLM\\{cambio.Ruta}", cambio.Valor, tipoAnterior));
+                anterior switch
+                {
+                    string[] lineas => JsonSerializer.Serialize(lineas),
+                    byte[] bytes => Convert.ToHexString(bytes),
+                    _ => anterior?.ToString(),
+                }, $"HKLM\\{cambio.Ruta}", cambio.Valor, tipoAnterior));
         }
 
         var aviso = c.RequiereReinicio
@@ -343,13 +348,16 @@ public sealed class Corrector
                     if (aplicada.Anterior is null) clave.DeleteValue(aplicada.Valor, false);
                     else
                     {
-                        // Only DWord, ExpandString and String are restored with their own kind.
-                        // Any other saved kind falls through to the inference below.
+                        // DWord, QWord, ExpandString, String, MultiString and Binary are restored
+                        // with their own kind. Any other saved kind falls through to the inference below.
                         var tipo = aplicada.AnteriorTipo switch
                         {
                             "DWord" => RegistryValueKind.DWord,
+                            "QWord" => RegistryValueKind.QWord,
                             "ExpandString" => RegistryValueKind.ExpandString,
                             "String" => RegistryValueKind.String,
+                            "MultiString" => RegistryValueKind.MultiString,
+                            "Binary" => RegistryValueKind.Binary,
                             // Sin tipo guardado: derivarlo del valor. Un número solo puede
                             // ser DWord; decirle «String» a un valor numérico fallaría.
                             _ => int.TryParse(aplicada.Anterior, out _) ? RegistryValueKind.DWord : RegistryValueKind.String,
@@ -362,7 +370,13 @@ public sealed class Corrector
                                 return new ResultadoCorreccion(false, "El valor anterior no se puede interpretar como número.");
                             clave.SetValue(aplicada.Valor, n, RegistryValueKind.DWord);
                         }
-                        else clave.SetValue(aplicada.Valor, aplicada.Anterior, tipo);
+                        else clave.SetValue(aplicada.Valor, tipo switch
+                        {
+                            RegistryValueKind.QWord => long.Parse(aplicada.Anterior),
+                            RegistryValueKind.MultiString => JsonSerializer.Deserialize<string[]>(aplicada.Anterior)!,
+                            RegistryValueKind.Binary => Convert.FromHexString(aplicada.Anterior),
+                            _ => (object)aplicada.Anterior,
+                        }, tipo);
                     }
                     break;
                 }

@@ -12,6 +12,8 @@ public class SeguridadTests
 {
     private const string Lsa = @"SYSTEM\CurrentControlSet\Control\Lsa";
     private const string Smb = @"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters";
+    private const string Dns = @"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient";
+    private const string Rdp = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
 
     private static void Poner(string clave, string valor, object dato, RegistryValueKind tipo)
     {
@@ -70,10 +72,13 @@ public class SeguridadTests
     {
         Poner(Smb, "RequireSecuritySignature", 0, RegistryValueKind.DWord);
         Poner(Lsa, "RunAsPPL", @"%HOME%\ppl", RegistryValueKind.ExpandString);
+        Poner(Dns, "EnableMulticast", new[] { "uno", "dos" }, RegistryValueKind.MultiString);
+        Poner(Rdp, "fDenyTSConnections", 0, RegistryValueKind.DWord);
+        Poner(Rdp + @"\WinStations\RDP-Tcp", "UserAuthentication", new byte[] { 0, 1, 2 }, RegistryValueKind.Binary);
         var hallazgos = (await Auditar()).Hallazgos;
 
         var corrector = new Corrector();
-        foreach (var id in new[] { "win:smbfirma", "win:lsapp" })
+        foreach (var id in new[] { "win:smbfirma", "win:lsapp", "win:llmnr", "win:rdp-nla" })
             Assert.True((await corrector.AplicarAsync(hallazgos.Single(h => h.Id == id))).Ok);
         Assert.Equal((1, 1), (Leer(Smb, "RequireSecuritySignature").Dato, Leer(Lsa, "RunAsPPL").Dato));
         Assert.True(File.Exists(Path.Combine(SettingsStore.DataDirectory, "correcciones.json")));
@@ -82,6 +87,8 @@ public class SeguridadTests
             Assert.True((await corrector.DeshacerAsync(hecha)).Ok);
         Assert.Equal((0, RegistryValueKind.DWord), Leer(Smb, "RequireSecuritySignature"));
         Assert.Equal((@"%HOME%\ppl", RegistryValueKind.ExpandString), Leer(Lsa, "RunAsPPL"));
+        Assert.Equal(("uno|dos", RegistryValueKind.MultiString), Leer(Dns, "EnableMulticast") is (string[] l, var t) ? (string.Join("|", l), t) : default);
+        Assert.Equal(("000102", RegistryValueKind.Binary), Leer(Rdp + @"\WinStations\RDP-Tcp", "UserAuthentication") is (byte[] b, var u) ? (Convert.ToHexString(b), u) : default);
         Assert.Empty(corrector.Historial());
     }
 
