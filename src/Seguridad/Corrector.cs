@@ -23,8 +23,11 @@ public sealed class Corrector
 
     private static string RutaDiario => Path.Combine(SettingsStore.DataDirectory, "correcciones.json");
 
-    /// <summary>Tope del respaldo de permisos: guardar cientos de miles de DACL lleva su tiempo, pero no puede ser infinito.</summary>
+    /// <summary>Tope del respaldo de permisos y de su cambio: guardar o cambiar cientos de miles de DACL lleva su tiempo, pero no puede ser infinito.</summary>
     private static readonly TimeSpan TopeRespaldo = TimeSpan.FromMinutes(4);
+
+    /// <summary>Se añade al mensaje de un cambio hecho cuyo diario no se pudo escribir.</summary>
+    private const string SinDiario = " No se pudo apuntar en el diario de cambios, así que esto no se puede deshacer.";
 
     public async Task<ResultadoCorreccion> AplicarAsync(Hallazgo hallazgo, CancellationToken token = default)
     {
@@ -101,11 +104,12 @@ public sealed class Corrector
         }
 
         // El valor anterior de un cambio sensible no se anota en el diario.
+        var anotado = true;
         if (!cambio.Sensible)
         {
             // The journal stores the previous value as text. A DWord or QWord becomes its decimal
             // string, a multi-string its JSON list and a binary value its hex, which undo parses back.
-            Anotar(new CorreccionAplicada(hallazgo.Id, c.Titulo, DateTimeOffset.Now, c.Tipo, c.Descripcion,
+            anotado = Anotar(new CorreccionAplicada(hallazgo.Id, c.Titulo, DateTimeOffset.Now, c.Tipo, c.Descripcion,
                 anterior switch
                 {
                     string[] lineas => JsonSerializer.Serialize(lineas),
@@ -119,6 +123,7 @@ public sealed class Corrector
             : "";
         if (cambio.Sensible)
             aviso += " No queda copia del valor anterior, así que esto no se puede deshacer.";
+        if (!anotado) aviso += SinDiario;
 
         return new ResultadoCorreccion(true, $"{c.Titulo}: hecho.{aviso}", PideReinicio: c.RequiereReinicio);
     }
@@ -235,19 +240,21 @@ public sealed class Corrector
             }
 
             // /T applies the change to everything under the path, and /C keeps going past files
-            // that fail. This recursion is why the forbidden-path check runs first.
+            // that fail. This recursion is why the forbidden-path check runs first. It gets the
+            // same tope as the copy, since it walks the same tree.
             var (ok, salida) = await EjecutarAsync("icacls",
-                [ruta, "/remove:g", cambio.Principal, "/T", "/C"], token);
-            // A path goes into the journal only when both its copy and the icacls change
-            // succeeded. That way every "### path" section in the journal can be undone.
-            if (ok) { hechas++; tocadas.Add(ruta); copias.Add($"### {ruta}\n{antes}"); }
+                [ruta, "/remove:g", cambio.Principal, "/T", "/C"], token, tope: TopeRespaldo);
+            // A path goes into the journal once its copy is made and icacls ran on it, even when
+            // icacls failed or was killed: it may have changed part of the tree, and the copy is
+            // what undoes that. Restoring a path that did not change leaves it as it is.
+            tocadas.Add(ruta); copias.Add($"### {ruta}\n{antes}");
+            if (ok) hechas++;
             else fallos.Add($"{Path.GetFileName(ruta)}: {salida.Split('\n')[0].Trim()}");
         }
 
-        // Nothing is journaled when no path changed, so undo never gets an entry with an empty
-        // copy.
-        if (hechas > 0)
-            Anotar(new CorreccionAplicada(hallazgo.Id, c.Titulo, DateTimeOffset.Now, c.Tipo, c.Descripcion,
+        // Nothing is journaled when no path was touched, so undo never gets an entry with an
+        // empty copy.
+        var anotado = copias.Count > 0 && Anotar(new CorreccionAplicada(hallazgo.Id, c.Titulo, DateTimeOffset.Now, c.Tipo, c.Descripcion,
                 string.Join("\n", copias), string.Join('|', tocadas), cambio.Principal, null));
 
         if (hechas == 0)
@@ -259,7 +266,7 @@ public sealed class Corrector
             ? $"Permiso de escritura retirado de {hechas} ruta(s). Se puede deshacer desde «Cambios hechos»."
             : $"Retirado de {hechas} de {existentes.Count}. No se pudo en: {string.Join(" · ", fallos)}";
 
-        return new ResultadoCorreccion(true, resumen);
+        return new ResultadoCorreccion(true, resumen + (anotado ? "" : SinDiario));
     }
 
     private ResultadoCorreccion AplicarPath(Hallazgo hallazgo, Correccion c)
@@ -299,11 +306,12 @@ public sealed class Corrector
 
         // The journal stores the full previous PATH, so undoing replaces the whole value rather
         // than putting back single entries.
-        Anotar(new CorreccionAplicada(hallazgo.Id, c.Titulo, DateTimeOffset.Now, c.Tipo, c.Descripcion,
+        var anotado = Anotar(new CorreccionAplicada(hallazgo.Id, c.Titulo, DateTimeOffset.Now, c.Tipo, c.Descripcion,
             actual, @"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\Environment", "Path", null));
 
         return new ResultadoCorreccion(true,
-            $"{quitadas} entrada(s) fuera del PATH del equipo. Las consolas ya abiertas conservan el PATH viejo hasta que se cierren.");
+            $"{quitadas} entrada(s) fuera del PATH del equipo. Las consolas ya abiertas conservan el PATH viejo hasta que se cierren." +
+            (anotado ? "" : SinDiario));
     }
 
     private static ResultadoCorreccion Abrir(Correccion c)
@@ -427,8 +435,12 @@ public sealed class Corrector
                         try { File.Delete(temporal); } catch { }
                         if (ok) restauradas++;
                     }
-                    if (restauradas == 0)
-                        return new ResultadoCorreccion(false, "icacls no pudo restaurar ninguno de los permisos.");
+                    // Con una sola ruta sin restaurar la entrada se queda en el diario con todas sus
+                    // copias, para volver a intentarlo: restaurar otra vez las que ya volvieron las deja igual.
+                    if (restauradas < secciones.Count)
+                        return new ResultadoCorreccion(false, restauradas == 0
+                            ? "icacls no pudo restaurar ninguno de los permisos."
+                            : $"icacls restauró {restauradas} de {secciones.Count} rutas. El cambio sigue en «Cambios hechos» para volver a intentarlo.");
                     break;
                 }
                 default:
@@ -436,7 +448,7 @@ public sealed class Corrector
             }
 
             // The entry leaves the journal only after a restore counted as done. For permissions
-            // this means at least one path was restored, not necessarily all of them.
+            // this means every path was restored.
             Olvidar(aplicada);
             return new ResultadoCorreccion(true, $"Deshecho: {aplicada.Titulo}.");
         }
@@ -446,7 +458,7 @@ public sealed class Corrector
         }
     }
 
-    private void Anotar(CorreccionAplicada entrada)
+    private bool Anotar(CorreccionAplicada entrada)
     {
         try
         {
@@ -459,10 +471,12 @@ public sealed class Corrector
 
             Directory.CreateDirectory(SettingsStore.DataDirectory);
             File.WriteAllText(RutaDiario, JsonSerializer.Serialize(lista, Json));
+            return true;
         }
         catch
         {
-            // El diario es accesorio: si no se puede escribir, la corrección ya está hecha.
+            // Si no se puede escribir, la corrección ya está hecha pero no se podrá deshacer: quien llama lo avisa.
+            return false;
         }
     }
 
