@@ -123,7 +123,7 @@ public sealed class AuditorWindows
                 Remedio: "Pon la ruta entre comillas. Si el servicio es de un programa instalado, avisa además a su fabricante: el instalador lo está haciendo mal.",
                 Evidencia: $"ImagePath = {ruta}  ·  se puede escribir en {carpeta}",
                 Referencia: "CWE-428",
-                Riesgo: $"Guardas un ejecutable tuyo como «{Path.Combine(carpeta, partesDe(binario))}». En el siguiente arranque Windows lo " +
+                Riesgo: $"Guardas un ejecutable tuyo como «{Path.Combine(carpeta, partesDe(binario[carpeta.Length..]))}». En el siguiente arranque Windows lo " +
                         "ejecuta a él en vez de al servicio real, con la cuenta del servicio —normalmente SYSTEM, que es más que administrador—. " +
                         "No hace falta explotar nada: es cómo Windows resuelve las rutas con espacios.",
                 Correccion: new Correccion(TipoCorreccion.Registro,
@@ -140,7 +140,7 @@ public sealed class AuditorWindows
         return revisados;
     }
 
-    /// <summary>Nombre del ejecutable que Windows probaría con el primer trozo de la ruta.</summary>
+    /// <summary>Nombre del ejecutable que Windows probaría con el primer trozo de la ruta (lo que sigue a la carpeta plantable).</summary>
     private static string partesDe(string binario)
     {
         var trozos = binario.Split(' ')[0].Split('\\');
@@ -773,6 +773,8 @@ public sealed class AuditorWindows
     /// ¿Puedo escribir ahí? Una entrada cuenta si cualquiera de mis SIDs eficaces aparece en ella con algún
     /// derecho de escritura, no solo si el SID es un grupo conocido.
     /// - Incluyo entradas heredadas: de ahí suelen venir los permisos de escritura.
+    /// - Las entradas solo para lo de dentro (InheritOnly) no cuentan para la ruta misma.
+    /// - En una carpeta, AppendData es crear subcarpetas: eso no deja plantar un fichero en ella.
     /// - Una entrada denegatoria para uno de mis SIDs gana aunque haya otra que conceda.
     /// No miro al propietario.
     /// </summary>
@@ -783,12 +785,14 @@ public sealed class AuditorWindows
             AuthorizationRuleCollection reglas = esCarpeta
                 ? new DirectoryInfo(ruta).GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier))
                 : new FileInfo(ruta).GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier));
+            var derechos = esCarpeta ? DerechosDeEscritura & ~FileSystemRights.AppendData : DerechosDeEscritura;
 
             var concedido = false;
             foreach (FileSystemAccessRule regla in reglas)
             {
                 if (regla.IdentityReference is not SecurityIdentifier who || !_misSids.Contains(who)) continue;
-                if ((regla.FileSystemRights & DerechosDeEscritura) == 0) continue;
+                if ((regla.PropagationFlags & PropagationFlags.InheritOnly) != 0) continue;
+                if ((regla.FileSystemRights & derechos) == 0) continue;
 
                 if (regla.AccessControlType == AccessControlType.Deny) return false;
                 concedido = true;
@@ -1275,7 +1279,9 @@ public sealed class AuditorWindows
             "SELECT InstalledOn FROM Win32_QuickFixEngineering");
         foreach (System.Management.ManagementObject o in q.Get().Cast<System.Management.ManagementObject>())
         {
-            if (!DateTime.TryParse(o["InstalledOn"]?.ToString() ?? "", out var fecha)) continue;
+            // WMI da InstalledOn como mes/día/año sea cual sea el idioma del equipo
+            if (!DateTime.TryParse(o["InstalledOn"]?.ToString() ?? "", System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.None, out var fecha)) continue;
             if (ultimo is null || fecha > ultimo) ultimo = fecha;
         }
 
