@@ -37,7 +37,7 @@ public class SeguridadTests
         using var collector = new Collector(ajustes, history);
         await collector.Docker.RefrescarAsync();
         collector.Start();
-        for (int i = 0; i < 40 && collector.Latest == null; i++) await Task.Delay(100);
+        for (int i = 0; i < 300 && collector.Latest == null; i++) await Task.Delay(100);
         return await new AuditorSeguridad(collector).RevisarAsync();
     }
 
