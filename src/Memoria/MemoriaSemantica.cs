@@ -424,8 +424,8 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
         try
         {
             // This semaphore is separate from _candado, so indexing never blocks ApagarAsync or
-            // PrepararAsync. If the token is cancelled while waiting, the method returns 0 and
-            // writes nothing.
+            // PrepararAsync for a whole run; it takes _candado only to write its state. If the
+            // token is cancelled while waiting, the method returns 0 and writes nothing.
             await _candadoIndexado.WaitAsync(token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
@@ -452,8 +452,20 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
             {
                 var trozo = pendientes.GetRange(i, Math.Min(Lote, pendientes.Count - i));
                 // The status is written with disponible true, so searches keep working while
-                // indexing runs.
-                Anotar($"Indexando {i + trozo.Count} de {pendientes.Count} recuerdos…", true);
+                // indexing runs. It is written under the shared lock and only while this collection
+                // is still the memory's, so a shutdown or an emptying meanwhile is not undone.
+                await _candado.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    if (_coleccion == coleccion)
+                    {
+                        Anotar($"Indexando {i + trozo.Count} de {pendientes.Count} recuerdos…", true);
+                    }
+                }
+                finally
+                {
+                    _candado.Release();
+                }
                 var respuesta = await ollama.VectorizarAsync(trozo.Select(p => p.Value.Texto).ToList(), modelo, token)
                     .ConfigureAwait(false);
                 // Qdrant pairs each vector with its note by position, so a batch whose vector
@@ -480,11 +492,23 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
             // When Qdrant gives no count, the old figure plus hechos is only an estimate. Ids that
             // already existed are upserted, not added, so they get counted twice in that estimate.
             var cuantos = total ?? Volatile.Read(ref _recuerdos) + hechos;
-            Volatile.Write(ref _recuerdos, cuantos);
-            Anotar(fallo is null
-                    ? TextoListo(cuantos)
-                    : $"El indexado se quedó a medias tras {hechos} de {pendientes.Count}: {fallo}",
-                true);
+            // Under the shared lock and only while this collection is still the memory's, as above.
+            await _candado.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                if (_coleccion == coleccion)
+                {
+                    Volatile.Write(ref _recuerdos, cuantos);
+                    Anotar(fallo is null
+                            ? TextoListo(cuantos)
+                            : $"El indexado se quedó a medias tras {hechos} de {pendientes.Count}: {fallo}",
+                        true);
+                }
+            }
+            finally
+            {
+                _candado.Release();
+            }
             return hechos;
         }
         finally

@@ -115,9 +115,12 @@ public class ChatTests
         Assert.Contains(contenedor.Puertos, p => p.PuertoContenedor == 6333 && p.PuertoEquipo == servidores.Ajustes.MemoriaPuerto);
         Assert.Equal(Escritorio.Texto, (await memoria.BuscarAsync("¿Quién dejó abierto el escritorio remoto?", 1, default)).Single().Texto);
 
-        // Ajustes: apagarla para el contenedor y guarda el volumen; encenderla vuelve con lo que había.
+        // Ajustes: apagarla para el contenedor y guarda el volumen, también a media indexación; encenderla vuelve con lo que había.
+        var indexado = memoria.IndexarAsync(Apuntes);
         servidores.Ajustes.MemoriaActiva = false;
         Assert.Contains("parado", await memoria.AplicarAjustesAsync());
+        await indexado;
+        Assert.False(memoria.Disponible);
         Assert.Empty(await memoria.BuscarAsync("escritorio remoto", 4, default));
         servidores.Ajustes.MemoriaActiva = true;
         Assert.Equal("Memoria lista, con 3 recuerdos.", await memoria.AplicarAjustesAsync());
