@@ -404,18 +404,21 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
         {
             return 0;
         }
-        // Preparation runs only when the memory is not already available. If it still fails,
-        // nothing is indexed and 0 is returned.
-        if (!_disponible && (!await PrepararAsync(token).ConfigureAwait(false)))
+        // PrepararAsync returns at once while the memory is ready for the model and port in
+        // Ajustes, and prepares it again when they changed. If it fails, nothing is indexed and 0
+        // is returned.
+        if (!await PrepararAsync(token).ConfigureAwait(false))
         {
             return 0;
         }
-        // The clients and the collection are taken once, as a snapshot. Ollama() or Qdrant() may
-        // swap the fields on another thread, but this call keeps using the same pair throughout.
+        // The clients, the model and the collection are taken once, as a snapshot. Ollama() or
+        // Qdrant() may swap the fields on another thread, but this call keeps using the same pair
+        // throughout. A collection made for another model than the snapshot's gets nothing.
         var ollama = Volatile.Read(ref _ollama);
         var qdrant = Volatile.Read(ref _qdrant);
+        var modelo = Modelo;
         var coleccion = _coleccion;
-        if (ollama is null || qdrant is null || coleccion.Length == 0)
+        if (ollama is null || qdrant is null || coleccion != NombreColeccion(modelo))
         {
             return 0;
         }
@@ -443,7 +446,6 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
                 unicos[Identidad(apunte)] = apunte;
             }
             var pendientes = unicos.ToList();
-            var modelo = Modelo;
             var hechos = 0;
             string? fallo = null;
             // Steps of Lote through the de-duplicated list. For example, 70 notes go out as
@@ -547,14 +549,17 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
         }
         var ollama = Volatile.Read(ref _ollama);
         var qdrant = Volatile.Read(ref _qdrant);
+        var modelo = Modelo;
         var coleccion = _coleccion;
-        if (ollama is null || qdrant is null || coleccion.Length == 0)
+        // A collection made for another model (the setting changed and is not applied yet) is not
+        // searched: the query's vector would not match its vectors.
+        if (ollama is null || qdrant is null || coleccion != NombreColeccion(modelo))
         {
             return Array.Empty<Recuerdo>();
         }
         try
         {
-            var respuesta = await ollama.VectorizarAsync(new[] { consulta }, Modelo, token).ConfigureAwait(false);
+            var respuesta = await ollama.VectorizarAsync(new[] { consulta }, modelo, token).ConfigureAwait(false);
             if (respuesta.Vectores is not { Count: > 0 } vectores)
             {
                 return Array.Empty<Recuerdo>();

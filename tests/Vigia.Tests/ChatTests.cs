@@ -132,6 +132,13 @@ public class ChatTests
         Assert.Contains("los ajustes esperan el", await memoria.AplicarAjustesAsync());
         servidores.Ajustes.MemoriaPuerto--;
         Assert.Equal("Memoria lista, con 3 recuerdos.", await memoria.AplicarAjustesAsync());
+        // Con otro modelo ya en los Ajustes no se busca ni se indexa en la colección del anterior.
+        using (var http = new System.Net.Http.HttpClient())
+            (await http.PostAsync(servidores.Ajustes.ChatOllamaUrl + "/api/pull", new System.Net.Http.StringContent("""{"name":"all-minilm","stream":false}"""))).EnsureSuccessStatusCode();
+        servidores.Ajustes.MemoriaModeloEmbeddings = "all-minilm";
+        Assert.Empty(await memoria.BuscarAsync("¿Quién dejó abierto el escritorio remoto?", 4, default));
+        Assert.Equal(1, await memoria.IndexarAsync([Escritorio]));
+        Assert.Equal(1, memoria.Recuerdos);
 
         // El índice vivía en ese volumen. El Qdrant del stand-in no muere con él, así que se mira la memoria y Docker.
         Assert.StartsWith("Memoria vaciada", await memoria.BorrarTodoAsync());
