@@ -446,6 +446,23 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
                 unicos[Identidad(apunte)] = apunte;
             }
             var pendientes = unicos.ToList();
+            // The run's status is written under the shared lock and only while this collection is
+            // still the memory's, so a shutdown or an emptying meanwhile is not undone.
+            async Task AnotarSiSigueAsync(Action anotar)
+            {
+                await _candado.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    if (_coleccion == coleccion)
+                    {
+                        anotar();
+                    }
+                }
+                finally
+                {
+                    _candado.Release();
+                }
+            }
             var hechos = 0;
             string? fallo = null;
             // Steps of Lote through the de-duplicated list. For example, 70 notes go out as
@@ -454,20 +471,9 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
             {
                 var trozo = pendientes.GetRange(i, Math.Min(Lote, pendientes.Count - i));
                 // The status is written with disponible true, so searches keep working while
-                // indexing runs. It is written under the shared lock and only while this collection
-                // is still the memory's, so a shutdown or an emptying meanwhile is not undone.
-                await _candado.WaitAsync().ConfigureAwait(false);
-                try
-                {
-                    if (_coleccion == coleccion)
-                    {
-                        Anotar($"Indexando {i + trozo.Count} de {pendientes.Count} recuerdos…", true);
-                    }
-                }
-                finally
-                {
-                    _candado.Release();
-                }
+                // indexing runs.
+                await AnotarSiSigueAsync(() => Anotar($"Indexando {i + trozo.Count} de {pendientes.Count} recuerdos…", true))
+                    .ConfigureAwait(false);
                 var respuesta = await ollama.VectorizarAsync(trozo.Select(p => p.Value.Texto).ToList(), modelo, token)
                     .ConfigureAwait(false);
                 // Qdrant pairs each vector with its note by position, so a batch whose vector
@@ -494,23 +500,14 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
             // When Qdrant gives no count, the old figure plus hechos is only an estimate. Ids that
             // already existed are upserted, not added, so they get counted twice in that estimate.
             var cuantos = total ?? Volatile.Read(ref _recuerdos) + hechos;
-            // Under the shared lock and only while this collection is still the memory's, as above.
-            await _candado.WaitAsync().ConfigureAwait(false);
-            try
+            await AnotarSiSigueAsync(() =>
             {
-                if (_coleccion == coleccion)
-                {
-                    Volatile.Write(ref _recuerdos, cuantos);
-                    Anotar(fallo is null
-                            ? TextoListo(cuantos)
-                            : $"El indexado se quedó a medias tras {hechos} de {pendientes.Count}: {fallo}",
-                        true);
-                }
-            }
-            finally
-            {
-                _candado.Release();
-            }
+                Volatile.Write(ref _recuerdos, cuantos);
+                Anotar(fallo is null
+                        ? TextoListo(cuantos)
+                        : $"El indexado se quedó a medias tras {hechos} de {pendientes.Count}: {fallo}",
+                    true);
+            }).ConfigureAwait(false);
             return hechos;
         }
         finally
