@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Vigia.Agent.Sampling;
 using Vigia.Agent.Seguridad;
 using Vigia.Agent.Storage;
-using ProcessStart = System.Diagnostics.ProcessStartInfo;
 
 namespace Vigia.Agent.Actualizacion;
 
@@ -495,7 +494,7 @@ public sealed class ServicioActualizacion : IDisposable
         {
             // The path is wrapped in quotes because the data folder may contain spaces.
             // REINSTALLMODE=amus forces the files to be rewritten over the existing install.
-            var proceso = Process.Start(new ProcessStart("msiexec.exe")
+            var proceso = Process.Start(new ProcessStartInfo("msiexec.exe")
             {
                 Arguments = "/i \"" + msi + "\" /qb REINSTALLMODE=amus",
 
@@ -596,7 +595,7 @@ public sealed class ServicioActualizacion : IDisposable
             // Base64(UTF-16LE), no base64 del UTF-8: `-EncodedCommand` espera esta
             // codificación.
             var encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(guion));
-            Process.Start(new ProcessStart("powershell.exe")
+            Process.Start(new ProcessStartInfo("powershell.exe")
             {
                 Arguments = "-NoProfile -NonInteractive -WindowStyle Hidden -EncodedCommand " + encoded,
                 UseShellExecute = false,
