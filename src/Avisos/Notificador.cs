@@ -1,124 +1,250 @@
-// Mensajes de aviso para el técnico y resultado del envío por cada vía.
-
-using System;
-using System.Linq;
+using System.Threading.Channels;
+using Vigia.Agent.Sampling;
 
 namespace Vigia.Agent.Avisos;
 
-/// <summary>Resultado de intentar un aviso por una vía.</summary>
-public sealed record Resultado(
-    string Via,                       // por qué vía se intentó
-    bool Ok,                          // true: el aviso salió
-    string Detalle)                   // qué pasó, en texto
-{
-    /// <summary>
-    /// Ok is left out of the text; only the channel and the detail are shown.
-    /// </summary>
-    public override string ToString() => Via + ": " + Detalle;
-}
-
 /// <summary>
-/// Mensaje de aviso para el técnico: una alerta o, si hay varias,
-/// 1 mensaje agrupado con todas las alertas en vez de uno por cada.
-/// Aquí va el texto plano.
+/// Detección de cambios en los avisos de cada ciclo de muestreo y su envío por webhook o correo.
+///
+/// • Detectar cambios de estado es comparar el conjunto de avisos de dos ciclos seguidos.
+/// • Durante <see cref="Gracia"/> tras el arranque no se anuncia nada.
+/// • Un mismo aviso no se anuncia de nuevo antes de <see cref="Reposo"/>. La hora de su último
+///   anuncio se guarda en `_ultimoAviso` (véase <see cref="Revisar"/>).
+/// • El envío sale por un canal acotado que atiende un único obrero.
 /// </summary>
-public sealed record Mensaje(
-    string Equipo,                    // qué equipo (el nombre del PC)
-    bool Nace,                        // true: alerta que nace; false: alerta resuelta
-    string Severidad,                 // Crítica | Media | ... (la más grave del mensaje)
-    string Titulo,                    // frase corta para el asunto
-    string Cuerpo,                    // cuerpo en texto plano
-    DateTimeOffset Marca,             // cuándo sucedió
-    System.Collections.Generic.IReadOnlyList<Sampling.AlertSample> Alertas)  // las alertas del mensaje
+public sealed class Notificador : IDisposable
 {
-    /// <summary>Líneas de alerta como máximo en el cuerpo.</summary>
-    private const int MaxLineas = 8;
+    /// <summary>Pendientes acotados: si el canal está lleno, el mensaje se descarta.</summary>
+    private const int Cola = 16;
 
-    /// <summary>Sacamos la severidad de texto a número (0 crítica, 1 media, 2 el resto).</summary>
-    public static int Rango(string severidad) => severidad switch
+    /// <summary>
+    /// Margen tras el arranque en el que no se anuncia nada.
+    /// </summary>
+    private static readonly TimeSpan Gracia = TimeSpan.FromMinutes(2);
+
+    /// <summary>
+    /// Como mucho se anuncia un mismo aviso una vez en este margen. Se cuenta por tiempo, desde
+    /// la hora de su último anuncio en `_ultimoAviso`.
+    /// </summary>
+    private static readonly TimeSpan Reposo = TimeSpan.FromMinutes(15);
+
+    private readonly Settings _ajustes;
+    private readonly MachineInfo _maquina;
+    /// <summary>
+    /// TryWrite on a full bounded channel returns false instead of waiting, so Encolar counts the
+    /// message as discarded.
+    /// </summary>
+    private readonly Channel<Mensaje> _cola = System.Threading.Channels.Channel.CreateBounded<Mensaje>(
+        new BoundedChannelOptions(Cola) { FullMode = BoundedChannelFullMode.Wait });
+
+    private readonly CancellationTokenSource _cancel = new();
+    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    /// <summary>Hora de arranque: hasta pasada la gracia no se anuncia lo que ya estaba vivo.</summary>
+    private readonly DateTimeOffset _arranque = DateTimeOffset.Now;
+
+    /// <summary>id → la muestra del aviso con la que sigue vivo (su texto sirve al cesar).</summary>
+    private readonly Dictionary<string, AlertSample> _vivas = new();
+
+    /// <summary>
+    /// Los avisos anunciados: solo esos merecen un aviso de cese.
+    /// </summary>
+    private readonly HashSet<string> _anunciadas = new();
+
+    /// <summary>
+    /// Última vez que se anunció un aviso con este id. <see cref="Limpiar"/> poda, con más de
+    /// 64 entradas, las que llevan más de <see cref="Reposo"/> sin anunciarse y no están vivas.
+    /// </summary>
+    private readonly Dictionary<string, DateTimeOffset> _ultimoAviso = new();
+
+    /// <summary>
+    /// 0 means no worker is running and 1 means one has been started; Interlocked keeps it to a
+    /// single worker.
+    /// </summary>
+    private int _obreroArrancado;
+
+    /// <summary>Resultado del último envío y cuándo.</summary>
+    public string? UltimoResultado { get; private set; }
+
+    public DateTimeOffset? UltimoEnvio { get; private set; }
+    public int Descartados { get; private set; }
+
+    public Notificador(Settings ajustes, MachineInfo maquina)
     {
-        "Crítica" => 0,
-        "Media" => 1,
-        _ => 2
-    };
+        _ajustes = ajustes;
+        _maquina = maquina;
+    }
 
-    /// <summary>Alerta o paquete de alertas que, o bien nacen, o bien se resuelven.</summary>
-    public static Mensaje DeAlertas(Sampling.MachineInfo maquina,
-                                    System.Collections.Generic.IReadOnlyList<Sampling.AlertSample> alertas,
-                                    bool nace, DateTimeOffset marca)
+    /// <summary>¿Hay por dónde mandar algo?</summary>
+    public bool HayDestino =>
+        (_ajustes.AvisoWebhookActivo && !string.IsNullOrWhiteSpace(_ajustes.AvisoWebhookUrl))
+        || (_ajustes.AvisoCorreoActivo && !string.IsNullOrWhiteSpace(_ajustes.AvisoSmtpServidor));
+
+    /// <summary>
+    /// Se llama al terminar un ciclo de muestreo. Detecta cambios y encola los que pasan el filtro.
+    /// Un fallo de la detección se ignora.
+    /// </summary>
+    public void AlMuestrear(Snapshot s)
     {
-        // Ordenadas por severidad (la más grave arriba) y, a igual severidad, por antigüedad.
-        System.Collections.Generic.List<Sampling.AlertSample> ordenadas =
-            alertas.OrderBy(a => Rango(a.Severidad)).ThenBy(a => a.Desde).ToList();
-
-        // La severidad del mensaje es la de la primera, la más grave.
-        string severidad = ordenadas.Count > 0 ? ordenadas[0].Severidad : "Media";
-
-        // An empty list takes the grouped branch and yields "0 alertas …" with severity "Media".
-        string titulo = ordenadas.Count == 1
-            ? (nace ? "Vigía · " + maquina.Nombre + " · " + ordenadas[0].Titulo : "Vigía · " + maquina.Nombre + " · resuelta: " + ordenadas[0].Titulo)
-            : (nace ? $"Vigía · {maquina.Nombre} · {ordenadas.Count} alertas nuevas" : $"Vigía · {maquina.Nombre} · {ordenadas.Count} alertas resueltas");
-
-        // Qué se ve en el equipo, y cuándo. 8 líneas; por más de eso "…y N más".
-        var cuerpo = new System.Text.StringBuilder();
-        cuerpo.Append(nace ? "Alertas nuevas en " : "Alertas resueltas en ")
-            .Append(maquina.Nombre).Append(" (").Append(maquina.Usuario).Append("), ").Append(marca.ToString("dd/MM/yyyy HH:mm")).Append('.').Append('\n').Append('\n');
-        foreach (Sampling.AlertSample a in ordenadas.Take(MaxLineas))
+        try
         {
-            cuerpo.Append("• [").Append(a.Severidad).Append("] ").Append(a.Titulo).Append(" — ")
-                .Append(a.Detalle).Append(' ').Append(nace ? "Empezó " + Hace(a.Desde, marca) + "." : "Duró " + Duracion(marca - a.Desde) + ".").Append('\n');
+            Revisar(s);
         }
-        // With 11 alerts the body lists the first 8 by severity and ends with "…y 3 más.".
-        if (ordenadas.Count > MaxLineas)
+        catch (Exception)
         {
-            cuerpo.Append("…y ").Append(ordenadas.Count - MaxLineas).Append(" más.").Append('\n');
+        }
+    }
+
+    private void Revisar(Snapshot s)
+    {
+        // Without an active route nothing is tracked, so alerts seen during that time count as new
+        // once a route is configured.
+        if (!_ajustes.AvisosActivos || !HayDestino) return;
+        var ahora = s.Marca;
+
+        // Recién arrancado no se anuncia lo que ya estaba vivo.
+        if (ahora - _arranque < Gracia) return;
+
+        // De los avisos del ciclo solo miramos los que alcanzan la gravedad configurada.
+        var min = Mensaje.Rango(_ajustes.AvisoGravedad);
+        // A lower rank means more severe, so this keeps alerts at or above the configured
+        // severity.
+        var visibles = s.Alertas.Where(a => Mensaje.Rango(a.Severidad) <= min).ToList();
+        // Built from every alert, not just the visible ones, so an alert that only drops below the
+        // threshold is not reported as ceased.
+        var presentes = s.Alertas.Select(a => a.Id).ToHashSet(StringComparer.Ordinal);
+
+        // Avisos nuevos (o con otro episodio): se anuncian si no salieron hace menos del reposo.
+        var entra = new List<AlertSample>();
+        foreach (var a in visibles)
+        {
+            // Same id with the same Desde is the same episode already seen; a new Desde counts as
+            // a new appearance.
+            if (_vivas.TryGetValue(a.Id, out var previa) && previa.Desde == a.Desde) { continue; }
+            _vivas[a.Id] = a;
+
+            // Within the rest period the alert is tracked as live but not announced, so its later
+            // end produces no cease notice.
+            if (_ultimoAviso.TryGetValue(a.Id, out var ultimo) && ahora - ultimo < Reposo) continue;
+
+            // The timestamp is written only when the alert is announced, so the 15 minutes count
+            // from the last actual announcement.
+            _ultimoAviso[a.Id] = ahora;
+            _anunciadas.Add(a.Id);
+            entra.Add(a);
         }
 
-        // The sorted list is stored, so Alertas keeps the body's order and Severidad matches
-        // Alertas[0].
-        return new Mensaje(maquina.Nombre, nace, severidad, titulo, cuerpo.ToString(), marca,
-                           (System.Collections.Generic.IReadOnlyList<Sampling.AlertSample>)ordenadas);
+        // Avisos que ya no están: cesaron. Se anuncian con la muestra vieja, y solo si en su día
+        // se anunció su aparición.
+        var cesa = new List<AlertSample>();
+        // ToList takes a copy of the keys because entries are removed from _vivas inside the loop.
+        foreach (var id in _vivas.Keys.Where(k => !presentes.Contains(k)).ToList())
+        {
+            var previa = _vivas[id];
+            _vivas.Remove(id);
+            // Remove returns true only for announced ids, which also clears them for the next
+            // episode.
+            if (_anunciadas.Remove(id)) cesa.Add(previa);
+        }
+
+        if (entra.Count > 0) Encolar(Mensaje.DeAlertas(_maquina, entra, true, ahora));
+
+        if (cesa.Count > 0 && _ajustes.AvisoAlCesar) Encolar(Mensaje.DeAlertas(_maquina, cesa, false, ahora));
+
+        Limpiar(ahora);
     }
 
-    /// <summary>Aviso de prueba ("Probar aviso").</summary>
-    public static Mensaje Prueba(Sampling.MachineInfo maquina)
+    private void Limpiar(DateTimeOffset ahora)
     {
-        DateTimeOffset marca = DateTimeOffset.Now;
-        string cuerpo = $"Aviso de prueba de Vigía.\n\n" +
-                        $"Equipo: {maquina.Nombre} ({maquina.Usuario})\n" +
-                        $"Sistema: {maquina.SistemaOperativo}\n" +
-                        $"Enviado: {marca:dd/MM/yyyy HH:mm:ss}\n\n" +
-                        $"Si lees esto, los avisos de alerta llegarán por esta misma vía.\n";
-        // The test message counts as a new "Media" alert with no alerts attached, so it takes the
-        // same path as a real new-alert message.
-        return new Mensaje(maquina.Nombre, true, "Media",
-                           "Vigía · " + maquina.Nombre + " · aviso de prueba",
-                           cuerpo, marca, System.Array.Empty<Sampling.AlertSample>());
+        // Solo se poda cuando el registro pasa del umbral; los ids vivos se conservan.
+        if (_ultimoAviso.Count < 64) return;
+
+        // Keeps live ids and recent entries; with 64 or more entries, only those idle for longer
+        // than Reposo are pruned.
+        foreach (var id in _ultimoAviso.Where(p => ahora - p.Value > Reposo && !_vivas.ContainsKey(p.Key)).Select(p => p.Key).ToList())
+            _ultimoAviso.Remove(id);
     }
 
-    /// <summary>Texto relativo: "hace unos segundos", "hace 45 min", "hace 2 h 5 min (a las 10:30)".</summary>
-    private static string Hace(DateTimeOffset desde, DateTimeOffset ahora)
+    private void Encolar(Mensaje mensaje)
     {
-        TimeSpan dif = ahora - desde;
-        // A start later than the reference time is clamped to zero, so the text never shows a
-        // negative span.
-        if (dif < TimeSpan.Zero) dif = TimeSpan.Zero;
-        if (dif.TotalSeconds < 90) return "hace unos segundos";
-        // Minutes are rounded, not truncated, so 90 s already reads "hace 2 min" and 59 min 40 s
-        // reads "hace 60 min".
-        if (dif.TotalMinutes < 60) return $"hace {dif.TotalMinutes:0} min";
-        return $"hace {Duracion(dif)} (a las {desde:HH:mm})";
+        // When the queue is full the message is dropped and counted in Descartados rather than
+        // blocking the sampling cycle.
+        if (!_cola.Writer.TryWrite(mensaje)) { Descartados++; return; }
+        // Un solo obrero: si ya corre, recogerá este y los que estén.
+        if (Interlocked.Exchange(ref _obreroArrancado, 1) == 0)
+            _ = Task.Run(() => BucleAsync(_cancel.Token));
     }
 
-    /// <summary>Texto corto para una duración: "menos de un minuto", "8 min", "2 h 5 min", "3 d 2 h".</summary>
-    private static string Duracion(TimeSpan t)
+    private async Task BucleAsync(CancellationToken token)
     {
-        if (t < TimeSpan.Zero) t = TimeSpan.Zero;
-        if (t.TotalMinutes < 1) return "menos de un minuto";
-        if (t.TotalMinutes < 60) return $"{t.TotalMinutes:0} min";
-        // Hours and days are truncated while minutes come from the remainder: 125 min gives "2 h 5
-        // min", 1 d 26 h 10 min gives "2 d 2 h".
-        if (t.TotalHours < 24) return $"{(int)t.TotalHours} h {t.Minutes} min";
-        return $"{(int)t.TotalDays} d {t.Hours} h";
+        try
+        {
+            while (await _cola.Reader.WaitToReadAsync(token))
+                while (_cola.Reader.TryRead(out var mensaje))
+                    await RepartirAsync(mensaje, token);
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception)
+        {
+            // After an unexpected failure the flag is reset so the next Encolar starts a new
+            // worker; queued messages stay in the channel.
+            Interlocked.Exchange(ref _obreroArrancado, 0);
+        }
+    }
+
+    private async Task<IReadOnlyList<Resultado>> RepartirAsync(Mensaje mensaje, CancellationToken token)
+    {
+        var resultados = new List<Resultado>();
+        if (_ajustes.AvisoWebhookActivo && !string.IsNullOrWhiteSpace(_ajustes.AvisoWebhookUrl))
+            resultados.Add(await CanalWebhook.EnviarAsync(_http, _ajustes.AvisoWebhookUrl.Trim(), _ajustes.AvisoWebhookFormato, mensaje, token));
+        // Unlike the webhook, mail is attempted whenever it is enabled, even if no server is
+        // configured.
+        if (_ajustes.AvisoCorreoActivo)
+            resultados.Add(await CanalCorreo.EnviarAsync(_ajustes, mensaje, token));
+        if (resultados.Count == 0) resultados.Add(new Resultado("Avisos", false, "no hay ninguna vía activada."));
+        Anotar(resultados);
+        return resultados;
+    }
+
+    /// <summary>Un mensaje sintético por las vías configuradas (el botón «Probar envío» de la página).</summary>
+    public async Task<IReadOnlyList<Resultado>> ProbarAsync(CancellationToken token = default)
+    {
+        var mensaje = Mensaje.Prueba(_maquina);
+        var resultados = new List<Resultado>();
+        try
+        {
+            // The test ignores the enable switches and uses every route that has a value filled
+            // in.
+            if (!string.IsNullOrWhiteSpace(_ajustes.AvisoWebhookUrl))
+                resultados.Add(await CanalWebhook.EnviarAsync(_http, _ajustes.AvisoWebhookUrl.Trim(), _ajustes.AvisoWebhookFormato, mensaje, token));
+            if (!string.IsNullOrWhiteSpace(_ajustes.AvisoSmtpServidor))
+                resultados.Add(await CanalCorreo.EnviarAsync(_ajustes, mensaje, token));
+        }
+        catch (Exception ex)
+        {
+            // One failure stops the remaining route, and the exception text becomes the single
+            // result.
+            resultados.Add(new Resultado("Avisos", false, ex.GetType().Name + ": " + ex.Message));
+        }
+        if (resultados.Count == 0)
+            resultados.Add(new Resultado("Avisos", false, "no hay nada que probar: escribe una URL de webhook o un servidor de correo."));
+
+        Anotar(resultados);
+        return resultados;
+    }
+
+    private void Anotar(IReadOnlyList<Resultado> resultados)
+    {
+        UltimoEnvio = DateTimeOffset.Now;
+        UltimoResultado = string.Join(" · ", resultados.Select(r => r.ToString()));
+    }
+
+    public void Dispose()
+    {
+        // Cancelling first wakes the worker out of WaitToReadAsync; completing the writer then
+        // rejects new messages.
+        _cancel.Cancel();
+        _cola.Writer.TryComplete();
+        _http.Dispose();
     }
 }
