@@ -77,7 +77,7 @@ public sealed record Mensaje(
         // The sorted list is stored, so Alertas keeps the body's order and Severidad matches
         // Alertas[0].
         return new Mensaje(maquina.Nombre, nace, severidad, titulo, cuerpo.ToString(), marca,
-                           (System.Collections.Generic.IReadOnlyList<Sampling.AlertSample>)ordenadas);
+                           ordenadas);
     }
 
     /// <summary>Aviso de prueba ("Probar aviso").</summary>
