@@ -145,8 +145,8 @@ public static class Armador
         // Componer receives the blocks in the order they were added, so under a tight budget the
         // later ones get dropped first: the machine block, then now, slowness, alerts and focus,
         // then consumption and memory. Reordering the Add calls above changes what survives.
-        var (datos, noCabe, usados2) = Componer(bloques, presupuesto);
-        return new ContextoChat(datos, cifras, usados2, presupuesto, noCabe, estado, usados);
+        var (datos, noCabe, tokens) = Componer(bloques, presupuesto);
+        return new ContextoChat(datos, cifras, tokens, presupuesto, noCabe, estado, usados);
     }
 
     /// <summary>
