@@ -399,7 +399,7 @@ public sealed class MemoriaSemantica : IMemoriaSemantica, IDisposable
     {
         // The input is enumerated only once, here. Invalid notes are dropped before anything else
         // happens.
-        List<Apunte> validos = Enumerable.ToList(apuntes.Where(a => a.Valido));
+        List<Apunte> validos = apuntes.Where(a => a.Valido).ToList();
         if (validos.Count == 0)
         {
             return 0;
