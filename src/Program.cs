@@ -325,7 +325,7 @@ internal static class Program
         {
             RegistrarFallo(ex, "servicio");
             Vigia.Agent.Host.RegistroSucesos.Error(
-                $"Vigía no pudo alojarse como servicio:\n\n{ex}", 1200);
+                $"Vigía no pudo alojarse como servicio:\n\n{ex}", RegistroSucesos.IdFallo);
             return 1;
         }
         finally
@@ -374,7 +374,7 @@ internal static class Program
             // Un puerto ocupado no tumba la medición: se sigue registrando y se dice.
             RegistrarFallo(ex, "servicio/panel");
             Vigia.Agent.Host.RegistroSucesos.Aviso(
-                "El panel local no pudo abrirse (" + ex.Message + "). Vigía sigue midiendo e historizando.", 1100);
+                "El panel local no pudo abrirse (" + ex.Message + "). Vigía sigue midiendo e historizando.", RegistroSucesos.IdAviso);
         }
 
         collector.Start();
@@ -392,7 +392,7 @@ internal static class Program
             try { File.WriteAllText(archivoPanel, web.PanelUrl); } catch { /* informativo */ }
             Vigia.Agent.Host.RegistroSucesos.Informacion(
                 $"Vigía está midiendo como servicio. El panel local escucha en 127.0.0.1:{web.Port}; " +
-                $"la dirección con su credencial está en {archivoPanel}.", 1000);
+                $"la dirección con su credencial está en {archivoPanel}.", RegistroSucesos.IdArranque);
         }
 
         try
