@@ -436,21 +436,21 @@ internal static class Program
 
         // Null from RestartManager.Quien means the query failed (code 2); an empty list means
         // nobody holds it (code 0).
-        var servicio = RestartManager.Quien(objetivo);
-        if (servicio == null)
+        var bloqueos = RestartManager.Quien(objetivo);
+        if (bloqueos == null)
         {
             Console.Error.WriteLine("Windows no dejo consultar quien bloquea ese archivo.");
             return 2;
         }
 
-        if (servicio.Count == 0)
+        if (bloqueos.Count == 0)
         {
             Console.WriteLine("Nadie tiene abierto " + objetivo);
             return 0;
         }
 
-        Console.WriteLine(servicio.Count + " programa(s) mantienen abierto " + objetivo + ":");
-        foreach (var b in servicio)
+        Console.WriteLine(bloqueos.Count + " programa(s) mantienen abierto " + objetivo + ":");
+        foreach (var b in bloqueos)
             Console.WriteLine($"  PID {b.Pid,-7} {b.Nombre,-32} {b.Tipo}");
 
         // Exit code 1 here means locks were found, not an error, so a script can test for a held
