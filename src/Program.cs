@@ -316,10 +316,10 @@ internal static class Program
     {
         // `ServicioWindows` se deja fuera del `using`: después de la ejecución se lee
         // si en realidad lo arrancó el Administrador o venía de una consola.
-        var arrancado = new ServicioWindows(MedirHastaQueParen);
+        var servicio = new ServicioWindows(MedirHastaQueParen);
         try
         {
-            ServicioWindows.Run(arrancado);
+            ServicioWindows.Run(servicio);
         }
         catch (Exception ex)
         {
@@ -330,10 +330,10 @@ internal static class Program
         }
         finally
         {
-            arrancado.Dispose();
+            servicio.Dispose();
         }
 
-        if (arrancado.Arrancado)
+        if (servicio.Arrancado)
             return 0;
 
         // Console output needs Consola.Enganchar first; every terminal command calls it before
