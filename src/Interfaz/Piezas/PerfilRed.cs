@@ -153,34 +153,34 @@ public sealed class PerfilRed : FrameworkElement
         banda.Freeze();
         var trazoBanda = new Pen(ColorBanda, 1.8);
         trazoBanda.Freeze();
-        int i2 = 0;
-        while (i2 < 24)
+        int inicio = 0;
+        while (inicio < 24)
         {
             // Hours without enough days break the band. fin then extends the run as far as
             // possible.
-            if (puntos[i2].Dias < MinimoDias) { i2++; continue; }
-            int fin = i2;
+            if (puntos[inicio].Dias < MinimoDias) { inicio++; continue; }
+            int fin = inicio;
             while (fin + 1 < 24 && puntos[fin + 1].Dias >= MinimoDias) fin++;
 
             // A polygon needs at least two hours. A single-hour run gets the vertical segment in
             // the else branch instead.
-            if (fin > i2)
+            if (fin > inicio)
             {
                 // Con vecino: relleno entre P50 y P90, y el P50 encima como trazo.
-                var cinta = new PathFigure { StartPoint = new Point(X(i2), Y(puntos[i2].P90)) };
-                for (int k = i2 + 1; k <= fin; k++)
+                var cinta = new PathFigure { StartPoint = new Point(X(inicio), Y(puntos[inicio].P90)) };
+                for (int k = inicio + 1; k <= fin; k++)
                     cinta.Segments.Add(new LineSegment(new Point(X(k), Y(puntos[k].P90)), true));
                 // Going back along P50 closes the ribbon between the two percentiles without
                 // crossing itself.
-                for (int k = fin; k >= i2; k--)
+                for (int k = fin; k >= inicio; k--)
                     cinta.Segments.Add(new LineSegment(new Point(X(k), Y(puntos[k].P50)), true));
                 cinta.IsClosed = true;
                 var geoBanda = new PathGeometry(new[] { cinta });
                 geoBanda.Freeze();
                 dc.DrawGeometry(banda, null, geoBanda);
 
-                var lineaP50 = new PathFigure { StartPoint = new Point(X(i2), Y(puntos[i2].P50)) };
-                for (int k = i2 + 1; k <= fin; k++)
+                var lineaP50 = new PathFigure { StartPoint = new Point(X(inicio), Y(puntos[inicio].P50)) };
+                for (int k = inicio + 1; k <= fin; k++)
                     lineaP50.Segments.Add(new LineSegment(new Point(X(k), Y(puntos[k].P50)), true));
                 var geoP50 = new PathGeometry(new[] { lineaP50 });
                 geoP50.Freeze();
@@ -189,11 +189,11 @@ public sealed class PerfilRed : FrameworkElement
             else
             {
                 // Racha de una sola hora: un tramo corto entre P50 y P90.
-                dc.DrawLine(trazoBanda, new Point(X(i2), Y(puntos[i2].P50)), new Point(X(i2), Y(puntos[i2].P90)));
+                dc.DrawLine(trazoBanda, new Point(X(inicio), Y(puntos[inicio].P50)), new Point(X(inicio), Y(puntos[inicio].P90)));
             }
             // Continue past the run just drawn. Hour fin+1, if it exists, is short of days and is
             // skipped on the next pass.
-            i2 = fin + 1;
+            inicio = fin + 1;
         }
 
         // La línea de hoy: segmentos entre los momentos que tienen dato; un momento
