@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
+using Vigia.Agent.Sampling;
 using Vigia.Agent.Storage;
 
 namespace Vigia.Agent.Interfaz.Piezas;
@@ -25,7 +26,7 @@ public sealed class PerfilRed : FrameworkElement
     /// <summary>Días mínimos de una hora para que cuente en la banda y en el techo.</summary>
     public static readonly DependencyProperty MinimoDiasProperty =
         DependencyProperty.Register(nameof(MinimoDias), typeof(int), typeof(PerfilRed),
-            new FrameworkPropertyMetadata(3, FrameworkPropertyMetadataOptions.AffectsRender));
+            new FrameworkPropertyMetadata(PerfilEquipo.DiasMinimos, FrameworkPropertyMetadataOptions.AffectsRender));
 
     /// <summary>Color de la banda percentil (semitranslúcido) y del trazo P50 sobre ella.</summary>
     public static readonly DependencyProperty ColorBandaProperty =
