@@ -310,7 +310,7 @@ public partial class ModoChat : UserControl
     private void MarcarSeleccion()
     {
         // Pintarlo no tiene que volver a guardar nada: si ya estaba elegido, el evento Checked no debe repetirlo.
-        bool conocidaNoCargado = _cargando;
+        bool cargandoAntes = _cargando;
         _cargando = true;
         try
         {
@@ -319,7 +319,7 @@ public partial class ModoChat : UserControl
         }
         finally
         {
-            _cargando = conocidaNoCargado;
+            _cargando = cargandoAntes;
         }
     }
 
