@@ -119,7 +119,7 @@ public partial class ModoHistoria : UserControl
         // The second label is bound to EtiquetaMedio and centred, so it shows the midpoint: 3.5 of
         // 7 days, 12 of 24 hours, 30 of 60 minutes.
         var inicio = _rango == "7d" ? desde.ToString("ddd d") : desde.ToString("HH:mm");
-        var fin = _rango switch
+        var medio = _rango switch
         {
             "7d" => desde.AddDays(3.5).ToString("ddd d"),
             "24h" => desde.AddHours(12).ToString("HH:mm"),
@@ -149,7 +149,7 @@ public partial class ModoHistoria : UserControl
                 Formato.N1(media) + unidad,
                 Formato.N1(pico) + unidad,
                 (Brush)FindResource(pico >= umbral ? "Critico" : "TextoPrimario"),
-                datos, techo, color, marcas, desde, hasta, inicio, fin);
+                datos, techo, color, marcas, desde, hasta, inicio, medio);
         }
     }
 
