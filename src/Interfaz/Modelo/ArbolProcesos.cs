@@ -177,9 +177,9 @@ public sealed class ArbolProcesos
     /// </summary>
     private static Dictionary<int, int> ResolverPadres(List<FilaProceso> filas, Dictionary<int, FilaProceso> presentes)
     {
-        var avisado = new Dictionary<int, int>(filas.Count);
+        var declarado = new Dictionary<int, int>(filas.Count);
         foreach (var f in filas)
-            avisado[f.Pid] = f.PidPadre != f.Pid && presentes.ContainsKey(f.PidPadre) ? f.PidPadre : 0;
+            declarado[f.Pid] = f.PidPadre != f.Pid && presentes.ContainsKey(f.PidPadre) ? f.PidPadre : 0;
 
         var resuelto = new Dictionary<int, int>(filas.Count);
         var cadena = new List<int>();
@@ -203,7 +203,7 @@ public sealed class ArbolProcesos
                 if (!enCadena.Add(pid)) { resuelto[pid] = 0; break; }
                 cadena.Add(pid);
 
-                var padre = avisado[pid];
+                var padre = declarado[pid];
                 if (padre == 0) { resuelto[pid] = 0; break; }
                 pid = padre;
             }
@@ -211,7 +211,7 @@ public sealed class ArbolProcesos
             // Each process on the chain keeps its stated parent unless the loop check already sent
             // it to the root.
             foreach (var c in cadena)
-                if (!resuelto.ContainsKey(c)) resuelto[c] = avisado[c];
+                if (!resuelto.ContainsKey(c)) resuelto[c] = declarado[c];
         }
         return resuelto;
     }
