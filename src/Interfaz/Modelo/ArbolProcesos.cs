@@ -268,7 +268,7 @@ public sealed class ArbolProcesos
 
     private IEnumerable<FilaProceso> Ordenados(IEnumerable<FilaProceso> filas)
     {
-        IOrderedEnumerable<FilaProceso> ordenado = _orden switch
+        return _orden switch
         {
             "app" when _descendente => filas.OrderByDescending(f => f.App, StringComparer.CurrentCultureIgnoreCase).ThenBy(f => f.Pid),
             "pid" when _descendente => filas.OrderByDescending(f => f.Pid),
@@ -283,7 +283,6 @@ public sealed class ArbolProcesos
             _ when _descendente => filas.OrderByDescending(f => _porRama ? f.CpuRama : f.Cpu).ThenBy(f => f.Pid),
             _ => filas.OrderBy(f => _porRama ? f.CpuRama : f.Cpu).ThenBy(f => f.Pid),
         };
-        return ordenado;
     }
 
     /// <summary>
