@@ -77,13 +77,13 @@ public partial class ModoAhora : System.Windows.Controls.UserControl
 
         // Only "Temperature" readings that have a value count. The highest one is shown, and NaN
         // marks the case where there are none.
-        var mejorTemperatura = s.Termico
+        var temperaturaMaxima = s.Termico
             .Where(t => t.Tipo == SensorType.Temperature && t.Valor.HasValue)
             .Select(t => t.Valor!.Value)
             .DefaultIfEmpty(double.NaN)
             .Max();
         // Without any reading, the temperature suffix is omitted entirely.
-        var termico = double.IsNaN(mejorTemperatura) ? "" : $" · {mejorTemperatura:0} °C";
+        var termico = double.IsNaN(temperaturaMaxima) ? "" : $" · {temperaturaMaxima:0} °C";
         CpuSub.Text = Formato.Entero(s.Cpu.Procesos) + " procesos" + Pico(s.Historia.CpuPico, s.Cpu.Uso) + termico;
         CpuGrafica.Serie = s.Historia.Cpu;
         CpuGrafica.SeriePico = s.Historia.CpuPico;
