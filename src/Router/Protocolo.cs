@@ -84,9 +84,9 @@ internal static class Protocolo
 
     private static async Task<long> LeerLongitudAsync(Stream origen, CancellationToken token)
     {
-        var cuna = new byte[4];
-        await LeerExactoAsync(origen, cuna, 1, token);
-        int primero = cuna[0];
+        var cabecera = new byte[4];
+        await LeerExactoAsync(origen, cabecera, 1, token);
+        int primero = cabecera[0];
 
         int extra;
         long valor;
@@ -100,9 +100,9 @@ internal static class Protocolo
         else if ((primero & 0xF8) == 0xF0) { extra = 4; valor = 0; }
         else throw new RouterExcepcion("La respuesta del router no sigue el formato de la API de RouterOS.");
 
-        await LeerExactoAsync(origen, cuna, extra, token);
+        await LeerExactoAsync(origen, cabecera, extra, token);
         // Example: 0x80 0xC8 gives extra=1, start value 0, then (0<<8)|0xC8 = 200.
-        for (int i = 0; i < extra; i++) valor = (valor << 8) | cuna[i];
+        for (int i = 0; i < extra; i++) valor = (valor << 8) | cabecera[i];
 
         // This check also stops a corrupt header before the (int) cast in LeerPalabraAsync.
         if (valor < 0 || valor > LongitudMaxima)
