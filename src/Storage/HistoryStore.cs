@@ -177,7 +177,7 @@ ORDER BY cubo;";
 
     /// <summary>
     /// Misma idea que <see cref="PerfilRed"/> pero por métrica: CPU, memoria, red o disco.
-    /// El perfil da la mediana/p90 de referencia y `DiasObservados` mide cuánto
+    /// El perfil da la mediana/p90 de referencia y `Dias` mide cuánto
     /// conocimiento histórico hay atrás.
     /// </summary>
     public IReadOnlyList<PuntoPerfil> Perfil(Metrica metrica, int dias = 14)
