@@ -68,9 +68,9 @@ public sealed class AdaptadorSampler
   {
     // The first matching pair wins, so "wintun" and "tap-window" resolve to their product before
     // the generic "wan miniport" entry.
-    foreach (var (medra, etiqueta) in Productos)
-      if (descripcion.Contains(medra, StringComparison.OrdinalIgnoreCase)
-        || nombre.Contains(medra, StringComparison.OrdinalIgnoreCase))
+    foreach (var (marca, etiqueta) in Productos)
+      if (descripcion.Contains(marca, StringComparison.OrdinalIgnoreCase)
+        || nombre.Contains(marca, StringComparison.OrdinalIgnoreCase))
         return etiqueta;
     return null;
   }

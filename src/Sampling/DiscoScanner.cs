@@ -176,13 +176,13 @@ public sealed class DiscoScanner
     private static long Sumar(string carpeta, CancellationToken token)
     {
         long total = 0;
-        var pil    = new Stack<string>();
-        pil.Push(carpeta);
+        var pila = new Stack<string>();
+        pila.Push(carpeta);
 
-        while (pil.Count > 0)
+        while (pila.Count > 0)
         {
             token.ThrowIfCancellationRequested();
-            var lugar = pil.Pop();
+            var lugar = pila.Pop();
 
             try
             {
@@ -201,7 +201,7 @@ public sealed class DiscoScanner
                 // Subfolders go on the stack instead of being recursed into. Any that cannot be
                 // enumerated only lose their own share of the total.
                 foreach (var d in info.EnumerateDirectories())
-                    pil.Push(d.FullName);
+                    pila.Push(d.FullName);
             }
             catch (Exception e) when (e is UnauthorizedAccessException or IOException) { /* no detiene */ }
         }

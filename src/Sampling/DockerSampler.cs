@@ -77,8 +77,8 @@ namespace Vigia.Agent.Sampling
                     // backwards, as after a container restart, then gives a negative difference
                     // instead of wrapping around as an unsigned value would, and the check below
                     // skips the percentage.
-                    var diferenciaCpu = (double)e.Cpu_stats.Cpu_usage.Total_usage - antes.Item1;
-                    var diferenciaSistema = (double)e.Cpu_stats.System_cpu_usage - antes.Item2;
+                    var diferenciaCpu = (double)e.Cpu_stats.Cpu_usage.Total_usage - antes.Contenedor;
+                    var diferenciaSistema = (double)e.Cpu_stats.System_cpu_usage - antes.Sistema;
                     // System_cpu_usage counts time across every host core, so the ratio is scaled
                     // by the online core count. Example: 200,000,000 ns of container time over
                     // 4,000,000,000 ns of system time on 4 cores gives 0.05 × 4 × 100 = 20.0 %.
@@ -861,27 +861,27 @@ namespace Vigia.Agent.Sampling
         {
             // Only the first 8 bytes are checked. Anything not shaped like a header is decoded
             // whole as UTF-8 text.
-            bool MarcoStdCopy = datos.Length >= 8
+            bool marcoStdCopy = datos.Length >= 8
                 && datos[0] is 1 or 2 && datos[1] == 0 && datos[2] == 0 && datos[3] == 0;
-            if (!MarcoStdCopy) return Encoding.UTF8.GetString(datos);
+            if (!marcoStdCopy) return Encoding.UTF8.GetString(datos);
 
             var sb = new StringBuilder(datos.Length);
-            int Desde = 0;
-            while (Desde + 8 <= datos.Length)
+            int desde = 0;
+            while (desde + 8 <= datos.Length)
             {
                 // Bytes 4 to 7 of each header hold the frame length, big-endian. Example: the
                 // header 01 00 00 00 00 00 00 05 marks a 5-byte stdout frame, so the next header
                 // starts 13 bytes later.
-                int longitud = (datos[Desde + 4] << 24) | (datos[Desde + 5] << 16)
-                             | (datos[Desde + 6] << 8)  |  datos[Desde + 7];
+                int longitud = (datos[desde + 4] << 24) | (datos[desde + 5] << 16)
+                             | (datos[desde + 6] << 8)  |  datos[desde + 7];
                 // A length with the top bit set shifts into a negative int. That, or a frame
                 // longer than what remains, ends the loop, and only the whole frames before it are
                 // kept.
-                if (longitud < 0 || Desde + 8 + longitud > datos.Length) break;
+                if (longitud < 0 || desde + 8 + longitud > datos.Length) break;
                 // stdout and stderr frames are appended in arrival order, with nothing marking
                 // which stream each came from.
-                sb.Append(Encoding.UTF8.GetString(datos, Desde + 8, longitud));
-                Desde += 8 + longitud;
+                sb.Append(Encoding.UTF8.GetString(datos, desde + 8, longitud));
+                desde += 8 + longitud;
             }
             return sb.ToString();
         }
