@@ -293,7 +293,7 @@ namespace Vigia.Agent.Sampling
                     return;
                 }
 
-                var enMarcha = new System.Collections.Generic.List<Contenedor>(lista.Length);
+                var contenedores = new System.Collections.Generic.List<Contenedor>(lista.Length);
                 var porPuerto = new System.Collections.Generic.Dictionary<(int, string), Contenedor>();
 
                 foreach (var c in lista)
@@ -313,18 +313,18 @@ namespace Vigia.Agent.Sampling
                         (c.Names.FirstOrDefault() ?? "").TrimStart('/'),
                         c.Image, c.Status, c.State, puertos);
 
-                    enMarcha.Add(contenedor);
+                    contenedores.Add(contenedor);
                     // Keys are the host port plus the upper-cased protocol, matching what
                     // PorPuerto builds. If two containers claim the same key, the later one in the
                     // list wins.
                     foreach (var p in puertos) porPuerto[(p.PuertoEquipo, p.Protocolo)] = contenedor;
                 }
 
-                Volatile.Write(ref _contenedores, enMarcha);
+                Volatile.Write(ref _contenedores, contenedores);
                 Volatile.Write(ref _porPuerto, porPuerto);
                 // Every id in the list counts as alive, stopped containers included, since the
                 // list asks for all=true.
-                OlvidarConsumo(enMarcha.Select(c => c.Id));
+                OlvidarConsumo(contenedores.Select(c => c.Id));
                 Interlocked.Exchange(ref _leidoTicks, leyendo);
                 _disponible = true;
             }

@@ -91,7 +91,7 @@ public sealed class ProyectoSampler
             .ToDictionary(u => u.Pid, u => Nombrar(u.Proyecto!));
 
         // ToDictionary throws on a repeated Pid, so each pid must appear at most once per sample.
-        var porProyecto = procesos.ToDictionary(p => p.Pid);
+        var porPid = procesos.ToDictionary(p => p.Pid);
         Proyectos = ubicados
             .Where(u => u.Proyecto != null)
             .GroupBy(u => u.Proyecto!, StringComparer.OrdinalIgnoreCase)
@@ -99,7 +99,7 @@ public sealed class ProyectoSampler
             {
                 // A pid missing from the sample is dropped from the sums but still counts in
                 // Patas.
-                var miembros = g.Select(u => porProyecto.GetValueOrDefault(u.Pid))
+                var miembros = g.Select(u => porPid.GetValueOrDefault(u.Pid))
                                 .Where(m => m != null)
                                 .ToList();
                 return new Proyecto(
