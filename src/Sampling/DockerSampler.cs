@@ -966,8 +966,7 @@ namespace Vigia.Agent.Sampling
                     await RefrescarAsync(t);
                     return new Resultado(true, exito);
                 }
-                string mensajeError = await ExplicarAsync(respuesta, plazo.Token);
-                return new Resultado(false, mensajeError);
+                return new Resultado(false, await ExplicarAsync(respuesta, plazo.Token));
             }
             catch (OperationCanceledException) when (!t.IsCancellationRequested)
             { return new Resultado(false, "Docker no respondió a tiempo."); }
