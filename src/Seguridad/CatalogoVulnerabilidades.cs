@@ -243,7 +243,7 @@ public sealed class CatalogoVulnerabilidades
     /// La primera regla que casa con el programa → (regla, si la versión instalada es anterior a
     /// la corrección del catálogo, si la versión se pudo comparar). Null si ninguna casa.
     /// </summary>
-    public (ReglaVulnerabilidad regla, bool seguro, bool versionComparada)? Evaluar(Instalado programa)
+    public (ReglaVulnerabilidad regla, bool afectada, bool versionComparada)? Evaluar(Instalado programa)
     {
         // Rules are tried in catalogue order and the first match wins, so a broad pattern placed
         // early hides later, narrower ones.
