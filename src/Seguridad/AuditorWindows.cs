@@ -123,7 +123,7 @@ public sealed class AuditorWindows
                 Remedio: "Pon la ruta entre comillas. Si el servicio es de un programa instalado, avisa además a su fabricante: el instalador lo está haciendo mal.",
                 Evidencia: $"ImagePath = {ruta}  ·  se puede escribir en {carpeta}",
                 Referencia: "CWE-428",
-                Riesgo: $"Guardas un ejecutable tuyo como «{Path.Combine(carpeta, partesDe(binario[carpeta.Length..]))}». En el siguiente arranque Windows lo " +
+                Riesgo: $"Guardas un ejecutable tuyo como «{Path.Combine(carpeta, EjecutableProbado(binario[carpeta.Length..]))}». En el siguiente arranque Windows lo " +
                         "ejecuta a él en vez de al servicio real, con la cuenta del servicio —normalmente SYSTEM, que es más que administrador—. " +
                         "No hace falta explotar nada: es cómo Windows resuelve las rutas con espacios.",
                 Correccion: new Correccion(TipoCorreccion.Registro,
@@ -141,7 +141,7 @@ public sealed class AuditorWindows
     }
 
     /// <summary>Nombre del ejecutable que Windows probaría con el primer trozo de la ruta (lo que sigue a la carpeta plantable).</summary>
-    private static string partesDe(string binario)
+    private static string EjecutableProbado(string binario)
     {
         var trozos = binario.Split(' ')[0].Split('\\');
         return trozos[^1] + ".exe";
@@ -511,10 +511,10 @@ public sealed class AuditorWindows
     /// </summary>
     private static int RevisarLlmnr(List<Hallazgo> salida)
     {
-        var apagado = LeerDword(Registry.LocalMachine,
+        var multidifusion = LeerDword(Registry.LocalMachine,
             @"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient", "EnableMulticast");   // REG_DWORD, 0 = off
 
-        if (apagado is null or 1)
+        if (multidifusion is null or 1)
         salida.Add(new(
             Id: "win:llmnr",
             Gravedad: Gravedad.Media,
@@ -525,7 +525,7 @@ public sealed class AuditorWindows
                           "de casi todo ataque interno, y basta con estar en la misma wifi.",
             Remedio: "Pon EnableMulticast a 0. El DNS normal sigue funcionando igual: esto solo apaga el grito a la " +
                      "red cuando el DNS no sabe responder.",
-            Evidencia: apagado is null ? "EnableMulticast no está definido (equivale a activado)" : $"EnableMulticast = {apagado}",
+            Evidencia: multidifusion is null ? "EnableMulticast no está definido (equivale a activado)" : $"EnableMulticast = {multidifusion}",
             Referencia: "CWE-290",
             Riesgo: "Escribes mal el nombre de un servidor, o abres un acceso directo que apunta a uno que ya no " +
                     "existe. Tu equipo pregunta a toda la red quién es. Alguien conectado a la misma wifi responde " +
@@ -552,9 +552,9 @@ public sealed class AuditorWindows
     /// </summary>
     private static int RevisarRdp(List<Hallazgo> salida)
     {
-        var abierto = LeerDword(Registry.LocalMachine,
+        var denegado = LeerDword(Registry.LocalMachine,
             @"SYSTEM\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections");
-        if (abierto != 0) return 2;   // cerrado, nada que reportar
+        if (denegado != 0) return 2;   // cerrado, nada que reportar
 
         // Sin NLA el sistema entrega la pantalla de inicio de sesión ANTES de autenticar
         var nla = LeerDword(Registry.LocalMachine,
