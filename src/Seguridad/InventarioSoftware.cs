@@ -42,15 +42,15 @@ public static class InventarioSoftware
         {
             // OpenBaseKey with an explicit view reads the real 64-bit or 32-bit tree regardless of
             // whether this process runs as 32 or 64 bits.
-            using var basE = RegistryKey.OpenBaseKey(colmena, vista);
-            using var tapa = basE.OpenSubKey(ruta);
-            if (tapa is null) return;
+            using var raiz = RegistryKey.OpenBaseKey(colmena, vista);
+            using var desinstaladores = raiz.OpenSubKey(ruta);
+            if (desinstaladores is null) return;
 
-            foreach (var nombreFila in tapa.GetSubKeyNames())
+            foreach (var nombreFila in desinstaladores.GetSubKeyNames())
             {
                 try
                 {
-                    using var fila = tapa.OpenSubKey(nombreFila);
+                    using var fila = desinstaladores.OpenSubKey(nombreFila);
                     if (fila is null) continue;
 
                     // A value that is missing or not a string counts as empty, and entries without
