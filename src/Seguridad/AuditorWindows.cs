@@ -1163,7 +1163,7 @@ public sealed class AuditorWindows
         }
         catch (System.Management.ManagementException ex)
         {
-            noAplicables.Add((int)ex.ErrorCode == -2147217394
+            noAplicables.Add(ex.ErrorCode == System.Management.ManagementStatus.InvalidNamespace
                 ? "Estado del antivirus: Defender no está en este equipo (otro antivirus, o una edición de Windows sin la característica)"
                 : $"Estado del antivirus: WMI no dejó leer los datos de Defender ({ex.Message.Trim()})");
             return 0;
