@@ -23,12 +23,11 @@ public sealed class AuditorWindows
 
         // Los grupos privilegiados a los que pertenezco no cuentan: lo que solo ellos pueden escribir ya lo
         // controla quien administra el equipo
-        var mios = new HashSet<SecurityIdentifier>();
-        _misSids = mios;
+        _misSids = new HashSet<SecurityIdentifier>();
         try
         {
             foreach (var grupo in _yo.Groups ?? new IdentityReferenceCollection())
-                if (grupo is SecurityIdentifier s && !administrativos.Contains(s)) mios.Add(s);
+                if (grupo is SecurityIdentifier s && !administrativos.Contains(s)) _misSids.Add(s);
 
             // Mi propio SID no figura entre mis grupos: se añade aparte
             var yo = _yo.User;
