@@ -256,8 +256,8 @@ public sealed class AuditorDocker
                       (servicios.Length > 0 ? $" ← {servicios}" : "");
 
         // Picks the binding used in the suggested fix. A known service port comes first, then any
-        // numeric host port, then the first entry. Line 208 guarantees the list is not empty, so
-        // todasLasInterfaces[0] is always a valid fallback.
+        // numeric host port, then the first entry. The early return above guarantees the list is not
+        // empty, so todasLasInterfaces[0] is always a valid fallback.
         var sensible = todasLasInterfaces.FirstOrDefault(t => PuertoSensible(t.Anfitrion),
                        todasLasInterfaces.FirstOrDefault(t => int.TryParse(t.Anfitrion, out _), todasLasInterfaces[0]));
         // Container-side keys come as port/protocol, so "5432/tcp" becomes "5432".
