@@ -59,6 +59,7 @@ public sealed class Diagnostico : IDisposable
     private const double FallosDurosAltos = 150;// páginas/s traídas del disco *tras* un fallo de página
     private const double CpuSaturada = 92;      // % de uso
     private const double RendimientoFrenado = 70; // % de los MHz nominales
+    private const double CpuDestacada = 20;     // % de uso de una App para nombrarla
     private Task? _bucle;
 
     // Los contadores se leen por sondeo, a la cadencia del bucle.
@@ -306,14 +307,14 @@ public sealed class Diagnostico : IDisposable
             // Processes at 2 % or more count as working. These explain saturation when no single
             // App stands out.
             var muchos = s.Procesos.Count(p => p.CpuPct >= 2);
-            var contexto = top.Cpu >= DiscoEsperaAlta
+            var contexto = top.Cpu >= CpuDestacada
                 ? $"{top.App} ({top.Cpu:0} %" + (top.N > 1 ? $" repartido en {top.N} procesos)" : ")")
                 : muchos > 1 ? $"nadie en concreto: {muchos} procesos trabajando a la vez" : null;
             return new Veredicto(Culpa.Cpu, "La CPU lleva rato al tope",
                 "El procesador está prácticamente saturado de forma sostenida, así que lo demás compite por lo que sobra y la interfaz responde a tirones. Ojo: si estás compilando, renderizando o exportando algo, esto es exactamente lo que tiene que pasar y no hay nada que arreglar.",
                 contexto,
                 $"{instante.CpuPct:0} % de uso sostenido sobre {s.Maquina.NucleosLogicos} núcleos",
-                top.Cpu >= DiscoEsperaAlta ? $"Si {top.App} no debería estar trabajando ahora, la tabla de procesos permite finalizarlo." : "Ordena la tabla de procesos por CPU para ver el reparto.");
+                top.Cpu >= CpuDestacada ? $"Si {top.App} no debería estar trabajando ahora, la tabla de procesos permite finalizarlo." : "Ordena la tabla de procesos por CPU para ver el reparto.");
         }
 
         return new Veredicto(Culpa.Ninguna, "Nada indica que el equipo vaya lento",
