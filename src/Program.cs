@@ -565,10 +565,10 @@ internal static class Program
             for (int i = 0; i < 250 && !collector.Diagnostico.Listo; i++)
                 Thread.Sleep(100);
 
-            var prueba = collector.Latest?.Marca;
+            var anterior = collector.Latest?.Marca;
             // Waits for a sample newer than the one seen when Listo became true, at most 100 × 100
             // ms = 10 s, so the verdict comes from a full reading.
-            for (int i = 0; i < 100 && collector.Latest?.Marca == prueba; i++)
+            for (int i = 0; i < 100 && collector.Latest?.Marca == anterior; i++)
                 Thread.Sleep(100);
 
             v = collector.Latest?.Lentitud;
@@ -748,8 +748,8 @@ internal static class Program
         for (int i = 0; i < 250 && !collector.Diagnostico.Listo; i++) Thread.Sleep(100);
 
         // Se espera, como mucho diez segundos, a la foto siguiente.
-        var prueba = collector.Latest?.Marca;
-        for (int i = 0; i < 100 && collector.Latest?.Marca == prueba; i++) Thread.Sleep(100);
+        var anterior = collector.Latest?.Marca;
+        for (int i = 0; i < 100 && collector.Latest?.Marca == anterior; i++) Thread.Sleep(100);
 
         // Without any sample there is nothing to report, so the export is not attempted.
         if (collector.Latest == null)
